@@ -1,0 +1,92 @@
+using Avalonia.Controls;
+using System;
+using Avalonia.Interactivity;
+using Avalonia;
+using Avalonia.Media;
+using CommunityToolkit.Mvvm.Input;
+using Evbetro.Hub.Services;
+using Evbetro.HubSynchronization.Exceptions;
+using ReactiveUI;
+using System.Reactive.Linq;
+using Evbetro.Hub.Forms;
+using Avalonia.Threading;
+using Avalonia.Data;
+using Evbetro.HubSynchronization.LiteDbModel;
+
+namespace Evbetro.Hub.Parts
+{
+    public partial class ViewPracticalAccess : UserControl
+    {
+
+        /// <summary>
+        /// Code-behind for the practical-access pop-up. It holds no window of its own; the host
+        /// listens to CloseRequested and removes or hides the panel.
+        /// </summary>
+        public ViewPracticalAccess()
+        {
+            InitializeComponent();
+
+            // Set the control itself as DataContext
+            DataContext = this;
+
+
+
+
+        }
+
+
+        /// <summary>
+        /// One-way by default, so the panel only displays the learner; the XAML reads User.Type,
+        /// User.FullName and the rest through this property.
+        /// </summary>
+        public static readonly StyledProperty<User> UserProperty =
+            AvaloniaProperty.Register<ViewPracticalAccess, User>(nameof(User), default(User), defaultBindingMode: BindingMode.OneWay);
+
+        public Evbetro.HubSynchronization.LiteDbModel.User User
+        {
+            get => GetValue(UserProperty);
+            set => SetValue(UserProperty, value);
+        }
+
+
+        /// <summary>
+        /// Registered under the name "Title" despite the field name, so bindings to Title resolve.
+        /// </summary>
+        public static readonly StyledProperty<string> _title =
+         AvaloniaProperty.Register<ViewPracticalAccess, string>(nameof(Title),null, defaultBindingMode: BindingMode.OneWay);
+
+        public string Title
+        {
+            get { return GetValue<string>(_title); }
+            set
+            {
+                SetValue<string>(_title, value);
+            }
+        }
+
+
+
+
+
+        public event EventHandler? CloseRequested;
+
+        private void Close_Click(object? sender, RoutedEventArgs e)
+        {
+            CloseRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Update raises the same close request as Cancel and Close and does not write anything.
+        /// </summary>
+        private void Update_Click(object? sender, RoutedEventArgs e)
+        {
+            CloseRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+
+        private void Cancel_Click(object? sender, RoutedEventArgs e)
+        {
+            CloseRequested?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
