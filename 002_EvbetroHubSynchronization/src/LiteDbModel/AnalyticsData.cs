@@ -54,4 +54,16 @@ public class AnalyticsData
     public List<AssessmentData> assessmentData { get; set; }
     
     public string PackageTitle { get; set; }
+    public string PackageID { get; set; }
+
+    // Chart keys read from the values above.
+    public DateTime StartDateTime => StartTime;
+    public DateTime Created => StartTime;
+    public int HourOfDay => StartTime.Hour;
+    /// <summary>
+    /// Sunday is 0 through Saturday 6, as System.DayOfWeek counts.
+    /// </summary>
+    public int DayOfWeek => (int)StartTime.DayOfWeek;
+    public Guid Module => ModuleID;
+    public string DeviceID => DeviceName;
 }

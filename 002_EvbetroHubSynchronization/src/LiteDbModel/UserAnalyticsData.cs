@@ -49,6 +49,9 @@ namespace Evbetro.HubSynchronization.LiteDbModel
         /// </summary>
         public string LastActivityText => LastActivity?.ToString("MMM dd") ?? "No activity";
         public string StatusColor => GetStatusColor();
+        public string FullName => UserFullName;
+        public string Email => UserEmail;
+        public string PIN => UserPin;
         
         public UserAnalyticsData()
         {

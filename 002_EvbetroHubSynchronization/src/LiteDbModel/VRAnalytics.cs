@@ -93,6 +93,59 @@ namespace Evbetro.HubSynchronization.LiteDbModel
         public string TaskStatus { get; set; }
     }
     
+    public class CrashData
+    {
+        [JsonPropertyName("logType")]
+        public string LogType { get; set; }
+        [JsonPropertyName("message")]
+        public string Message { get; set; }
+        [JsonPropertyName("stackTrace")]
+        public string StackTrace { get; set; }
+        [JsonPropertyName("time")]
+        public string Time { get; set; }
+        [JsonPropertyName("sceneName")]
+        public string SceneName { get; set; }
+    }
+
+    public class LocationData
+    {
+        [JsonPropertyName("ip")]
+        public string Ip { get; set; }
+        [JsonPropertyName("city")]
+        public string City { get; set; }
+        [JsonPropertyName("loc")]
+        public string Loc { get; set; }
+    }
+
+    /// <summary>
+    /// Reads a month/day/year JSON string into a DateTime and writes it back as MM/dd/yyyy.
+    /// </summary>
+    public class DateTimeMDYConverter : System.Text.Json.Serialization.JsonConverter<DateTime>
+    {
+        private const string OutputFormat = "MM/dd/yyyy";
+
+        public override DateTime Read(ref System.Text.Json.Utf8JsonReader reader, Type typeToConvert, System.Text.Json.JsonSerializerOptions options)
+        {
+            return DateTimeMDYParser.Parse(reader.GetString());
+        }
+
+        public override void Write(System.Text.Json.Utf8JsonWriter writer, DateTime value, System.Text.Json.JsonSerializerOptions options)
+        {
+            writer.WriteStringValue(value.ToString(OutputFormat, System.Globalization.CultureInfo.InvariantCulture));
+        }
+    }
+
+    /// <summary>
+    /// Parses month/day/year text, with or without a time of day, whatever the machine's culture.
+    /// </summary>
+    public static class DateTimeMDYParser
+    {
+        public static DateTime Parse(string text)
+        {
+            return DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces);
+        }
+    }
+
     /// <summary>
     /// Maps a null or empty JSON string to a null DateTime. It writes dates as MM/dd/yyyy with the
     /// invariant culture, so time of day is lost when writing.

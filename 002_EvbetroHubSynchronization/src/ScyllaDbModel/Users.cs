@@ -93,6 +93,17 @@ public class ContactNumber
     public string Number { get; set; }
 }
 
+public class Address
+{
+    public string Street1 { get; set; }
+    public string Street2 { get; set; }
+    public string Area { get; set; }
+    public string City { get; set; }
+    public string State { get; set; }
+    public string Zip { get; set; }
+    public string Country { get; set; }
+}
+
 public class FullName
 {
     public string FirstName { get; set; }
