@@ -21,6 +21,9 @@ using System.Reflection;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Area = Evbetro.HubSynchronization.LiteDbModel.Area;
+using ConfigurationSettings = Evbetro.HubSynchronization.LiteDbModel.ConfigurationSettings;
+using Speciality = Evbetro.HubSynchronization.LiteDbModel.Speciality;
 
 namespace Evbetro.HubSynchronization.WorkerService
 {
@@ -2613,7 +2616,7 @@ namespace Evbetro.HubSynchronization.WorkerService
                 using (var httpClient = new HttpClient())
                 {
                     httpClient.Timeout = TimeSpan.FromSeconds(5); // Timeout after 5 seconds
-                    using (var response = await httpClient.GetAsync("https://www.google.com"))
+                    using (var response = await httpClient.GetAsync(_databaseSettings.InternetCheckUrl))
                     {
                         return response.IsSuccessStatusCode;
                     }

@@ -1,3 +1,4 @@
+using Evbetro.HubSynchronization.Service;
 using Evbetro.HubSynchronization.WorkerService;
 using Evbetro.HubSynchronization.WorkerService.Data.LiteDb;
 using Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb;
@@ -24,6 +25,8 @@ class Program
         //Register the Database configuration object as singleton
         builder.Services.AddSingleton(LiteDbSettings);
         builder.Services.AddSingleton(scyllaDbSettings);
+        builder.Services.AddSingleton(dbSettings);
+        builder.Services.AddSingleton(_ => new SharedLiteDbService(LiteDbSettings.DatabasePath, LiteDbSettings.Password));
         //Register the scylladb context
         builder.Services.AddSingleton<ScyllaDbContext>();
         builder.Services.AddSingleton<LiteDbContext>();
@@ -44,7 +47,9 @@ class Program
         builder.Services.AddTransient<Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb.VRAnalyticsScyllaDBRepo>();
         // Hosted services start in registration order, so Worker starts before
         // DataSynchronizerService.
-        builder.Services.AddHostedService<DataSynchronizerService>();
+        // Logs go under the Worker's own folder (logs/synchronization).
+        builder.Services.AddHostedService(sp => new DataSynchronizerService(sp.GetRequiredService<ILogger<DataSynchronizerService>>(),
+            dbSettings, AppContext.BaseDirectory, sp.GetRequiredService<SharedLiteDbService>(), dbSettings.StorageConnectionString));
 
         IHost host = builder.Build();
         // Set before Run so code that resolves services through ServiceHelper during

@@ -1,5 +1,5 @@
 using Evbetro.Core.Adapters;
-using Evbetro.Core.Common;
+using static Evbetro.Core.Common;
 
 namespace Evbetro.HubSynchronization.WorkerService.Services
 {
@@ -18,9 +18,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
             _appPath = appPath;
             _logTargets = new()
             {
-                { LogTargets.File, _appPath },
+                { LogTargets.FileLogger, _appPath },
             };
-            _serilogAdapter = new SerilogAdapter(logLevel: LogLevels.Information, logTargets: _logTargets);
+            _serilogAdapter = new SerilogAdapter(logMinimum: LogLevels.Information, logTargets: _logTargets);
         }
 
         /// <summary>

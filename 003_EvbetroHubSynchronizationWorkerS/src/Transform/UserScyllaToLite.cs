@@ -231,5 +231,10 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                 throw ex;
             }
         }
+
+        public IEnumerable<User> TransformMany(IEnumerable<Users> sources)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -114,5 +114,10 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                 throw ex;
             }
         }
+
+        public IEnumerable<UnityLog> TransformMany(IEnumerable<VRAnalytics> sources)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

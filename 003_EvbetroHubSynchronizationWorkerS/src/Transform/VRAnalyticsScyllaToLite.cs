@@ -194,5 +194,10 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                 throw ex;
             }
         }
+
+        public IEnumerable<VRAnalytics> TransformMany(IEnumerable<UnityLog> sources)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

@@ -10,6 +10,10 @@ namespace Evbetro.HubSynchronization.WorkerService.Utility
         public ScyllaDbSettings ScyllaDb{ get; set; } = new();
         public LiteDbSettings LiteDb { get; set; } = new();
         public string StorageConnectionString { get; set; }
+        /// <summary>
+        /// The address SyncData GETs first; a failed request ends the run as offline.
+        /// </summary>
+        public string InternetCheckUrl { get; set; } = "https://www.google.com";
 
     }
     public class ScyllaDbSettings
