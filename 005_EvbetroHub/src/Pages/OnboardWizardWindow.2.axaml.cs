@@ -839,6 +839,29 @@ namespace Evbetro.Hub.Pages
         }
 
         /// <summary>
+        /// One row of the network adapter list, as OnboardWizardWindow.axaml draws it; it binds to
+        /// the NetworkInterfaceInfo it is given as DataContext.
+        /// </summary>
+        private static Control BuildNetworkInterfaceItem()
+        {
+            var radio = new RadioButton { GroupName = "NetworkInterface", FontSize = 14 };
+            radio.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+            radio.Bind(ContentControl.ContentProperty, new Binding("Display"));
+            radio.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("PrimaryTextColor"));
+            var border = new Border
+            {
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(15),
+                Margin = new Thickness(0, 5),
+                Child = radio
+            };
+            border.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("SecondaryButtonColor"));
+            border.Bind(Border.BackgroundProperty, new DynamicResourceExtension("PopupOverlayColor"));
+            return border;
+        }
+
+        /// <summary>
         /// Adds local styles so a disabled button looks grey and faded and shows an arrow cursor
         /// instead of the hand. Styles attached to the button itself take precedence over theme
         /// styles for the same state.

@@ -13,8 +13,4 @@ public partial class OnboardWizardWindow : Window
     /// Only this class can set this flag, but callers can read it after the window closes.
     /// </summary>
     public bool IsValidated { get; private set; } = false;
-    public OnboardWizardWindow()
-    {
-        InitializeComponent();
-    }
 }

@@ -22,6 +22,7 @@ public partial class OnboardWizardWindow : Window
     public OnboardWizardWindow()
     {
         InitializeComponent();
+        BuildLayout();
 
         // Retrieve required dependencies from the service provider
         var connectionRepository = App.ServiceProvider.GetRequiredService<ConfigurationSettingsRepository>();

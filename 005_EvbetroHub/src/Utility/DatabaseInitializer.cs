@@ -54,8 +54,8 @@ namespace Evbetro.Hub.Utility
         private static void CreateInitialCollections(LiteDatabase db)
         {
             // Create all collections needed for the current version
-            db.GetCollection("Users");
-            db.GetCollection("Clients");
+            db.GetCollection("User");
+            db.GetCollection("Client");
             
             // Create database version collection and set current version for new databases
             var versionCollection = db.GetCollection<DatabaseVersion>("_DatabaseVersion");
@@ -292,6 +292,19 @@ namespace Evbetro.Hub.Utility
             }
         }
 
+        /// <summary>
+        /// Drops the collection and any pending-sync marker left for it by an earlier migration.
+        /// </summary>
+        private static void RemoveTableFromDatabase(LiteDatabase database, string collectionName, LoggingService? loggingService)
+        {
+            database.DropCollection(collectionName);
+            database.GetCollection("_MigrationMarkers").Delete(MigrationConstants.PendingSyncMarkerPrefix + collectionName);
+            loggingService?.LogInformation("DatabaseMigration.RemoveTable", "Removed table: " + collectionName);
+        }
 
+        private static BsonValue ConvertToBsonValue<T>(T value)
+        {
+            return value == null ? BsonValue.Null : BsonMapper.Global.Serialize(value.GetType(), value);
+        }
     }
 }

@@ -50,8 +50,7 @@ namespace Evbetro.Hub.Utility
                     {
                         new MigrationOperation
                         {
-                            // The Client collection is named here, while a new database creates
-                            // "Clients"; a collection with no documents gets no changes.
+                            // A collection with no documents gets no changes.
                             OperationType = MigrationOperationType.AddColumn,
                             CollectionName = "Client",
                             ColumnName = "Logo" ,
