@@ -40,7 +40,7 @@ namespace Evbetro.Hub.Services
         /// <summary>
         /// Current update status
         /// </summary>
-        public UpdateStatus CurrentStatus { get; private set; } = UpdateStatus.Idle;
+        public UpdateStatus CurrentStatus { get; private set; } = UpdateStatus.NotChecked;
         
         /// <summary>
         /// Whether automatic update checking is enabled

@@ -3,7 +3,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Evbetro.Hub.Services;
-using Evbetro.Hub.Cores.Utilities;
 using Evbetro.Hub.Parts;
 using Evbetro.HubSynchronization.WorkerService;
 using Microsoft.Extensions.DependencyInjection;

@@ -2,7 +2,6 @@ using Cassandra;
 using Cassandra.Data.Linq;
 using Cassandra.Mapping;
 using Evbetro.HubSynchronization.LiteDbModel;
-using Evbetro.HubSynchronization.Models;
 using Evbetro.HubSynchronization.ScyllaDbModel;
 using Evbetro.HubSynchronization.Service;
 using LiteDB;

@@ -5,8 +5,6 @@ using Cassandra;
 using Cassandra.Data.Linq;
 using Cassandra.Mapping;
 using CommunityToolkit.Mvvm.Input;
-using Evbetro.Core.Logger;
-using Evbetro.Hub.Service;
 using Evbetro.HubSynchronization.LiteDbModel    ;
 using Evbetro.HubSynchronization.ScyllaDbModel;
 using ReactiveUI;

@@ -10,9 +10,7 @@ using System.Threading.Tasks;
 using Evbetro.HubSynchronization.LiteDbModel;
 using Evbetro.HubSynchronization.ScyllaDbModel;
 using LiteDB;
-using Evbetro.Core.Logger;
 using System.Text.Json;
-using Evbetro.Hub.Service;
 using Evbetro.HubSynchronization.Service;
 
 namespace Evbetro.Hub.Services.ScyllaToLiteSync
