@@ -296,7 +296,7 @@ namespace Evbetro.Hub.Services
             {
                 _liteDbService.Execute(db =>
                 {
-                    var collection = db.GetCollection<UserActivityLog>("user_activity_logs");
+                    var collection = db.GetCollection<UserActivityLog>("UserActivityLog");
                     var log = new UserActivityLog
                     {
                         UserID = userId,
