@@ -7,6 +7,7 @@ using Evbetro.Hub.Models;
 using Evbetro.Hub.Services;
 using Evbetro.Hub.Utility;
 using System.Text.Json;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 using Evbetro.Core.Services;
 using Evbetro.HubSynchronization.LiteDbModel;
 

@@ -1,6 +1,7 @@
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Evbetro.Hub.Repository;
+using Evbetro.Hub.Services;
 using Evbetro.Hub.Utility;
 using Evbetro.Hub.Views;
 using Evbetro.HubSynchronization.LiteDbModel;

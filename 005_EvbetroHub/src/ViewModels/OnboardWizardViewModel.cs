@@ -19,6 +19,8 @@ using System.Threading.Tasks;
 using Avalonia.Media;
 using Avalonia.Threading;
 using System.Text.Json;
+using ConfigurationSettings = Evbetro.HubSynchronization.LiteDbModel.ConfigurationSettings;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 using System.IO;
 using System.Collections.Generic;
 using Cassandra;

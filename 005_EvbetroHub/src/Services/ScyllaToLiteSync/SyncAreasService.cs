@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Area = Evbetro.HubSynchronization.LiteDbModel.Area;
+using Speciality = Evbetro.HubSynchronization.LiteDbModel.Speciality;
 
 namespace Evbetro.Hub.Services.ScyllaToLiteSync
 {

@@ -6,6 +6,7 @@ using Evbetro.HubSynchronization.ScyllaDbModel;
 using Evbetro.HubSynchronization.Service;
 using Evbetro.HubSynchronization.WorkerService;
 using LiteDB;
+using Folder = Evbetro.HubSynchronization.ScyllaDbModel.Folder;
 
 namespace Evbetro.Hub.Services.ScyllaToLiteSync
 {
