@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
+using Evbetro.Hub.Models;
 using Evbetro.Hub.ViewModels;
 using System.ComponentModel;
 
@@ -32,7 +33,7 @@ namespace Evbetro.Hub.Pages
             // Closing only on a non-None Result lets the view model reset Result to None without
             // shutting the dialog.
             if (e.PropertyName == nameof(SimpleUpdateViewModel.Result) &&
-                _viewModel != null && _viewModel.Result != UpdatePopupResult.None)
+                _viewModel != null && _viewModel.Result != UpdateDialogResult.None)
             {
                 Close();
             }

@@ -40,7 +40,7 @@ public partial class UpdateNotificationWindow : Window
         if (e.PropertyName == nameof(UpdateNotificationViewModel.Result) && _viewModel != null)
         {
             // Close the window when result is set to any value other than None
-            if (_viewModel.Result != UpdateNotificationViewModel.UpdateResult.None)
+            if (_viewModel.Result != UpdateNotificationResult.None)
             {
                 Close();
             }

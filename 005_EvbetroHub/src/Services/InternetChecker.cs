@@ -9,6 +9,9 @@ namespace Evbetro.Hub.Services
     /// </summary>
     public class InternetChecker
     {
+        /// <summary>The address asked; App sets it from appsettings.json (DatabaseSettings:InternetCheckUrl).</summary>
+        public static string CheckUrl { get; set; } = "https://www.google.com";
+
         public static async Task<bool> IsInternetAvailableAsync()
         {
             try
@@ -17,7 +20,7 @@ namespace Evbetro.Hub.Services
                 // and a timeout returns false.
                 using var client = new HttpClient();
                 client.Timeout = TimeSpan.FromSeconds(5);
-                using var response = await client.GetAsync("https://www.google.com");
+                using var response = await client.GetAsync(CheckUrl);
                 // Non-success status codes return false, even though the network answered.
                 return response.IsSuccessStatusCode;
             }
