@@ -64,11 +64,8 @@ public partial class App : Application
 
     private static IHost BuildHost()
     {
-        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
-        {
-            ContentRootPath = AppContext.BaseDirectory,
-            Args = Environment.GetCommandLineArgs()[1..]
-        });
+        // appsettings.json sits beside the program; environment variables override its keys.
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = AppContext.BaseDirectory });
         var configuration = builder.Configuration;
 
         // The same DatabaseSettings section as the Worker's; relative LiteDB paths are taken from
