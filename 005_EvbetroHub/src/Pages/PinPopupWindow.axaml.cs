@@ -3,7 +3,6 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Evbetro.Hub.Commons.Services;
 using Evbetro.Hub.ViewModels;
 using ReactiveUI;
 

@@ -2,10 +2,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Evbetro.Core.Model;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
-using Evbetro.Hub.ViewModel;
 using Avalonia.Input;
 using Avalonia.Controls.Platform;
 using Avalonia.Interactivity;
@@ -13,7 +11,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Controls.Converters;
 using Avalonia.Collections;
-using Evbetro.Core.BusinessLayer;
 using Evbetro.Core;
 
 namespace Evbetro.Hub.Parts

@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Evbetro.Hub.Parts;
 
-public class Modules : UserControl
+public partial class Modules : UserControl
 {
 	private Services.LoggingService? _loggingService;
 
@@ -49,15 +49,5 @@ public class Modules : UserControl
 		}
 	}
 
-	/// <summary>
-	/// Passing false skips loading the markup, leaving the control without its heading or grid.
-	/// </summary>
-	public void InitializeComponent(bool loadXaml = true)
-	{
-		if (loadXaml)
-		{
-			AvaloniaXamlLoader.Load(this);
-		}
-	}
 
 }

@@ -5,8 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Evbetro.Core.Api;
-using Evbetro.Core.Types;
 using Evbetro.Hub.Models;
 using Evbetro.Hub.Services;
 using Evbetro.Hub.Utility;

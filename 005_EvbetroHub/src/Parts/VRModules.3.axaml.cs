@@ -11,12 +11,6 @@ namespace Evbetro.Hub.Parts
 {
     public partial class VRModules : UserControl
     {
-        public VRModules()
-        {
-            InitializeComponent();
-            DataContext = new VRModulesViewModel(HubActionPerformer.Instance);
-        }
-
         /// <summary>
         /// Resets the module's display to the plain "Install" state after a 1.5-second pause; the
         /// delay and reset run whenever it is awaited, whatever the operation's outcome.

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -7,7 +8,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Evbetro.Hub.Pages;
-using Evbetro.HubCore;
+using Evbetro.Hub.Utility;
+using Evbetro.HubSynchronization.LiteDbModel;
 using System;
 
 namespace Evbetro.Hub.Parts
@@ -223,6 +225,17 @@ namespace Evbetro.Hub.Parts
 
             return root;
         }
+
+        /// <summary>
+        /// Each entry is built with its own name scope, so the fixed button names never repeat
+        /// within one scope.
+        /// </summary>
+        private IDataTemplate CreateModuleItemTemplate()
+        {
+            return new FuncDataTemplate<Module>((item, nameScope) => BuildModuleItem(item, nameScope));
+        }
+
+        private static BoolToOpacityConverter CreateBoolToOpacityConverter() => new();
 
         private Button CreateActionButton(string name, string themeKey, string visibilityPath, string tip, EventHandler<TappedEventArgs> handler, INameScope nameScope)
         {

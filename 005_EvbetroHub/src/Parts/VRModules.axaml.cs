@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using Evbetro.Hub.ViewModels;
 using Evbetro.Hub.Services;
 using Evbetro.Hub.Utility;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using ClosedXML.Excel;
@@ -811,6 +812,117 @@ namespace Evbetro.Hub.Parts
             {
                 RefreshModuleState(module);
                 _loggingService.LogError(MethodBase.GetCurrentMethod().DeclaringType.FullName, ex);
+            }
+        }
+
+        private void OnCancelLogout(object? sender, RoutedEventArgs e)
+        {
+            LogoutPopup.IsOpen = false;
+        }
+
+        /// <summary>
+        /// Starts the downloaded installer silently ("/S"), targeting
+        /// &lt;installation path&gt;/&lt;ModuleID&gt; ("/D=" comes last, unquoted, as the installer reads it).
+        /// </summary>
+        private Process StartInstaller(string fileName)
+        {
+            string installerPath = Path.Combine(_downloadsPath, fileName);
+            string targetFolder = Path.Combine(_installationPath, Path.GetFileNameWithoutExtension(fileName));
+            var processInfo = new ProcessStartInfo
+            {
+                FileName = installerPath,
+                Arguments = $"/S /D={targetFolder}",
+                WorkingDirectory = _downloadsPath,
+                UseShellExecute = false,
+                CreateNoWindow = true
+            };
+            _loggingService?.LogInformation($"Running installer {installerPath} into {targetFolder}");
+            return Process.Start(processInfo) ?? throw new InvalidOperationException($"Installer {installerPath} did not start");
+        }
+
+        private void CheckInstallerExit(Process process, string fileName)
+        {
+            if (process.ExitCode != 0)
+            {
+                throw new InvalidOperationException($"Installer {fileName} exited with code {process.ExitCode}");
+            }
+        }
+
+        /// <summary>
+        /// Runs the installer and waits for it; a start failure or a non-zero exit code throws to
+        /// the caller, which logs it.
+        /// </summary>
+        private void InstallModule(string fileName)
+        {
+            using var process = StartInstaller(fileName);
+            process.WaitForExit();
+            CheckInstallerExit(process, fileName);
+        }
+
+        /// <summary>
+        /// Same as InstallModule, but waits without blocking and moves the overlay's progress
+        /// towards 90% while the installer runs (it reports none itself), then to 100% when it ends.
+        /// </summary>
+        private async Task InstallModuleWithProgressAsync(string fileName, VRModulesModel? viewModel)
+        {
+            if (viewModel != null)
+            {
+                viewModel.LoadingProgress = 0;
+                viewModel.LoadingStatusMessage = "Running installer...";
+            }
+
+            using var process = await Task.Run(() => StartInstaller(fileName));
+            while (!process.HasExited)
+            {
+                await Task.Delay(500);
+                if (viewModel != null && viewModel.LoadingProgress < 90)
+                {
+                    viewModel.LoadingProgress += 5;
+                }
+            }
+            CheckInstallerExit(process, fileName);
+
+            if (viewModel != null)
+            {
+                viewModel.LoadingProgress = 100;
+                viewModel.LoadingStatusMessage = "Installation complete";
+            }
+        }
+
+        /// <summary>
+        /// Closes the File Explorer windows showing folderPath (an installer may leave one open).
+        /// Explorer exists only on Windows; elsewhere there is nothing to close.
+        /// </summary>
+        private void CloseFolder(string folderPath)
+        {
+            if (!OperatingSystem.IsWindows() || string.IsNullOrEmpty(folderPath))
+            {
+                return;
+            }
+
+            try
+            {
+                var shellType = Type.GetTypeFromProgID("Shell.Application");
+                if (shellType == null)
+                {
+                    return;
+                }
+
+                dynamic shell = Activator.CreateInstance(shellType)!;
+                string target = Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar);
+                foreach (dynamic window in shell.Windows())
+                {
+                    string location = window.LocationURL;
+                    if (!string.IsNullOrEmpty(location) &&
+                        string.Equals(new Uri(location).LocalPath.TrimEnd(Path.DirectorySeparatorChar), target, StringComparison.OrdinalIgnoreCase))
+                    {
+                        window.Quit();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                _loggingService?.LogError(MethodBase.GetCurrentMethod().DeclaringType.FullName, ex);
             }
         }
     }

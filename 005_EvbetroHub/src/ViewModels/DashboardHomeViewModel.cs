@@ -146,14 +146,14 @@ namespace Evbetro.Hub.ViewModels
 
                         // Create a PackageViewModel for each speciality
                         var packageViewModel = new PackageViewModel(
-                            packageTitle: $"{areaId}_{specialityId}",
-                            displayName: specialityName,
+                            id: $"{areaId}_{specialityId}",
+                            title: specialityName,
                             description: $"Speciality",
-                            description2: null,
-                            areaTitle: areaName,
-                            specialityTitle: specialityName,
-                            modulesCount: 0,
-                            repositoryPath: null
+                            image: null,
+                            area: areaName,
+                            speciality: specialityName,
+                            order: 0,
+                            children: null
                         );
 
                         areaGroupViewModel.Packages.Add(packageViewModel);

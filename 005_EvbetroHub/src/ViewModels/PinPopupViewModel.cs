@@ -133,10 +133,10 @@ namespace Evbetro.Hub.ViewModels
                 // replaces it with an error.
                 ErrorMessage = "Good To Go";
 
-                // The module build is expected at <executable path>\<ModuleID>\<BuildName>;
+                // The module build is expected at <executable path>/<ModuleID>/<BuildName>;
                 // BuildName is treated as the executable file itself, and its ".exe" is stripped
                 // later to find the data folder.
-                string folderPath = AppState.GetExecutablePath($"{module.ModuleID}\\{module.BuildName}");
+                string folderPath = AppState.GetExecutablePath(Path.Combine(module.ModuleID, module.BuildName));
                 string filePath = folderPath;
                 if (!File.Exists(filePath))
                 {
@@ -382,9 +382,9 @@ namespace Evbetro.Hub.ViewModels
             try
             {
 
-                // The data folder is "<build name without .exe>_data\StreamingAssets" beside the
-                // executable; for Train.exe that gives Train_data\StreamingAssets\analytics.json.
-                var analyticsPath = Path.Combine(execDir ?? string.Empty, modulename.Replace(".exe", "") + "_data\\StreamingAssets");
+                // The data folder is "<build name without .exe>_data/StreamingAssets" beside the
+                // executable; for Train.exe that gives Train_data/StreamingAssets/analytics.json.
+                var analyticsPath = Path.Combine(execDir ?? string.Empty, modulename.Replace(".exe", "") + "_data", "StreamingAssets");
                 var filepath = Path.Combine(analyticsPath, "analytics.json");
 
                 LogDiag($"RunCommand: pre-run analyticsPath='{filepath}', folderExists={Directory.Exists(analyticsPath)}, fileExists={File.Exists(filepath)}");
@@ -449,7 +449,7 @@ namespace Evbetro.Hub.ViewModels
                 _pracEndDate = activityLog.EndTime;
 
                 // This rebuilds the same path as analyticsPath and filepath above.
-                var analyticsFolder = Path.Combine(execDir ?? string.Empty, $"{modulename.Replace(".exe", "")}_data\\StreamingAssets");
+                var analyticsFolder = Path.Combine(execDir ?? string.Empty, $"{modulename.Replace(".exe", "")}_data", "StreamingAssets");
                 var analyticsPath2 = Path.Combine(Path.Combine(analyticsFolder), "analytics.json");
                 LogDiag($"RunCommand: post-run analyticsPath='{analyticsPath2}', folderExists={Directory.Exists(analyticsFolder)}, fileExists={File.Exists(analyticsPath2)}");
 

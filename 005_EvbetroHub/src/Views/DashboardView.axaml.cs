@@ -603,9 +603,8 @@ public partial class DashboardView : UserControl
                 }
             }
 
-            // The Downloads path is built with a backslash separator under the user profile
-            // folder.
-            var userProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Downloads";
+            // The Downloads folder under the user profile folder.
+            var userProfilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
             // The file name carries a yyyyMMdd_HHmmss timestamp, so repeated exports do not
             // overwrite each other.
             var filePath = Path.Combine(userProfilePath, $"AnalyticsData_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
@@ -693,7 +692,7 @@ public partial class DashboardView : UserControl
 
             // Checked before the overlay is set up. With no connection, the finally block still
             // re-enables the button and hides the overlay.
-            if (!await Utility.InternetChecker.IsInternetAvailableAsync())
+            if (!await InternetChecker.IsInternetAvailableAsync())
             {
                 await ShowNoInternetPopup();
                 return;

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
@@ -25,6 +26,7 @@ public partial class PackageView : UserControl
     public PackageView(string packageId)
     {
         InitializeComponent();
+        DataTemplates.Add(new FuncTreeDataTemplate<PackageViewModel>((_, _) => BuildPackageItem(), node => node.Children));
         _packageId = packageId;
 
         // Initialize view model
