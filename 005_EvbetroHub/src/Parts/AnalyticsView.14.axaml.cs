@@ -5,21 +5,15 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
-using System.Management;
 using System.Runtime.InteropServices;
 using Avalonia.Threading;
-using Evbetro.Hub.Common.Logger;
 using Microsoft.Extensions.DependencyInjection;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Markup.Xaml;
 using Avalonia.Input;
-using Evbetro.Hub.Interfaces;
-using Evbetro.Hub.ViewModels.Analytics;
 using System.Windows.Input;
 using Evbetro.Hub.Models;
-using Evbetro.Hub.Messages;
-using Evbetro.Hub.IO;
 
 namespace Evbetro.Hub.Parts
 {

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Shapes;
 using Avalonia;
 using Avalonia.Threading;
 using Evbetro.Hub.ViewModels;
@@ -306,6 +305,8 @@ public partial class AnalyticsView : UserControl
         // The all-packages text from the view model is compared against the selected item's
         // content, so the same text must be used when populating the combo.
         var selectedPackage = (packageCombo?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "All Packages";
+        var allModules = _viewModel?.AllModulesText ?? "All Modules";
+        var selectedModule = (this.FindControl<ComboBox>("ModuleFilterCombo")?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? allModules;
 
         _filteredUserData = _userAnalyticsData.Where(user =>
         {
@@ -313,6 +314,7 @@ public partial class AnalyticsView : UserControl
                                user.FullName.ToLower().Contains(searchText) ||
                                user.Email.ToLower().Contains(searchText) ||
                                user.PIN.ToString().Contains(searchText);
+            matchesSearch = matchesSearch && (selectedModule == allModules || user.ModuleProgress.Any(m => m.ModuleTitle == selectedModule));
 
             // If "All Packages" is selected, show all users
             if (selectedPackage == (_viewModel?.AllPackagesText ?? "All Packages"))

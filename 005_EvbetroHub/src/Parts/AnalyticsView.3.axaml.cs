@@ -214,7 +214,7 @@ namespace Evbetro.Hub.Parts
         private void DrawWeeklyAverageChart(Canvas canvas, double width, double height)
         {
             var weeklyData = _analyticsData
-                .GroupBy(x => GetWeekNumber(x.StartDateTime))
+                .GroupBy(x => GetWeekOfYear(x.StartDateTime))
                 .Select(g => new
                 {
                     Week = g.Key,
@@ -292,7 +292,7 @@ namespace Evbetro.Hub.Parts
 
             if (userData.Any())
                 DrawBarChart(canvas, width, height,
-                    userData.Select(x => x.User).ToList(),
+                    userData.Select(x => x.User.ToString()).ToList(),
                     userData.Select(x => (double)x.AvgDuration).ToList(),
                     "Duration by User",
                     "Seconds");

@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using Evbetro.Hub.ViewModels;
-using Evbetro.HubSynchronization.Controls;
 using Evbetro.HubSynchronization.LiteDbModel;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,7 +11,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
-using AvaloniaEdit;
 
 namespace Evbetro.Hub.Parts
 {
@@ -165,10 +163,9 @@ namespace Evbetro.Hub.Parts
 
                 // Get Downloads folder path
                 string userProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                // Downloads is built by hand as a subfolder of the user profile with a backslash
-                // separator. The seconds-level timestamp in the file name keeps repeated exports
+                // Downloads is the subfolder of the user profile. The seconds-level timestamp in the file name keeps repeated exports
                 // from overwriting each other, as long as they are at least a second apart.
-                string downloadsFolder = userProfilePath + "\\Downloads";
+                string downloadsFolder = Path.Combine(userProfilePath, "Downloads");
                 string fileName = $"AnalyticsData_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx";
                 string filePath = Path.Combine(downloadsFolder, fileName);
 

@@ -374,6 +374,11 @@ namespace Evbetro.Hub.Parts
             return ((date - firstWeek).Days / 7) + 1;
         }
 
+        private string GetModuleName(Guid moduleId)
+        {
+            return _analyticsData.FirstOrDefault(x => x.ModuleID == moduleId)?.ModuleTitle ?? _viewModel?.UnknownModuleText ?? "Unknown Module";
+        }
+
         private void OnChartTypeChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectedIndex is -1 when the selection is cleared, and that case is skipped so no

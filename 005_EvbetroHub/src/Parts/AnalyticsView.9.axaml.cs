@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
@@ -10,7 +11,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Media;
 using Evbetro.Hub.ViewModels;
 using Evbetro.Hub.Services;
-using Evbetro.Hub.Utils;
 using Evbetro.HubSynchronization.LiteDbModel;
 using LiteDB;
 using ClosedXML.Excel;
@@ -121,6 +121,7 @@ namespace Evbetro.Hub.Parts
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     PopulatePackageFilter();
+                    PopulateModuleFilter();
                 });
 
                 // Final UI update
@@ -479,6 +480,7 @@ namespace Evbetro.Hub.Parts
 
             // Binding a new list replaces the ListBox items and drops the current selection, which
             // can leave the profile pane without a selected user.
+            userListBox.ItemTemplate ??= new FuncDataTemplate<UserAnalyticsData>((_, _) => BuildUserCard());
             userListBox.ItemsSource = _filteredUserData ?? new List<UserAnalyticsData>();
         }
 

@@ -10,10 +10,8 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
-using Evbetro.Hub.Helpers;
 using Evbetro.Hub.ViewModels;
 using Evbetro.Hub.Views;
-using Evbetro.HubSynchronization.Enums;
 using Evbetro.HubSynchronization.LiteDbModel;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -21,12 +19,7 @@ namespace Evbetro.Hub.Parts
 {
     public partial class AnalyticsView : UserControl
     {
-        private int _currentPage = 1;
-        private int _modulesPerPage = 12;
-        private int _totalPages = 1;
-
         AnalyticsViewModel _viewModel;
-        List<AnalyticsData> _analyticsData;
         List<UserAnalyticsData> _userAnalyticsData;
         List<UserAnalyticsData> _filteredUserData;
         private List<Package> _allPackages;
@@ -502,7 +495,7 @@ namespace Evbetro.Hub.Parts
             }
         }
 
-        private void OnLoaded(object? sender, EventArgs e)
+        private void OnLoaded(object? sender, RoutedEventArgs e)
         {
             try
             {

@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using Module = Evbetro.HubSynchronization.LiteDbModel.Module;
 
 namespace Evbetro.Hub.Repository
 {
@@ -147,6 +148,41 @@ namespace Evbetro.Hub.Repository
                 _loggingService.LogError(MethodBase.GetCurrentMethod().DeclaringType.FullName, ex);
                 return new List<VRAnalytics>();
             }
+        }
+
+        /// <summary>
+        /// Sessions for the analytics view with the lookups it joins them to: users by PIN,
+        /// modules and practicals by id, and all packages. A trainee gets only the sessions
+        /// recorded under their own PIN.
+        /// </summary>
+        public (List<VRAnalytics>, Dictionary<string, User>, Dictionary<string, Module>, Dictionary<string, Practical>, List<Package>) fetchAllActivityDatas(
+            UserRepository? userRepository, ModuleRepository? moduleRepository, PracticalRepository? practicalRepository,
+            PackageRepository? packageRepository, bool isTraineeMode, User authenticatedUser)
+        {
+            var analytics = GetVRAnalyticsData();
+            if (isTraineeMode && authenticatedUser != null)
+            {
+                analytics = analytics.Where(a => a.UserPin.ToString() == authenticatedUser.Pin).ToList();
+            }
+
+            var users = (userRepository?.GetAllUsers() ?? new List<User>())
+                .Where(u => !string.IsNullOrEmpty(u.Pin)).GroupBy(u => u.Pin).ToDictionary(g => g.Key, g => g.First());
+            var modules = (moduleRepository?.GetAllModules() ?? new List<Module>())
+                .Where(m => !string.IsNullOrEmpty(m.ModuleID)).GroupBy(m => m.ModuleID).ToDictionary(g => g.Key, g => g.First());
+            var practicals = (practicalRepository?.GetAllPracticals() ?? new List<Practical>())
+                .Where(p => !string.IsNullOrEmpty(p.PracticalID)).GroupBy(p => p.PracticalID).ToDictionary(g => g.Key, g => g.First());
+            var packages = new List<Package>();
+            try
+            {
+                // Without packages the sessions still load, only their package titles stay unknown.
+                packages = packageRepository?.GetAllPackages() ?? packages;
+            }
+            catch (Exception ex)
+            {
+                _loggingService?.LogError(MethodBase.GetCurrentMethod().DeclaringType.FullName, ex);
+            }
+
+            return (analytics, users, modules, practicals, packages);
         }
 
     }
