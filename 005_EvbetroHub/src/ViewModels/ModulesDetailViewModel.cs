@@ -1,7 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
-using AvaloniaEdit.Utils;
+using Microsoft.Extensions.DependencyInjection;
 using Evbetro.Hub.Repository;
 using Evbetro.Hub.Utility;
 using Evbetro.HubSynchronization.LiteDbModel;
