@@ -173,6 +173,8 @@ public class SimpleUpdateService : ISimpleUpdateService, IDisposable
                     ReportProgress(UpdateStatus.Downloading, $"Downloading... {percentage}%", percentage);
                 }
             }
+            // Closed before hashing and installing, so its last buffered bytes are in the file.
+            fileStream.Close();
 
             // Verify checksum
             if (!await VerifyFileIntegrityAsync(downloadPath, updateInfo.ChecksumSha256))
