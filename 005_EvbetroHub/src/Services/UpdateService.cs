@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -40,7 +41,7 @@ namespace Evbetro.Hub.Services
         /// <summary>
         /// Current update status
         /// </summary>
-        public UpdateStatus CurrentStatus { get; private set; } = UpdateStatus.Idle;
+        public UpdateStatus CurrentStatus { get; private set; } = UpdateStatus.NotChecked;
         
         /// <summary>
         /// Whether automatic update checking is enabled
