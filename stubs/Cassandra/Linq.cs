@@ -165,7 +165,23 @@ public static class CqlQueryExtensions
     public static CqlQuery<T> Where<T>(this CqlQuery<T> query, Expression<Func<T, bool>> predicate)
     {
         if (query.Projection != null) throw new NotSupportedException("Where after Select is not supported");
-        return new CqlQuery<T>(query.Session, query.Entity, query.Filters.Append(predicate).ToList(), null);
+        var filter = (LambdaExpression)new UtcComparisons().Visit(predicate);
+        return new CqlQuery<T>(query.Session, query.Entity, query.Filters.Append(filter).ToList(), null);
+    }
+
+    /// <summary>Compares timestamps in UTC, as the server does once the driver has sent them.</summary>
+    private class UtcComparisons : ExpressionVisitor
+    {
+        protected override Expression VisitBinary(BinaryExpression node)
+        {
+            var compares = node.NodeType is ExpressionType.Equal or ExpressionType.NotEqual or ExpressionType.LessThan
+                or ExpressionType.LessThanOrEqual or ExpressionType.GreaterThan or ExpressionType.GreaterThanOrEqual;
+            if (!compares || (node.Left.Type != typeof(DateTime) && node.Left.Type != typeof(DateTime?)) || node.Left.Type != node.Right.Type)
+                return base.VisitBinary(node);
+            var utc = typeof(Store).GetMethod(nameof(Store.Utc), BindingFlags.Static | BindingFlags.NonPublic, new[] { node.Left.Type })!;
+            return Expression.MakeBinary(node.NodeType, Expression.Call(utc, Visit(node.Left)), Expression.Call(utc, Visit(node.Right)),
+                                         node.IsLiftedToNull, node.Method);
+        }
     }
 
     public static CqlQuery<TResult> Select<T, TResult>(this CqlQuery<T> query, Expression<Func<T, TResult>> selector)

@@ -140,9 +140,7 @@ internal static class Store
             case JsonNode node: return node.DeepClone();
             case string s: return JsonValue.Create(s);
             case Guid g: return JsonValue.Create(g.ToString("D"));
-            case DateTime d:
-                var utc = d.Kind == DateTimeKind.Local ? d.ToUniversalTime() : DateTime.SpecifyKind(d, DateTimeKind.Utc);
-                return JsonValue.Create(utc.ToString(TimestampFormat, CultureInfo.InvariantCulture));
+            case DateTime d: return JsonValue.Create(Utc(d).ToString(TimestampFormat, CultureInfo.InvariantCulture));
             case DateTimeOffset o: return JsonValue.Create(o.UtcDateTime.ToString(TimestampFormat, CultureInfo.InvariantCulture));
             case bool b: return JsonValue.Create(b);
             case Enum e: return JsonValue.Create(e.ToString());
@@ -228,14 +226,25 @@ internal static class Store
         return instance;
     }
 
-    /// <summary>A column or field by exact name, else ignoring case as CQL does for unquoted names.</summary>
+    /// <summary>
+    /// A column or field by exact name, else ignoring case as CQL does for unquoted names, else
+    /// ignoring underscores too (a UDT property that no map names, e.g. IsDeleted for is_deleted).
+    /// </summary>
     internal static bool Lookup(JsonObject row, string name, out JsonNode? value)
     {
         if (row.TryGetPropertyValue(name, out value)) return true;
         foreach (var (key, node) in row)
             if (string.Equals(key, name, StringComparison.OrdinalIgnoreCase)) { value = node; return true; }
+        foreach (var (key, node) in row)
+            if (string.Equals(key.Replace("_", ""), name.Replace("_", ""), StringComparison.OrdinalIgnoreCase)) { value = node; return true; }
         return false;
     }
+
+    /// <summary>A timestamp as the server compares it: in UTC, an unspecified kind taken as UTC.</summary>
+    internal static DateTime Utc(DateTime value) =>
+        value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc);
+
+    internal static DateTime? Utc(DateTime? value) => value == null ? null : Utc(value.Value);
 
     private static Type? GenericInterface(Type type, Type definition) =>
         type.IsGenericType && type.GetGenericTypeDefinition() == definition ? type
