@@ -237,8 +237,10 @@ namespace Evbetro.Hub.Services
                 if (session == null || string.IsNullOrEmpty(session.CachedUserData))
                     return false;
 
-                // Restore user data
+                // Restore user data; the local record, when present, carries what changed since
+                // the session was made (terms and user guide accepted after the login).
                 var user = JsonSerializer.Deserialize<User>(session.CachedUserData);
+                user = _liteDbService.Execute(db => db.GetCollection<User>("User").FindOne(u => u.UserId == user.UserId)) ?? user;
                 var roles = JsonSerializer.Deserialize<List<string>>(session.CachedRoles ?? "[]");
 
                 // Update AppState
