@@ -60,6 +60,25 @@ public static class HubSeed
         App.ServiceProvider.GetRequiredService<ConfigurationSettingsRepository>(),
         App.ServiceProvider.GetRequiredService<SharedLiteDbService>());
 
+    /// <summary>Points the Hub's connectivity check at a local listener that answers 200.</summary>
+    public static void Online()
+    {
+        if (_listener == null)
+        {
+            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            port.Start();
+            var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
+            port.Stop();
+            _listener = new System.Net.HttpListener();
+            _listener.Prefixes.Add(url);
+            _listener.Start();
+            _ = Task.Run(async () => { while (true) { var context = await _listener.GetContextAsync(); context.Response.StatusCode = 200; context.Response.Close(); } });
+        }
+        Services.InternetChecker.CheckUrl = _listener.Prefixes.First();
+    }
+
+    private static System.Net.HttpListener? _listener;
+
     public static T Local<T>(Func<LiteDB.LiteDatabase, T> read) =>
         App.ServiceProvider.GetRequiredService<SharedLiteDbService>().Execute(read);
 }
