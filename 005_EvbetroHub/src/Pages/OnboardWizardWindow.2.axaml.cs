@@ -528,6 +528,28 @@ namespace Evbetro.Hub.Pages
             reviewSubtitle.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("SecondaryTextColor"));
             step4.Children.Add(reviewSubtitle);
 
+            // Complete Setup returns to this step when it is refused (machine limit, missing
+            // client), so its message is shown here as well as under the credentials.
+            var reviewValidationBorder = new Border
+            {
+                CornerRadius = new CornerRadius(6),
+                Padding = new Thickness(12, 4, 12, 4),
+                MaxWidth = 500,
+                Margin = new Thickness(0, -36, 0, 4)
+            };
+            reviewValidationBorder.Bind(Border.BackgroundProperty, new Binding("ValidationMessageBrush"));
+            reviewValidationBorder.Bind(IsVisibleProperty, new Binding("ValidationMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+            var reviewValidationText = new TextBlock
+            {
+                Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                FontWeight = FontWeight.Medium,
+                TextAlignment = TextAlignment.Center,
+                TextWrapping = TextWrapping.Wrap
+            };
+            reviewValidationText.Bind(TextBlock.TextProperty, new Binding("ValidationMessage"));
+            reviewValidationBorder.Child = reviewValidationText;
+            step4.Children.Add(reviewValidationBorder);
+
             var reviewGrid = new Grid
             {
                 MaxWidth = 500,

@@ -1561,6 +1561,8 @@ namespace Evbetro.Hub.ViewModels
         {
             if (CurrentStep < TotalSteps)
             {
+                // A message belongs to the step that set it; the review step shows only its own.
+                ValidationMessage = string.Empty;
                 CurrentStep++;
             }
         }
