@@ -54,7 +54,6 @@ public class AnalyticsData
     public List<AssessmentData> assessmentData { get; set; }
     
     public string PackageTitle { get; set; }
-    public string PackageID { get; set; }
 
     // Chart keys read from the values above.
     public DateTime StartDateTime => StartTime;
