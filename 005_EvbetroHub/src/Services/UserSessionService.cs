@@ -7,6 +7,7 @@ using Evbetro.Hub.Models;
 using Evbetro.Hub.Services;
 using Evbetro.Hub.Utility;
 using System.Text.Json;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 using Evbetro.Core.Services;
 using Evbetro.HubSynchronization.LiteDbModel;
 
@@ -296,7 +297,7 @@ namespace Evbetro.Hub.Services
             {
                 _liteDbService.Execute(db =>
                 {
-                    var collection = db.GetCollection<UserActivityLog>("user_activity_logs");
+                    var collection = db.GetCollection<UserActivityLog>("UserActivityLog");
                     var log = new UserActivityLog
                     {
                         UserID = userId,
