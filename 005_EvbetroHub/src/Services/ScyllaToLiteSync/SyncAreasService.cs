@@ -2,7 +2,6 @@ using Cassandra;
 using Cassandra.Data.Linq;
 using Cassandra.Mapping;
 using Evbetro.HubSynchronization.LiteDbModel;
-using Evbetro.HubSynchronization.Models;
 using Evbetro.HubSynchronization.ScyllaDbModel;
 using Evbetro.HubSynchronization.Service;
 using LiteDB;
@@ -10,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Area = Evbetro.HubSynchronization.LiteDbModel.Area;
+using Speciality = Evbetro.HubSynchronization.LiteDbModel.Speciality;
 
 namespace Evbetro.Hub.Services.ScyllaToLiteSync
 {
