@@ -50,9 +50,10 @@ internal static class Store
         lock (Gate)
         {
             var path = TablePath(keyspace, table);
+            Directory.CreateDirectory(KeyspacePath(keyspace));
+            using var _ = LockKeyspace(keyspace);
             var rows = Load(path);
             change(rows);
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var temp = path + "." + Environment.ProcessId + ".tmp";
             File.WriteAllText(temp, new JsonArray(rows.Select(r => (JsonNode)r.DeepClone()).ToArray()).ToJsonString(WriteOptions));
             Retry(() => File.Move(temp, path, true));
@@ -69,6 +70,16 @@ internal static class Store
                     ?? throw new InvalidQueryException($"{path} does not hold a JSON array of rows");
         return array.Select(n => n as JsonObject ?? throw new InvalidQueryException($"{path} holds a row that is not a JSON object"))
                     .Select(r => (JsonObject)r.DeepClone()).ToList();
+    }
+
+    /// <summary>Keeps another process (the Hub or the Worker) from changing the keyspace meanwhile.</summary>
+    private static FileStream LockKeyspace(string keyspace)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try { return new FileStream(Path.Combine(KeyspacePath(keyspace), ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (attempt < 400) { Thread.Sleep(25); }
+        }
     }
 
     /// <summary>Another process may be replacing the file at the same moment.</summary>
