@@ -11,8 +11,9 @@ class Program
 {
     static void Main(string[] args)
     {
-        // Configuration comes from the default sources, with command-line args taking precedence.
-        HostApplicationBuilder builder = Host.CreateApplicationBuilder(args);
+        // Configuration comes from the default sources, with command-line args taking precedence;
+        // appsettings.json is read from the program's own folder, wherever it is started from.
+        HostApplicationBuilder builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });
         builder.Services.AddHostedService<Worker>();
 
         //Bind configuration to the DatabaseSettings class
