@@ -110,9 +110,9 @@ public sealed class DataSynchronizerServiceTests : IDisposable
     private string LocalStatus(Guid logId) =>
         _lite.Execute(db => db.GetCollection<SyncActivityLog>("SyncActivityLog").FindById(logId).Status);
 
-    private static User LocalUser(Guid userId, Guid clientId, string email) => new()
+    private User LocalUser(Guid userId, string email) => new()
     {
-        UserId = userId.ToString(), ClientId = clientId.ToString(), Pin = "1234", UserName = "local", Email = email,
+        UserId = userId.ToString(), ClientId = _clientId.ToString(), Pin = "1234", UserName = "local", Email = email,
         Address = new Address { City = "Pune" }, Contacts = new List<ContactNumber>(), FullName = new FullName { FirstName = "Asha" },
         CreatedBy = new CreatedBy { UserId = userId.ToString() }, Roles = new List<string> { "Admin" }
     };
@@ -123,7 +123,7 @@ public sealed class DataSynchronizerServiceTests : IDisposable
     public async Task Push_PendingUserReachesUsersAndClientUsers_IsMarkedSynced_AndStampsTheMachine()
     {
         var userId = Guid.NewGuid();
-        var log = AddPending("User", userId.ToString(), LocalUser(userId, _clientId, "asha@example.org"), "User");
+        var log = AddPending("User", userId.ToString(), LocalUser(userId, "asha@example.org"), "User");
 
         await Sync();
 
@@ -180,7 +180,7 @@ public sealed class DataSynchronizerServiceTests : IDisposable
         var userId = Guid.NewGuid();
         new Table<Users>(_cloud).Insert(new Users { UserID = userId, UserName = "cloud", Email = "old@example.org" }).Execute();
         var changes = new List<ModifiedChanges> { new() { PropertyName = "Email", OldValue = "old@example.org", NewValue = "new@example.org" } };
-        AddPending("User", userId.ToString(), LocalUser(userId, _clientId, "new@example.org"), "User", changes);
+        AddPending("User", userId.ToString(), LocalUser(userId, "new@example.org"), "User", changes);
 
         await Sync();
 
@@ -193,7 +193,7 @@ public sealed class DataSynchronizerServiceTests : IDisposable
     public async Task Pull_UserChangePatchesTheExistingLocalUserInPlace()
     {
         var userId = Guid.NewGuid();
-        _lite.Execute(db => db.GetCollection<User>("User").Insert(LocalUser(userId, _clientId, "old@example.org")));
+        _lite.Execute(db => db.GetCollection<User>("User").Insert(LocalUser(userId, "old@example.org")));
         new Table<Users>(_cloud).Insert(new Users { UserID = userId, UserName = "cloud", Email = "new@example.org" }).Execute();
         new SyncScyllaDBRepo(_cloud).Insert(new LogSync
         {
@@ -225,7 +225,7 @@ public sealed class DataSynchronizerServiceTests : IDisposable
     public async Task Offline_CheckFailureLeavesEverythingUntouched()
     {
         var userId = Guid.NewGuid();
-        var log = AddPending("User", userId.ToString(), LocalUser(userId, _clientId, "asha@example.org"), "User");
+        var log = AddPending("User", userId.ToString(), LocalUser(userId, "asha@example.org"), "User");
         _online.Stop();
 
         await Sync();
