@@ -26,6 +26,8 @@ namespace Evbetro.Hub.Tests;
 public class AnalyticsViewTests
 {
     private const string AdminPin = "731001", AlicePin = "731002", BobPin = "731003";
+    private const string M1 = "a71a0000-0000-0000-0000-000000000001", M2 = "a71a0000-0000-0000-0000-000000000002";
+    private const string P1 = "a71a0000-0000-0000-0000-000000000003", P2 = "a71a0000-0000-0000-0000-000000000004";
 
     [AvaloniaFact]
     public async Task Administrator_pin_after_a_refused_one_shows_everyones_statistics_insights_and_charts()
@@ -88,6 +90,7 @@ public class AnalyticsViewTests
         Assert.Equal(new[] { AlicePin }, Pins());
         Select(view.FindControl<ComboBox>("ModuleFilterCombo")!, "All Modules");
         view.FindControl<TextBox>("UserSearchBox")!.Text = "bob";
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal(new[] { BobPin }, Pins());
 
         list.SelectedIndex = 0;
@@ -131,7 +134,7 @@ public class AnalyticsViewTests
                 "UserName|Module|SessionDuration (HH:MM:SS)|Task Names",
                 "bob|Module One|00:05:00|", "bob|Module One|00:15:00|",
                 "alice|Module Two|00:07:00|", "alice|Module Two|00:05:00|Calibrate",
-                "alice|Module One|00:10:00|Calibrate", "||Assemble",
+                "alice|Module One|00:10:00|Calibrate", "|||Assemble",
             }, rows!.Select(r => string.Join("|", r)));
             host.Close();
         }
@@ -178,12 +181,10 @@ public class AnalyticsViewTests
     {
         private readonly SharedLiteDbService _db = App.ServiceProvider.GetRequiredService<SharedLiteDbService>();
         private readonly List<VRAnalytics> _saved;
-        private readonly string[] _ids = { "a71a0000-0000-0000-0000-000000000001", "a71a0000-0000-0000-0000-000000000002", "a71a0000-0000-0000-0000-000000000003", "a71a0000-0000-0000-0000-000000000004" };
 
         public Seed()
         {
             _saved = _db.Execute(db => db.GetCollection<VRAnalytics>("VRAnalytics").FindAll().ToList());
-            var (m1, m2, p1, p2) = (_ids[0], _ids[1], _ids[2], _ids[3]);
             _db.Execute(db =>
             {
                 db.GetCollection<VRAnalytics>("VRAnalytics").DeleteAll();
@@ -193,16 +194,16 @@ public class AnalyticsViewTests
                     NewUser(AlicePin, "alice", "Alice", "Archer", "Trainee"),
                     NewUser(BobPin, "bob", "Bob", "Baker", "Trainee"),
                 });
-                db.GetCollection<Module>("Module").Insert(new[] { new Module { ModuleID = m1, Title = "Module One" }, new Module { ModuleID = m2, Title = "Module Two" } });
-                db.GetCollection<Practical>("Practical").Insert(new[] { new Practical { PracticalID = p1, Title = "Practical One", Module = m1 }, new Practical { PracticalID = p2, Title = "Practical Two", Module = m2 } });
-                db.GetCollection<Package>("Package").Insert(new[] { NewPackage(m1, "Package Alpha", p1, "Practical One"), NewPackage(m2, "Package Beta", p2, "Practical Two") });
+                db.GetCollection<Module>("Module").Insert(new[] { new Module { ModuleID = M1, Title = "Module One" }, new Module { ModuleID = M2, Title = "Module Two" } });
+                db.GetCollection<Practical>("Practical").Insert(new[] { new Practical { PracticalID = P1, Title = "Practical One", Module = M1 }, new Practical { PracticalID = P2, Title = "Practical Two", Module = M2 } });
+                db.GetCollection<Package>("Package").Insert(new[] { NewPackage(M1, "Package Alpha", P1, "Practical One"), NewPackage(M2, "Package Beta", P2, "Practical Two") });
                 db.GetCollection<VRAnalytics>("VRAnalytics").Insert(new[]
                 {
-                    Session(AlicePin, m1, p1, new DateTime(2026, 3, 2, 10, 0, 0), 600, 100, true, "Leeds", "Calibrate", "Assemble"),
-                    Session(AlicePin, m2, p2, new DateTime(2026, 3, 3, 11, 0, 0), 300, 50, false, "Leeds", "Calibrate"),
-                    Session(AlicePin, m2, p2, new DateTime(2026, 3, 4, 12, 0, 0), 420, 40, false, "Leeds"),
-                    Session(BobPin, m1, p1, new DateTime(2026, 3, 5, 14, 0, 0), 900, 100, true, "York"),
-                    Session(BobPin, m1, p1, new DateTime(2026, 3, 6, 15, 0, 0), 300, 80, false, "York"),
+                    Session(AlicePin, M1, P1, new DateTime(2026, 3, 2, 10, 0, 0), 600, 100, true, "Leeds", "Calibrate", "Assemble"),
+                    Session(AlicePin, M2, P2, new DateTime(2026, 3, 3, 11, 0, 0), 300, 50, false, "Leeds", "Calibrate"),
+                    Session(AlicePin, M2, P2, new DateTime(2026, 3, 4, 12, 0, 0), 420, 40, false, "Leeds"),
+                    Session(BobPin, M1, P1, new DateTime(2026, 3, 5, 14, 0, 0), 900, 100, true, "York"),
+                    Session(BobPin, M1, P1, new DateTime(2026, 3, 6, 15, 0, 0), 300, 80, false, "York"),
                 });
             });
         }
@@ -215,9 +216,9 @@ public class AnalyticsViewTests
                 analytics.DeleteAll();
                 analytics.Insert(_saved);
                 db.GetCollection<User>("User").DeleteMany(u => u.Pin == AdminPin || u.Pin == AlicePin || u.Pin == BobPin);
-                db.GetCollection<Module>("Module").DeleteMany(m => m.ModuleID == _ids[0] || m.ModuleID == _ids[1]);
-                db.GetCollection<Practical>("Practical").DeleteMany(p => p.PracticalID == _ids[2] || p.PracticalID == _ids[3]);
-                db.GetCollection<Package>("Package").DeleteMany(p => p.PackageID == _ids[0] || p.PackageID == _ids[1]);
+                db.GetCollection<Module>("Module").DeleteMany(m => m.ModuleID == M1 || m.ModuleID == M2);
+                db.GetCollection<Practical>("Practical").DeleteMany(p => p.PracticalID == P1 || p.PracticalID == P2);
+                db.GetCollection<Package>("Package").DeleteMany(p => p.PackageID == M1 || p.PackageID == M2);
             });
         }
 
