@@ -41,7 +41,7 @@ namespace Evbetro.Hub.Parts
                     LogInfo($"Loading trainee data for PIN: {_authenticatedUser.Pin}");
 
                     // Load data for authenticated trainee only
-                    var traineeAnalyticsData = await CreateUserAnalyticsDataByPin(_authenticatedUser.Pin);
+                    var traineeAnalyticsData = await ConvertToUnifiedUserDataAsync(_authenticatedUser.Pin);
                     if (traineeAnalyticsData != null)
                     {
                         _userAnalyticsData.Add(traineeAnalyticsData);
@@ -105,7 +105,7 @@ namespace Evbetro.Hub.Parts
 
                 foreach (var analyticsData in uniqueUserPins)
                 {
-                    var userAnalyticsData = await CreateUserAnalyticsDataByPin(analyticsData.UserPin);
+                    var userAnalyticsData = await ConvertToUnifiedUserDataAsync(analyticsData.UserPin);
                     if (userAnalyticsData != null)
                     {
                         _userAnalyticsData.Add(userAnalyticsData);

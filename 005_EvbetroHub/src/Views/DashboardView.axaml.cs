@@ -952,7 +952,7 @@ public partial class DashboardView : UserControl
         {
             var currentAssembly = Assembly.GetExecutingAssembly();
             var hubSyncAssembly = AppDomain.CurrentDomain.GetAssemblies()
-                .FirstOrDefault(a => a.GetName().Name?.Contains("HubSynchronization") == true);
+                .FirstOrDefault(a => a.GetName().Name == "Evbetro.HubSynchronization");
 
             // A missing HubSynchronization assembly counts as a conflict, so Analytics shows the
             // fallback and not an error.
