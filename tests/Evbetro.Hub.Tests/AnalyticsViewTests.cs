@@ -73,7 +73,7 @@ public class AnalyticsViewTests
     }
 
     [AvaloniaFact]
-    public async Task Package_module_and_search_filters_narrow_the_user_list_and_a_pick_opens_the_profile()
+    public async Task Package_module_and_search_filters_narrow_the_user_list_and_a_pick_opens_the_profile_with_its_packages()
     {
         await HubTestApp.StartAsync();
         using var seed = new Seed();
@@ -96,6 +96,7 @@ public class AnalyticsViewTests
         list.SelectedIndex = 0;
         await Until(() => view.FindControl<StackPanel>("UserDetailsContent")!.Children.Count > 0);
         Assert.False(view.FindControl<TextBlock>("NoUserSelectedText")!.IsVisible);
+        Assert.Contains(view.FindControl<StackPanel>("UserDetailsContent")!.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Package Alpha");
         host.Close();
     }
 
