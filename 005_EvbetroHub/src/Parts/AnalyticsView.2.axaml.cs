@@ -119,6 +119,7 @@ public partial class AnalyticsView : UserControl
                         UserEmail = user?.Email ?? _viewModel?.UnknownText ?? "Unknown",
                         UserTitle = user?.Title ?? _viewModel?.UnknownText ?? "Unknown",
                         UserName = user?.UserName ?? _viewModel?.UnknownText ?? "Unknown",
+                        UserID = Guid.TryParse(user?.UserId, out var userId) ? userId : Guid.Empty,
                         ModuleID = !string.IsNullOrEmpty(analytics.ModuleId) ? Guid.Parse(analytics.ModuleId) : Guid.Empty,
                         ModuleTitle = module?.Title ?? _viewModel?.UnknownModuleText ?? "Unknown Module",
                         PracticalID = !string.IsNullOrEmpty(analytics.PracticalId) ? Guid.Parse(analytics.PracticalId) : Guid.Empty,

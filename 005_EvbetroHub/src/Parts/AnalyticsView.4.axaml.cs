@@ -57,7 +57,7 @@ namespace Evbetro.Hub.Parts
             if (!engagementData.Any()) return;
 
             DrawScatterPlot(canvas, width, height,
-                engagementData.Select(e => new { X = e.Duration, Y = e.Ratio }).ToList(),
+                engagementData.Select(e => new { Duration = e.Duration, Completion = e.Ratio }).ToList(),
                 "Engagement Ratio vs Duration", "Duration (sec)", "Engagement %");
         }
 
