@@ -50,9 +50,10 @@ internal static class Store
         lock (Gate)
         {
             var path = TablePath(keyspace, table);
+            Directory.CreateDirectory(KeyspacePath(keyspace));
+            using var _ = LockKeyspace(keyspace);
             var rows = Load(path);
             change(rows);
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var temp = path + "." + Environment.ProcessId + ".tmp";
             File.WriteAllText(temp, new JsonArray(rows.Select(r => (JsonNode)r.DeepClone()).ToArray()).ToJsonString(WriteOptions));
             Retry(() => File.Move(temp, path, true));
@@ -69,6 +70,16 @@ internal static class Store
                     ?? throw new InvalidQueryException($"{path} does not hold a JSON array of rows");
         return array.Select(n => n as JsonObject ?? throw new InvalidQueryException($"{path} holds a row that is not a JSON object"))
                     .Select(r => (JsonObject)r.DeepClone()).ToList();
+    }
+
+    /// <summary>Keeps another process (the Hub or the Worker) from changing the keyspace meanwhile.</summary>
+    private static FileStream LockKeyspace(string keyspace)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try { return new FileStream(Path.Combine(KeyspacePath(keyspace), ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (attempt < 400) { Thread.Sleep(25); }
+        }
     }
 
     /// <summary>Another process may be replacing the file at the same moment.</summary>
@@ -140,9 +151,7 @@ internal static class Store
             case JsonNode node: return node.DeepClone();
             case string s: return JsonValue.Create(s);
             case Guid g: return JsonValue.Create(g.ToString("D"));
-            case DateTime d:
-                var utc = d.Kind == DateTimeKind.Local ? d.ToUniversalTime() : DateTime.SpecifyKind(d, DateTimeKind.Utc);
-                return JsonValue.Create(utc.ToString(TimestampFormat, CultureInfo.InvariantCulture));
+            case DateTime d: return JsonValue.Create(Utc(d).ToString(TimestampFormat, CultureInfo.InvariantCulture));
             case DateTimeOffset o: return JsonValue.Create(o.UtcDateTime.ToString(TimestampFormat, CultureInfo.InvariantCulture));
             case bool b: return JsonValue.Create(b);
             case Enum e: return JsonValue.Create(e.ToString());
@@ -228,14 +237,25 @@ internal static class Store
         return instance;
     }
 
-    /// <summary>A column or field by exact name, else ignoring case as CQL does for unquoted names.</summary>
+    /// <summary>
+    /// A column or field by exact name, else ignoring case as CQL does for unquoted names, else
+    /// ignoring underscores too (a UDT property that no map names, e.g. IsDeleted for is_deleted).
+    /// </summary>
     internal static bool Lookup(JsonObject row, string name, out JsonNode? value)
     {
         if (row.TryGetPropertyValue(name, out value)) return true;
         foreach (var (key, node) in row)
             if (string.Equals(key, name, StringComparison.OrdinalIgnoreCase)) { value = node; return true; }
+        foreach (var (key, node) in row)
+            if (string.Equals(key.Replace("_", ""), name.Replace("_", ""), StringComparison.OrdinalIgnoreCase)) { value = node; return true; }
         return false;
     }
+
+    /// <summary>A timestamp as the server compares it: in UTC, an unspecified kind taken as UTC.</summary>
+    internal static DateTime Utc(DateTime value) =>
+        value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc);
+
+    internal static DateTime? Utc(DateTime? value) => value == null ? null : Utc(value.Value);
 
     private static Type? GenericInterface(Type type, Type definition) =>
         type.IsGenericType && type.GetGenericTypeDefinition() == definition ? type
