@@ -30,7 +30,7 @@ public class AnalyticsViewTests
     private const string P1 = "a71a0000-0000-0000-0000-000000000003", P2 = "a71a0000-0000-0000-0000-000000000004";
 
     [AvaloniaFact]
-    public async Task Administrator_pin_after_a_refused_one_shows_everyones_statistics_insights_and_charts()
+    public async Task Administrator_pin_after_a_refused_one_shows_everyones_statistics_insights_and_every_chart()
     {
         await HubTestApp.StartAsync();
         using var seed = new Seed();
@@ -52,6 +52,11 @@ public class AnalyticsViewTests
         Assert.Equal("69.2% avg completion\n5 total sessions\n2 active users", view.FindControl<TextBlock>("OverallAverageText")!.Text);
         foreach (var chart in new[] { "SessionDurationChart", "TaskCompletionChart", "ModulePerformanceChart", "DeviceUsageChart", "LocationChart", "UsageHeatmapChart" })
             Assert.NotEmpty(view.FindControl<Canvas>(chart)!.Children);
+        // Every variant of the session-duration chart draws without throwing.
+        var chartType = view.GetLogicalDescendants().OfType<ComboBox>().First(c => c.ItemsSource is List<string> types && types.Contains("Daily Trend Line"));
+        for (var i = chartType.ItemCount - 1; i >= 0; i--)
+            chartType.SelectedIndex = i;
+        Assert.NotEmpty(view.FindControl<Canvas>("SessionDurationChart")!.Children);
         host.Close();
     }
 
