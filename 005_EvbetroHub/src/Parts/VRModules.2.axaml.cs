@@ -530,13 +530,14 @@ public partial class VRModules : UserControl
     private object? FindStaticResource(string key)
     {
         // This control's own resources and its ancestors are checked first, then the application's
-        // resources; a missing key yields null.
-        if (this.TryFindResource(key, out var value))
+        // resources; a missing key yields null. The colour keys hold Colors, which every use here
+        // sets on a brush property, so a Color comes back as a brush (XAML converts it the same way).
+        if (!this.TryFindResource(key, out var value))
         {
-            return value;
+            value = Application.Current?.FindResource(key);
         }
 
-        return Application.Current?.FindResource(key);
+        return value is Color color ? new ImmutableSolidColorBrush(color) : value;
     }
 
     private void SetFromResource(AvaloniaObject target, AvaloniaProperty property, string key)

@@ -265,9 +265,14 @@ namespace Evbetro.Hub.Parts
 
         private IBrush? FindBrush(string key)
         {
-            // Returns null when the key is missing or holds something other than a brush, so that
-            // property is left unset.
-            return this.FindResource(key) as IBrush;
+            // Returns null when the key is missing or holds something other than a brush or a
+            // colour, so that property is left unset.
+            return this.FindResource(key) switch
+            {
+                IBrush brush => brush,
+                Color color => new Avalonia.Media.Immutable.ImmutableSolidColorBrush(color),
+                _ => null
+            };
         }
     }
 }

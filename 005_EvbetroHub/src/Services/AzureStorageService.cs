@@ -57,8 +57,9 @@ namespace Evbetro.Hub.Services
             
             
             // CreateDirectory does nothing if the folder exists, so it is safe to call on every
-            // construction.
+            // construction. Downloads is created too: a machine may not have one yet.
             Directory.CreateDirectory(_progressPath);
+            Directory.CreateDirectory(_downloadsPath);
         }
 
         public async Task<bool> DownloadModuleBlobAsync(Module module, string fileName,
