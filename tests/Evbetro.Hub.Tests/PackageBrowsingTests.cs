@@ -58,7 +58,7 @@ public class PackageBrowsingTests
     }
 
     [AvaloniaFact]
-    public async Task An_expired_package_is_refused_and_a_current_one_opens()
+    public async Task An_expired_package_is_refused_from_its_card_and_from_a_practical_search_and_a_current_one_opens()
     {
         await HubTestApp.StartAsync();
         using var seed = new CatalogSeed();
@@ -75,6 +75,15 @@ public class PackageBrowsingTests
         Assert.Equal("Package expired", overlay.Message);
         await Until(() => !overlay.IsVisible);
 
+        ((PackagesGridViewModel)view.DataContext!).SearchText = "Brace the";
+        await Until(() => view.FindDescendant<Border>(c => c is PracticalSearchResult) != null);
+        Press(Find<Border>(view, c => c is PracticalSearchResult { PackageTitle: "Old Knee" }));
+        await Until(() => overlay.IsVisible);
+        Assert.Equal("Package expired", overlay.Message);
+        await Until(() => !overlay.IsVisible);
+
+        ((PackagesGridViewModel)view.DataContext!).SearchText = "";
+        await Until(() => view.FindDescendant<TextBlock>(c => c is PackageViewModel { Title: "Heart Valve" }) != null);
         Press(Find<TextBlock>(view, c => c is PackageViewModel { Title: "Heart Valve" }));
         await Until(() => selected.Count > 0);
         Assert.Equal(new[] { "Heart Valve" }, selected);
@@ -108,7 +117,11 @@ internal sealed class CatalogSeed : IDisposable
                         new PackageFolder { PackageFolderID = "b10e-topic", Title = "Valve Repair", NodeType = "Topic", Practicals = { new Practical { PracticalID = PracticalId, Title = "Suture the valve" } } },
                     } } },
                 },
-                new Package { PackageID = "b10e0000-0000-0000-0000-000000000002", Title = "Old Knee", IsActive = true, AreaId = Surgery, SpecialityId = Ortho, ExpiresOn = DateTime.UtcNow.AddDays(-3) },
+                new Package
+                {
+                    PackageID = "b10e0000-0000-0000-0000-000000000002", Title = "Old Knee", IsActive = true, AreaId = Surgery, SpecialityId = Ortho, ExpiresOn = DateTime.UtcNow.AddDays(-3),
+                    Children = { new PackageFolder { PackageFolderID = "b10e-topic-2", Title = "Knee", NodeType = "Topic", Practicals = { new Practical { PracticalID = "b10e-p-knee", Title = "Brace the knee" } } } },
+                },
                 new Package { PackageID = "b10e0000-0000-0000-0000-000000000003", Title = "Cardiac Nursing", IsActive = true, AreaId = Nursing, SpecialityId = Cardiac },
             });
         });

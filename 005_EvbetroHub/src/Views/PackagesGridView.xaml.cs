@@ -2,7 +2,9 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Evbetro.Hub.Repository;
 using Evbetro.Hub.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Linq;
 
@@ -19,7 +21,7 @@ namespace Evbetro.Hub.Views
             this.DataContext = new PackagesGridViewModel();
         }
 
-        private void Practical_PointerPressed(object? sender, PointerPressedEventArgs e)
+        private async void Practical_PointerPressed(object? sender, PointerPressedEventArgs e)
         {
             var border = sender as Avalonia.Controls.Border;
             if (border is null)
@@ -28,6 +30,15 @@ namespace Evbetro.Hub.Views
             var practical = border.DataContext as PracticalSearchResult;
             if (practical is null)
                 return;
+
+            // A practical found by search opens its package, so an expired package is refused
+            // here as on its card.
+            var package = App.ServiceProvider.GetRequiredService<PackageRepository>().GetPackageById(practical.PackageId);
+            if (package?.IsExpired == true)
+            {
+                await ShowExpiredOverlayAsync(PackageViewModel.FromPackage(package));
+                return;
+            }
 
             // The dashboard is found by walking up the logical tree; if this view is not hosted
             // inside a DashboardView, the click does nothing.
