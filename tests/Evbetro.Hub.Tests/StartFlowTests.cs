@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Evbetro.Hub.Pages;
 using Evbetro.Hub.Repository;
+using Evbetro.Hub.Services;
 using Evbetro.Hub.Utility;
 using Evbetro.Hub.Views;
 using Evbetro.HubSynchronization.LiteDbModel;
@@ -52,6 +55,27 @@ public class StartFlowTests
             File.Delete(FlagPath);
             settings.SelectedMachine = null;
             repository.Update(settings);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_saved_session_for_this_machine_is_resumed_and_MainView_opens_on_the_dashboard()
+    {
+        await HubTestApp.StartAsync();
+        var sessions = App.ServiceProvider.GetRequiredService<IUserSessionService>();
+        var user = new User { UserId = "resume-user", ClientId = "c1", UserName = "resume", IsTermsAccepted = true, IsUserGuide = true, FullName = new FullName { FirstName = "Re", LastName = "Sume" } };
+        var session = await sessions.CreateSessionAsync(user, new List<string>(), AppState.GetMacAddress().First(), "tpm");
+        try
+        {
+            await App.RunStartupWorkAsync();
+            Assert.Equal("resume-user", AppState.Instance.CurrentUser?.UserId);
+            var mainView = new MainView();
+            Assert.IsType<DashboardView>(mainView.FindControl<ContentControl>("BoxContents")!.Content);
+        }
+        finally
+        {
+            await sessions.InvalidateSessionAsync(session.Id.ToString());
+            AppState.Instance.CurrentUser = null;
         }
     }
 }
