@@ -78,6 +78,8 @@ public sealed class DataSynchronizerServiceTests : IDisposable
     {
         _online.Close();
         _lite.Dispose();
+        // The sync log may still be held open by its file logger, which stops the delete on Windows.
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
     private static int FreePort()
