@@ -79,7 +79,7 @@ public sealed class DataSynchronizerServiceTests : IDisposable
         _online.Close();
         _lite.Dispose();
         // The sync log may still be held open by its file logger, which stops the delete on Windows.
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
+        try { Directory.Delete(_dir, true); Directory.Delete(Path.Combine(Root, "scylla", _settings.ScyllaDb.Keyspace), true); } catch (IOException) { }
     }
 
     private static int FreePort()
