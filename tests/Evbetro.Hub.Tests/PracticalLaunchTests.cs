@@ -3,7 +3,12 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Evbetro.Hub.Pages;
+using Evbetro.Hub.Parts;
 using Evbetro.Hub.Utility;
 using Evbetro.Hub.ViewModels;
 using Evbetro.HubSynchronization.LiteDbModel;
@@ -34,18 +39,26 @@ public class PracticalLaunchTests
     }
 
     [AvaloniaFact]
-    public async Task A_launch_runs_the_module_build_and_imports_its_analytics_for_the_sync()
+    public async Task Launch_asks_the_pin_runs_the_module_build_and_imports_its_analytics_for_the_sync()
     {
         await HubTestApp.StartAsync();
         using var setup = new LaunchSetup();
         setup.PlaceBuild();
 
-        var model = new PinPopupViewModel(CatalogSeed.PracticalId, CatalogSeed.PackageId) { Pin = Pin };
-        var closed = false;
-        model.RequestClose += (_, _) => closed = true;
+        var topic = new PracticalViewModel(new[] { new Practical { PracticalID = CatalogSeed.PracticalId, Title = "Suture the valve" } }) { PackageId = CatalogSeed.PackageId };
+        var host = new Window { Content = new Practicals(topic) };
+        host.Show();
+        var launch = host.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Launch"));
+        Assert.True(launch.IsEffectivelyVisible);
+        launch.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UiSteps.Until(() => host.OwnedWindows.OfType<PinPopupWindow>().Any());
+        var popup = host.OwnedWindows.OfType<PinPopupWindow>().Single();
+        var model = (PinPopupViewModel)popup.DataContext!;
+        model.Pin = Pin;
         await model.SubmitCommand.Execute();
 
-        Assert.True(closed);
+        await UiSteps.Until(() => !popup.IsVisible);
+        host.Close();
         var db = App.ServiceProvider.GetRequiredService<SharedLiteDbService>();
         var session = Assert.Single(db.Execute(d => d.GetCollection<VRAnalytics>("VRAnalytics").Find(a => a.PracticalId == CatalogSeed.PracticalId).ToList()));
         Assert.Equal((int.Parse(Pin), CatalogSeed.ModuleId, AppState.Instance.CurrentUser.ClientId), (session.UserPin, session.ModuleId, session.ClientID.ToString()));
