@@ -33,11 +33,20 @@ internal static class UiSteps
     /// </summary>
     public static void Press(Control control)
     {
-        var pointer = new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true);
-        var properties = new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed);
-        control.RaiseEvent(new PointerPressedEventArgs(control, pointer, (Visual)TopLevel.GetTopLevel(control)!, default, 0, properties, KeyModifiers.None));
+        control.RaiseEvent(LeftPress(control));
         Dispatcher.UIThread.RunJobs();
     }
+
+    /// <summary>A tap (press and release) raised on the control itself.</summary>
+    public static void Tap(Control control)
+    {
+        control.RaiseEvent(new TappedEventArgs(Gestures.TappedEvent, LeftPress(control)));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static PointerPressedEventArgs LeftPress(Control control) =>
+        new(control, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), (Visual)TopLevel.GetTopLevel(control)!, default, 0,
+            new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None);
 }
 
 internal static class VisualFind

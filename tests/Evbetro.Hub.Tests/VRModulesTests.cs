@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Azure.Storage.Blobs;
@@ -103,15 +102,6 @@ public class VRModulesTests
     /// <summary>The module's action button; the list rebuilds its rows after each action, so it may be missing a moment.</summary>
     private static Button? ActionButton(VRModules view, string name, string moduleId) =>
         view.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Name == name && b.DataContext is Module m && m.ModuleID == moduleId);
-
-    private static void Tap(Control control)
-    {
-        var pointer = new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true);
-        var press = new PointerPressedEventArgs(control, pointer, (Avalonia.Visual)TopLevel.GetTopLevel(control)!, default, 0,
-            new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None);
-        control.RaiseEvent(new TappedEventArgs(Gestures.TappedEvent, press));
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-    }
 
     /// <summary>
     /// Three enrolled modules (not downloaded; installed and current; installed before its cloud
