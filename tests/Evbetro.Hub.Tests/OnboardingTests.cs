@@ -75,6 +75,7 @@ public static class HubSeed
             _ = Task.Run(async () => { while (true) { var context = await _listener.GetContextAsync(); context.Response.StatusCode = 200; context.Response.Close(); } });
         }
         Services.InternetChecker.CheckUrl = _listener.Prefixes.First();
+        App.ServiceProvider.GetRequiredService<Evbetro.HubSynchronization.WorkerService.Utility.DatabaseSettings>().InternetCheckUrl = _listener.Prefixes.First();
     }
 
     private static System.Net.HttpListener? _listener;

@@ -48,6 +48,7 @@ public partial class DashboardView : UserControl
         Dispatcher.UIThread.InvokeAsync(async () =>
         {
             await Task.Delay(2000);
+            await CheckAndShowSyncPromptIfNeeded();
         });
     }
 
