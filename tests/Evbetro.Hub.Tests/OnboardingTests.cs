@@ -121,6 +121,8 @@ public class OnboardingTests
             Assert.True(File.Exists(Path.Combine(images, "Modules", HubSeed.ModuleId + ".jpg")));
             Assert.True(File.Exists(Path.Combine(images, "Packages", HubSeed.PackageId + ".jpg")));
             Assert.True(File.Exists(Path.Combine(images, "Clients", HubSeed.AcmeClientId + ".jpg")));
+            // The views are handed the downloaded image as a file URL.
+            Assert.True(File.Exists(new Uri(ImagePathHelper.GetModuleImagePath(HubSeed.ModuleId)).LocalPath));
 
             await wizard.NextCommand.Execute();
             wizard.ModulePath = modules;

@@ -127,23 +127,23 @@ namespace Evbetro.Hub.Utility
                 // Check user data downloaded images first (highest priority)
                 if (File.Exists(downloadedJpgPath))
                 {
-                    var imagePath = $"file:///{downloadedJpgPath.Replace('\\', '/')}";
+                    var imagePath = new Uri(downloadedJpgPath).AbsoluteUri;
                     File.AppendAllText(logFile, $"[{DateTime.Now:HH:mm:ss}] Using downloaded JPG: {imagePath}\n");
                     return imagePath;
                 }
                 if (File.Exists(downloadedJpegPath))
                 {
-                    return $"file:///{downloadedJpegPath.Replace('\\', '/')}";
+                    return new Uri(downloadedJpegPath).AbsoluteUri;
                 }
 
                 // Check temp path installation images (legacy support)
                 if (File.Exists(modulesJpgPath))
                 {
-                    return $"file:///{modulesJpgPath.Replace('\\', '/')}";
+                    return new Uri(modulesJpgPath).AbsoluteUri;
                 }
                 if (File.Exists(modulesJpegPath))
                 {
-                    return $"file:///{modulesJpegPath.Replace('\\', '/')}";
+                    return new Uri(modulesJpegPath).AbsoluteUri;
                 }
                 	
                 // Fallback to default image or resource file
@@ -195,13 +195,13 @@ namespace Evbetro.Hub.Utility
                 // Check user data downloaded images first (highest priority)
                 if (File.Exists(downloadedPath))
                 {
-                    return $"file:///{downloadedPath.Replace('\\', '/')}";
+                    return new Uri(downloadedPath).AbsoluteUri;
                 }
 
                 // Check temp path installation images (legacy support)
                 if (File.Exists(packagesPath))
                 {
-                    return $"file:///{packagesPath.Replace('\\', '/')}";
+                    return new Uri(packagesPath).AbsoluteUri;
                 }
                 	
                 // Fallback to resource file
