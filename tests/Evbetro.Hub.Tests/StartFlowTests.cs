@@ -70,7 +70,7 @@ public class StartFlowTests
             await App.RunStartupWorkAsync();
             Assert.Equal("resume-user", AppState.Instance.CurrentUser?.UserId);
             var mainView = new MainView();
-            Assert.IsType<DashboardView>(mainView.FindControl<ContentControl>("BoxContents")!.Content);
+            Assert.IsType<DashboardView>(mainView.Content);
         }
         finally
         {

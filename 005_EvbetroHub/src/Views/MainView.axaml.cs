@@ -38,7 +38,9 @@ namespace Evbetro.Hub.Views
             if ((AppState.Instance.CurrentUser != null) && (AppState.Instance.CurrentUser.IsTermsAccepted) && (AppState.Instance.CurrentUser.IsUserGuide))
             {
                 ((MainViewModel)DataContext!).OptSelected = "Home";
-                BoxContents.Content = new DashboardView();
+                // The dashboard has its own header and menu, so it takes this view's whole
+                // content, as it does after a login.
+                Content = new DashboardView();
 
                 StaticResourceTools.ChangeTheme(this, OptHome, "MenuItemActive");
                 StaticResourceTools.ChangeTheme(this, Optabout, "MenuItem");
