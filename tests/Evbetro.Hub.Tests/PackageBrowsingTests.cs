@@ -98,9 +98,12 @@ internal sealed class CatalogSeed : IDisposable
         PracticalId = "b10e0000-0000-0000-0000-0000000000p1";
     private const string Surgery = "b10e-area-1", Nursing = "b10e-area-2", Cardiac = "b10e-spec-1", Ortho = "b10e-spec-2";
     private readonly SharedLiteDbService _db = App.ServiceProvider.GetRequiredService<SharedLiteDbService>();
+    private readonly string _savedInstallPath = AppState.ConfigurationSettings.ModuleInstallationPath;
 
     public CatalogSeed()
     {
+        // An onboarded machine has a module folder (a login reloads the settings, where an empty one reads as null).
+        AppState.ConfigurationSettings.ModuleInstallationPath ??= Path.GetTempPath();
         _db.Execute(db =>
         {
             db.GetCollection<Area>("Area").Insert(new[] { new Area { AreaID = Surgery, Title = "Test Surgery" }, new Area { AreaID = Nursing, Title = "Test Nursing" } });
@@ -139,5 +142,6 @@ internal sealed class CatalogSeed : IDisposable
             db.GetCollection<Package>("Package").DeleteMany(p => p.PackageID.StartsWith("b10e"));
         });
         PackagesGridViewModel.InvalidateCache();
+        AppState.ConfigurationSettings.ModuleInstallationPath = _savedInstallPath;
     }
 }
