@@ -9,16 +9,16 @@ public enum HostDistance { Local, Remote, Ignored }
 
 public class QueryOptions
 {
-    public ConsistencyLevel ConsistencyLevel { get; private set; } = ConsistencyLevel.LocalOne;
+    internal ConsistencyLevel ConsistencyLevel { get; private set; } = ConsistencyLevel.LocalOne;
     public QueryOptions SetConsistencyLevel(ConsistencyLevel level) { ConsistencyLevel = level; return this; }
 }
 
 public class SocketOptions
 {
-    public bool? KeepAlive { get; private set; }
-    public bool? TcpNoDelay { get; private set; }
-    public int ConnectTimeoutMillis { get; private set; } = 5000;
-    public int ReadTimeoutMillis { get; private set; } = 12000;
+    internal bool? KeepAlive { get; private set; }
+    internal bool? TcpNoDelay { get; private set; }
+    internal int ConnectTimeoutMillis { get; private set; } = 5000;
+    internal int ReadTimeoutMillis { get; private set; } = 12000;
     public SocketOptions SetKeepAlive(bool value) { KeepAlive = value; return this; }
     public SocketOptions SetTcpNoDelay(bool value) { TcpNoDelay = value; return this; }
     public SocketOptions SetConnectTimeoutMillis(int value) { ConnectTimeoutMillis = value; return this; }
@@ -28,7 +28,7 @@ public class SocketOptions
 public class PoolingOptions
 {
     private readonly Dictionary<HostDistance, int> _core = new(), _max = new();
-    public int HeartBeatInterval { get; private set; }
+    internal int HeartBeatInterval { get; private set; }
     public PoolingOptions SetCoreConnectionsPerHost(HostDistance distance, int count) { _core[distance] = count; return this; }
     public PoolingOptions SetMaxConnectionsPerHost(HostDistance distance, int count) { _max[distance] = count; return this; }
     public PoolingOptions SetHeartBeatInterval(int millis) { HeartBeatInterval = millis; return this; }
@@ -38,8 +38,8 @@ public interface IReconnectionPolicy { }
 
 public class ExponentialReconnectionPolicy : IReconnectionPolicy
 {
-    public long BaseDelayMs { get; }
-    public long MaxDelayMs { get; }
+    internal long BaseDelayMs { get; }
+    internal long MaxDelayMs { get; }
     public ExponentialReconnectionPolicy(long baseDelayMs, long maxDelayMs) { BaseDelayMs = baseDelayMs; MaxDelayMs = maxDelayMs; }
 }
 

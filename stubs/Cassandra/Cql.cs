@@ -60,7 +60,7 @@ internal class CqlSelect : CqlCommandText
             var picked = new JsonObject();
             foreach (var column in columns)
                 if (Store.Lookup(r, column, out var value)) picked[column] = value?.DeepClone();
-            return new Row(columns, picked, session);
+            return new Row(picked, session);
         }).ToList());
     }
 }

@@ -13,8 +13,7 @@ namespace Cassandra.Data.Linq;
 public class TableAttribute : Attribute
 {
     public string Name { get; }
-    public bool CaseSensitive { get; }
-    public TableAttribute(string name, bool caseSensitive = false) { Name = name; CaseSensitive = caseSensitive; }
+    public TableAttribute(string name, bool caseSensitive = false) => Name = name;
 }
 
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
@@ -83,8 +82,6 @@ public class Table<T> : CqlQuery<T>
 {
     public Table(ISession session) : base((Session)session, EntityMapping.For(typeof(T)), new List<LambdaExpression>(), null) { }
 
-    public string Name => Entity.TableName;
-
     public CqlInsert<T> Insert(T entity) => new(this, entity);
 }
 
@@ -102,7 +99,7 @@ public class CqlQuerySingleElement<T>
     }
 }
 
-/// <summary>A change built from a table; runs by itself or through ISession.Execute(Async).</summary>
+/// <summary>A change built from a table; runs by itself or through ISession.ExecuteAsync.</summary>
 public abstract class CqlCommand : Statement
 {
     internal Session Session { get; }

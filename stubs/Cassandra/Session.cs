@@ -16,8 +16,8 @@ public abstract class Statement : IStatement
 
 public class SimpleStatement : Statement
 {
-    public string QueryString { get; }
-    public object[] QueryValues { get; }
+    private string QueryString { get; }
+    private object[] QueryValues { get; }
     public SimpleStatement(string query, params object[] values) { QueryString = query; QueryValues = values ?? Array.Empty<object>(); }
     internal override RowSet Run(Session session) => Cql.Parse(QueryString).Run(session, QueryValues);
 }
@@ -25,27 +25,22 @@ public class SimpleStatement : Statement
 public class PreparedStatement
 {
     internal CqlCommandText Command { get; }
-    public string Cql { get; }
-    internal PreparedStatement(string cql) { Cql = cql; Command = global::Cassandra.Cql.Parse(cql); }
+    internal PreparedStatement(string cql) { Command = global::Cassandra.Cql.Parse(cql); }
     public BoundStatement Bind(params object[] values) => new(this, values ?? Array.Empty<object>());
 }
 
 public class BoundStatement : Statement
 {
-    public PreparedStatement PreparedStatement { get; }
-    public object[] QueryValues { get; }
+    private PreparedStatement PreparedStatement { get; }
+    private object[] QueryValues { get; }
     internal BoundStatement(PreparedStatement prepared, object[] values) { PreparedStatement = prepared; QueryValues = values; }
     internal override RowSet Run(Session session) => PreparedStatement.Command.Run(session, QueryValues);
 }
 
 public interface ISession : IDisposable
 {
-    string Keyspace { get; }
     UdtMappingDefinitions UserDefinedTypes { get; }
-    RowSet Execute(IStatement statement);
-    RowSet Execute(string cqlQuery);
     Task<RowSet> ExecuteAsync(IStatement statement);
-    PreparedStatement Prepare(string cqlQuery);
     Task<PreparedStatement> PrepareAsync(string cqlQuery);
 }
 
@@ -55,8 +50,7 @@ internal class Session : ISession
     public UdtMappingDefinitions UserDefinedTypes { get; } = new();
     internal Session(string keyspace) => Keyspace = keyspace;
 
-    public RowSet Execute(IStatement statement) => ((Statement)statement).Run(this);
-    public RowSet Execute(string cqlQuery) => Execute(new SimpleStatement(cqlQuery));
+    private RowSet Execute(IStatement statement) => ((Statement)statement).Run(this);
 
     public Task<RowSet> ExecuteAsync(IStatement statement)
     {
@@ -64,11 +58,9 @@ internal class Session : ISession
         catch (Exception e) { return Task.FromException<RowSet>(e); }
     }
 
-    public PreparedStatement Prepare(string cqlQuery) => new(cqlQuery);
-
     public Task<PreparedStatement> PrepareAsync(string cqlQuery)
     {
-        try { return Task.FromResult(Prepare(cqlQuery)); }
+        try { return Task.FromResult(new PreparedStatement(cqlQuery)); }
         catch (Exception e) { return Task.FromException<PreparedStatement>(e); }
     }
 
@@ -80,25 +72,21 @@ public class RowSet : IEnumerable<Row>
     private readonly List<Row> _rows;
     internal RowSet(List<Row> rows) => _rows = rows;
     internal static RowSet Empty => new(new List<Row>());
-    public IEnumerable<Row> GetRows() => _rows;
     public IEnumerator<Row> GetEnumerator() => _rows.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public class Row
 {
-    private readonly List<string> _columns;
     internal JsonObject Values { get; }
     private readonly Session _session;
 
-    internal Row(List<string> columns, JsonObject values, Session session) { _columns = columns; Values = values; _session = session; }
+    internal Row(JsonObject values, Session session) { Values = values; _session = session; }
 
     private JsonNode? Node(string name) => Values.TryGetPropertyValue(name, out var node) ? node : null;
 
     public bool IsNull(string name) => Node(name) == null;
-    public bool IsNull(int index) => IsNull(_columns[index]);
     public T GetValue<T>(string name) => (T)Store.FromJson(Node(name), typeof(T), _session)!;
-    public T GetValue<T>(int index) => GetValue<T>(_columns[index]);
 }
 
 public class DriverException : Exception

@@ -61,7 +61,7 @@ public class SyncTests
             var activity = new UserActivityLog { UserActivityLogID = Guid.NewGuid(), ClientID = HubSeed.AcmeClientId, UserID = TraineeId, MachineID = mac, Action = "Log In", CreatedOn = DateTime.Now };
             App.ServiceProvider.GetRequiredService<UserActivityRepository>().AddUserActivityLog(activity);
             var scylla = HubSeed.Scylla();
-            scylla.Execute(new Cassandra.SimpleStatement("UPDATE users SET email = ? WHERE user_id = ?", "t.new@acme.example", Guid.Parse(TraineeId)));
+            await scylla.ExecuteAsync(new Cassandra.SimpleStatement("UPDATE users SET email = ? WHERE user_id = ?", "t.new@acme.example", Guid.Parse(TraineeId)));
             new Table<LogSync>(scylla).Insert(new LogSync
             {
                 LogID = Guid.NewGuid(), ClientID = Guid.Parse(HubSeed.AcmeClientId), MachineID = mac, TableName = "users", EntityID = TraineeId, Status = "P", CreatedOn = DateTime.UtcNow,
