@@ -27,8 +27,6 @@ public static class ImageLoader
 
     public static string? GetSource(Image element) => element.GetValue(SourceProperty);
 
-    public static void SetSource(Image element, string? value) => element.SetValue(SourceProperty, value);
-
     private static async Task LoadAsync(Image image, string? source)
     {
         Bitmap? bitmap = null;

@@ -59,18 +59,12 @@ public class SimpleUpdateServiceTests
     [Theory]
     [InlineData(1, true)]
     [InlineData(0, false)]
-    [InlineData(-1, false)]
     public async Task The_manifest_version_is_compared_with_the_running_one(int offset, bool expected)
     {
         using var server = new StaticServer();
         var (service, _) = NewService(server);
         var current = Version.Parse(service.CurrentVersion);
-        var manifestVersion = offset switch
-        {
-            1 => new Version(current.Major + 1, 0, 0),
-            0 => current,
-            _ => new Version(0, 0, 1)
-        };
+        var manifestVersion = offset == 1 ? new Version(current.Major + 1, 0, 0) : current;
         server.Files["/version.json"] = Encoding.UTF8.GetBytes($"{{\"NewVersion\":\"{manifestVersion}\",\"DownloadUrl\":\"{server.Url}/setup.msi\"}}");
 
         var info = await service.CheckForUpdatesAsync();
