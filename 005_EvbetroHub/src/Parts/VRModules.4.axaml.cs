@@ -266,13 +266,8 @@ namespace Evbetro.Hub.Parts
         private IBrush? FindBrush(string key)
         {
             // Returns null when the key is missing or holds something other than a brush or a
-            // colour, so that property is left unset.
-            return this.FindResource(key) switch
-            {
-                IBrush brush => brush,
-                Color color => new Avalonia.Media.Immutable.ImmutableSolidColorBrush(color),
-                _ => null
-            };
+            // colour (FindStaticResource turns a colour into a brush), so that property is left unset.
+            return FindStaticResource(key) as IBrush;
         }
     }
 }

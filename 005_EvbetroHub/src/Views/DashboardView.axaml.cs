@@ -605,7 +605,7 @@ public partial class DashboardView : UserControl
             }
 
             // The Downloads folder under the user profile folder.
-            var userProfilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            var userProfilePath = AppState.DownloadsPath;
             // The file name carries a yyyyMMdd_HHmmss timestamp, so repeated exports do not
             // overwrite each other.
             var filePath = Path.Combine(userProfilePath, $"AnalyticsData_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
