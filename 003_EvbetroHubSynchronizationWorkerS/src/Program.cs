@@ -26,7 +26,6 @@ class Program
         //Register the Database configuration object as singleton
         builder.Services.AddSingleton(LiteDbSettings);
         builder.Services.AddSingleton(scyllaDbSettings);
-        builder.Services.AddSingleton(dbSettings);
         builder.Services.AddSingleton(_ => new SharedLiteDbService(LiteDbSettings.DatabasePath, LiteDbSettings.Password));
         //Register the scylladb context
         builder.Services.AddSingleton<ScyllaDbContext>();

@@ -79,7 +79,6 @@ public partial class App : Application
         var services = builder.Services;
         services.AddSingleton(dbSettings);
         services.AddSingleton(new MainDatabaseSettings { DBPath = dbSettings.LiteDb.DatabasePath, Password = dbSettings.LiteDb.Password ?? string.Empty });
-        services.AddSingleton(new ConfigDatabaseSettings { DBPath = dbSettings.LiteDb.ConfigDBPath });
         services.AddSingleton(_ =>
         {
             Directory.CreateDirectory(Path.GetDirectoryName(AppState.LogsPath)!);
