@@ -476,6 +476,11 @@ namespace Evbetro.Hub.Parts
                             ButtonStatus = "Download",
                         };
                         _hubModuleManagementRepository.UpdateModuleManagement(module.ModuleID, hubModuleManagement);
+                        MessageWindow messageWindow = new("The module could not be downloaded")
+                        {
+                            WindowStartupLocation = WindowStartupLocation.CenterScreen
+                        };
+                        messageWindow.Show();
                     }
                     // Close the Downloads folder
                     CloseFolder(_downloadsPath);
