@@ -68,11 +68,7 @@ public class CqlQuery<T> : IEnumerable<T>
         return matching.Cast<T>().ToList();
     }
 
-    public Task<IEnumerable<T>> ExecuteAsync()
-    {
-        try { return Task.FromResult(Execute()); }
-        catch (Exception e) { return Task.FromException<IEnumerable<T>>(e); }
-    }
+    public Task<IEnumerable<T>> ExecuteAsync() => Completed.Run(Execute);
 
     public IEnumerator<T> GetEnumerator() => Execute().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -92,11 +88,7 @@ public class CqlQuerySingleElement<T>
 
     public T Execute() => _query.Execute().FirstOrDefault()!;
 
-    public Task<T> ExecuteAsync()
-    {
-        try { return Task.FromResult(Execute()); }
-        catch (Exception e) { return Task.FromException<T>(e); }
-    }
+    public Task<T> ExecuteAsync() => Completed.Run(Execute);
 }
 
 /// <summary>A change built from a table; runs by itself or through ISession.ExecuteAsync.</summary>
@@ -107,11 +99,7 @@ public abstract class CqlCommand : Statement
 
     public RowSet Execute() => Run(Session);
 
-    public Task<RowSet> ExecuteAsync()
-    {
-        try { return Task.FromResult(Execute()); }
-        catch (Exception e) { return Task.FromException<RowSet>(e); }
-    }
+    public Task<RowSet> ExecuteAsync() => Completed.Run(Execute);
 }
 
 public class CqlInsert<T> : CqlCommand

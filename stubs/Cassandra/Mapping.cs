@@ -50,21 +50,16 @@ namespace Cassandra.Mapping
         public Mapper(ISession session) => _session = session;
 
         /// <summary>Runs a CQL SELECT and maps each row to T by T's column names.</summary>
-        public Task<IEnumerable<T>> FetchAsync<T>(string cql, params object[] args)
+        public Task<IEnumerable<T>> FetchAsync<T>(string cql, params object[] args) => Completed.Run<IEnumerable<T>>(() =>
         {
-            try
-            {
-                var command = Cql.Parse(cql);
-                if (command is not CqlSelect)
-                    throw new InvalidQueryException("Fetch expects a SELECT statement");
-                var session = (Session)_session;
-                var rows = command.Run(session, args ?? Array.Empty<object>());
-                var mapping = EntityMapping.For(typeof(T));
-                IEnumerable<T> result = rows.Select(r => (T)mapping.FromRow(r.Values, session)).ToList();
-                return Task.FromResult(result);
-            }
-            catch (Exception e) { return Task.FromException<IEnumerable<T>>(e); }
-        }
+            var command = Cql.Parse(cql);
+            if (command is not CqlSelect)
+                throw new InvalidQueryException("Fetch expects a SELECT statement");
+            var session = (Session)_session;
+            var rows = command.Run(session, args ?? Array.Empty<object>());
+            var mapping = EntityMapping.For(typeof(T));
+            return rows.Select(r => (T)mapping.FromRow(r.Values, session)).ToList();
+        });
     }
 }
 

@@ -9,6 +9,16 @@ namespace Cassandra;
 
 public interface IStatement { }
 
+/// <summary>Runs work at once and hands back its result, or its exception, as a completed task.</summary>
+internal static class Completed
+{
+    public static Task<T> Run<T>(Func<T> work)
+    {
+        try { return Task.FromResult(work()); }
+        catch (Exception e) { return Task.FromException<T>(e); }
+    }
+}
+
 public abstract class Statement : IStatement
 {
     internal abstract RowSet Run(Session session);
@@ -52,17 +62,9 @@ internal class Session : ISession
 
     private RowSet Execute(IStatement statement) => ((Statement)statement).Run(this);
 
-    public Task<RowSet> ExecuteAsync(IStatement statement)
-    {
-        try { return Task.FromResult(Execute(statement)); }
-        catch (Exception e) { return Task.FromException<RowSet>(e); }
-    }
+    public Task<RowSet> ExecuteAsync(IStatement statement) => Completed.Run(() => Execute(statement));
 
-    public Task<PreparedStatement> PrepareAsync(string cqlQuery)
-    {
-        try { return Task.FromResult(new PreparedStatement(cqlQuery)); }
-        catch (Exception e) { return Task.FromException<PreparedStatement>(e); }
-    }
+    public Task<PreparedStatement> PrepareAsync(string cqlQuery) => Completed.Run(() => new PreparedStatement(cqlQuery));
 
     public void Dispose() { }
 }
