@@ -2147,8 +2147,7 @@ namespace Evbetro.HubSynchronization.WorkerService
 
         /// <summary>
         /// Drops the local package and rebuilds it from the cloud when the client's link to it is
-        /// not deleted. Edits that come with a change list only remove the local copy and download
-        /// images.
+        /// not deleted, whether or not the entry comes with a change list.
         /// </summary>
         private async Task ProcessPackagePracticalsScyllaToLite(LogSync syncActivityLog)
         {
@@ -2179,12 +2178,9 @@ namespace Evbetro.HubSynchronization.WorkerService
 
                 if (!clientPackages.IsDeleted)
                 {
-                    if (syncActivityLog.ModifiedChanges == null || syncActivityLog.ModifiedChanges.Count() == 0)
-                    {
-                        // Runs synchronously and queues the inserts; it reads _session, which is
-                        // still open at this point.
-                        AddPackagePracticalScyllaToLite(packageID, syncActivityLog);
-                    }
+                    // Runs synchronously and queues the inserts; it reads _session, which is
+                    // still open at this point.
+                    AddPackagePracticalScyllaToLite(packageID, syncActivityLog);
 
                     // Download images needed for this package's Practicals
                     DownloadResults downloadResults = await ImageDownloader.DownloadImagesAsync(null, packageID, null);

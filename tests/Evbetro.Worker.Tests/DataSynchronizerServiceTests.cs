@@ -177,6 +177,31 @@ public sealed class DataSynchronizerServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Pull_PackageChangeWithAChangeListRebuildsThePackageWithTheChange()
+    {
+        Guid packageId = Guid.NewGuid(), practicalId = Guid.NewGuid(), logId = Guid.NewGuid();
+        _lite.Execute(db => db.GetCollection<Package>("Package").Insert(new Package { PackageID = packageId.ToString(), Title = "old" }));
+        new Table<ClientPackages>(_cloud).Insert(new ClientPackages { ClientID = _clientId, PackageID = packageId, ExpiresOn = new DateTime(2030, 1, 1) }).Execute();
+        new Table<ModulePracticals>(_cloud).Insert(new ModulePracticals { ModuleID = Guid.NewGuid(), PracticalID = practicalId, PracticalOrder = 1 }).Execute();
+        new Table<PackagePracticals>(_cloud).Insert(new PackagePracticals
+        {
+            PackageID = packageId, TopicID = Guid.NewGuid(), PracticalID = practicalId, Title = "new", TopicTitle = "Basics", PracticalOrder = 1, TopicOrder = 1,
+            CreatedBy = Tuple.Create(Guid.NewGuid(), "admin"), PrimarySpeciality = Tuple.Create(Guid.NewGuid(), Guid.NewGuid())
+        }).Execute();
+        new SyncScyllaDBRepo(_cloud).Insert(new LogSync
+        {
+            LogID = logId, ClientID = _clientId, MachineID = Machine, TableName = "package_practicals", EntityID = packageId.ToString(), Status = "P",
+            CreatedOn = DateTime.UtcNow, ModifiedChanges = new() { new() { PropertyName = "Title", OldValue = "old", NewValue = "new" } }
+        });
+
+        await Sync();
+
+        var package = Assert.Single(_lite.Execute(db => db.GetCollection<Package>("Package").Find(p => p.PackageID == packageId.ToString()).ToList()));
+        Assert.Equal(("new", "Basics"), (package.Title, package.Children.Single().Title));
+        Assert.Equal("S", new Table<LogSync>(_cloud).Where(l => l.LogID == logId).FirstOrDefault().Execute().Status);
+    }
+
+    [Fact]
     public async Task Push_ExistingCloudUserIsUpdatedWithOnlyTheModifiedChanges()
     {
         var userId = Guid.NewGuid();
