@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Evbetro.Hub.Parts;
 using Evbetro.Hub.Utility;
 using Evbetro.Hub.ViewModels;
@@ -26,7 +27,7 @@ public class PackageBrowsingTests
     private static ContentControl Box(DashboardView dashboard) => dashboard.FindControl<ContentControl>("BoxContents")!;
 
     [AvaloniaFact]
-    public async Task A_speciality_filters_the_grid_and_a_package_topic_opens_its_practicals()
+    public async Task A_speciality_filters_the_grid_a_package_topic_opens_its_practicals_and_Back_returns_to_the_topic()
     {
         await HubTestApp.StartAsync();
         using var seed = new CatalogSeed();
@@ -54,6 +55,10 @@ public class PackageBrowsingTests
         Assert.Equal((CatalogSeed.PackageId, "Heart Valve > Valve Repair Practical List"), (practicals.PackageId, practicals.Breadcrumb));
         var row = Assert.Single(practicals.PagedData);
         Assert.Equal(("Suture the valve", CatalogSeed.ModuleId, "Download"), (row.Title, row.Module, row.ButtonText));
+
+        Box(dashboard).GetVisualDescendants().OfType<Button>().First(b => "‹ Back".Equals(b.Content)).Command!.Execute(null);
+        await Until(() => dashboard.FindDescendant<TreeViewItem>(c => c is PackageViewModel { Title: "Valve Repair" })?.IsSelected == true);
+        Assert.IsType<PackageView>(Box(dashboard).Content);
         window.Close();
     }
 

@@ -379,7 +379,8 @@ public partial class PackageView : UserControl
                 }
             }
 
-            var dashboardView = this.GetLogicalAncestors().OfType<DashboardView>().FirstOrDefault();
+            // This view left the tree when the practicals list replaced it; the list is still there.
+            var dashboardView = (sender as Control)?.GetLogicalAncestors().OfType<DashboardView>().FirstOrDefault();
             if (dashboardView != null)
             {
                 // If we have the topic ID, go back to the package view with the topic selected
