@@ -272,10 +272,9 @@ namespace Evbetro.Hub.Parts
             var gridBrush = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255));
             for (int i = 1; i <= 5; i++)
             {
-                // Grid lines are i = 1..5 across a plot height of height - 140. i = 5 lands at
-                // height - 110, while bars stand on height - 70, so the axis labels and the bar
-                // scale are offset by 40 px.
-                double y = 30 + (i * (height - 140) / 5);
+                // Grid lines are i = 1..5 on the bars' own scale: a plot height of height - 140
+                // above their baseline at height - 70, so i = 5 (value 0) is the baseline.
+                double y = height - 70 - ((5 - i) * (height - 140) / 5);
                 var gridLine = new Line
                 {
                     StartPoint = new Point(60, y),

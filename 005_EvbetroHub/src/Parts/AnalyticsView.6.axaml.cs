@@ -277,6 +277,12 @@ namespace Evbetro.Hub.Parts
         private Avalonia.Controls.Shapes.Path CreateArcPath(double centerX, double centerY, double radius, double startAngle, double sweepAngle)
         {
             var path = new Avalonia.Controls.Shapes.Path();
+            // A full sweep starts and ends at the same point, where an arc draws nothing: the slice is the whole circle.
+            if (sweepAngle >= 360)
+            {
+                path.Data = new Avalonia.Media.EllipseGeometry(new Avalonia.Rect(centerX - radius, centerY - radius, 2 * radius, 2 * radius));
+                return path;
+            }
             var geometry = new Avalonia.Media.PathGeometry();
             var figure = new Avalonia.Media.PathFigure();
             

@@ -12,10 +12,10 @@ namespace Evbetro.Core.Cloud.HashiCorp;
 internal class StaticSecret
 {
     /// <summary>
-    /// These public fields become the JSON body "Name"/"Value" sent by VaultSecrets.SetSecret.
+    /// These properties become the JSON body "Name"/"Value" sent by VaultSecrets.SetSecret.
     /// </summary>
-    public string Name;
-    public string Value;
+    public string Name { get; set; }
+    public string Value { get; set; }
 
     /// <summary>
     /// Represents a K/V Static Secret Object that can be store in a Secret Vault.
@@ -133,7 +133,7 @@ public class VaultSecrets: ISecretStore
     {
         // Create or update the Secret in the Vault
         var request = new RestRequest(_hcpClient.GetSecretsPath() + "/secrets/kv", Method.Post);
-        // The body is serialized from StaticSecret's fields.
+        // The body is serialized from StaticSecret's properties.
         request.AddJsonBody(new StaticSecret(key, value));
 
         var response = await _apiClient.ExecuteAsync(request);
