@@ -74,6 +74,8 @@ public class AnalyticsViewTests
         Assert.Equal((1, 3), (model.TotalUsers, model.TotalSessions));
         Assert.Equal(AlicePin, ((UserAnalyticsData)list.Items[0]!).UserPin);
         Assert.False(view.FindControl<TabControl>("AnalyticsTabControl")!.Items.Cast<TabItem>().First().IsVisible);
+        // One device, so its one slice is the whole circle.
+        Assert.Contains(view.FindControl<Canvas>("DeviceUsageChart")!.Children, c => c is Avalonia.Controls.Shapes.Path { Data: Avalonia.Media.EllipseGeometry });
         host.Close();
     }
 
