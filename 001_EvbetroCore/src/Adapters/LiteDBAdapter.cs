@@ -6,7 +6,7 @@ namespace Evbetro.Core.Adapters;
 /// <summary>
 /// A concrete implementation of IDatabaseDocument interface to store data of document type objects onto LiteDB - an embedded NoSQL Database
 /// </summary>
-public class LiteDBAdapter : IDatabaseDocument
+public class LiteDBAdapter : IDatabaseDocument, IDisposable
 {
     // Property to store the instance of LiteDB
     private readonly LiteDatabase _db;
@@ -33,12 +33,21 @@ public class LiteDBAdapter : IDatabaseDocument
     }
 
     /// <summary>
-    /// Disposal happens only at finalization, so the file stays open until the garbage collector
-    /// runs.
+    /// Disposal happens at Dispose, or otherwise at finalization, so without Dispose the file stays
+    /// open until the garbage collector runs.
     /// </summary>
     ~LiteDBAdapter()
     {
         _db.Dispose();
+    }
+
+    /// <summary>
+    /// Releases the database so its file is closed at once.
+    /// </summary>
+    public void Dispose()
+    {
+        _db.Dispose();
+        GC.SuppressFinalize(this);
     }
 
     /// <summary>
@@ -121,11 +130,10 @@ public class LiteDBAdapter : IDatabaseDocument
         // With both names empty the defaults are used, and the stored names are not reset.
         if (files == "" && chunks == "") { return _db.GetStorage<T>(); }
 
-        // Both names are stored, even if only one was given, so an empty partner name is kept and
-        // used by later uploads.
-        _dbFiles = files;
-        _dbChunks = chunks;
-        return _db.GetStorage<T>(files, chunks);
+        // Both names are stored; a name not given falls back to its default.
+        _dbFiles = (files == "") ? "_files" : files;
+        _dbChunks = (chunks == "") ? "_chunks" : chunks;
+        return _db.GetStorage<T>(_dbFiles, _dbChunks);
     }
 
     /// <summary>
