@@ -155,13 +155,14 @@ public class Module : ReactiveObject
     
     public System.Windows.Input.ICommand UninstallCommand { get; set; }
     /// <summary>
-    /// Hides the base class's change event, so listeners bound to the base notification may not see
-    /// changes raised through OnPropertyChanged.
+    /// Hides the base class's change event; OnPropertyChanged raises both this event and the base
+    /// notification.
     /// </summary>
     public event PropertyChangedEventHandler PropertyChanged;
     protected void OnPropertyChanged(string propertyName)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        this.RaisePropertyChanged(propertyName);
     }
     
     [BsonIgnore]
