@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Evbetro.HubSynchronization.Services;
 
 namespace Evbetro.HubSynchronization.Utility;
@@ -7,7 +9,7 @@ public static class AppDatabase
 {
     /// <summary>
     /// Built once on first access of the type and shared by every caller for the whole process
-    /// lifetime; the file path is fixed here rather than read from settings.
+    /// lifetime; the file path is built from the application base directory rather than read from settings.
     /// </summary>
-    public static DatabaseService Instance { get; } = new DatabaseService(@"D:/Projects/Evbetro.Hub.Desktop/Evbetro.Hub.Desktop/bin/Debug/net8.0/Data/Evbetro.db");
+    public static DatabaseService Instance { get; } = new DatabaseService(Path.Combine(AppContext.BaseDirectory, "Data", "Evbetro.db"));
 }
