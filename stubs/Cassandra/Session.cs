@@ -50,6 +50,7 @@ public class BoundStatement : Statement
 public interface ISession : IDisposable
 {
     UdtMappingDefinitions UserDefinedTypes { get; }
+    RowSet Execute(IStatement statement);
     Task<RowSet> ExecuteAsync(IStatement statement);
     Task<PreparedStatement> PrepareAsync(string cqlQuery);
 }
@@ -60,7 +61,7 @@ internal class Session : ISession
     public UdtMappingDefinitions UserDefinedTypes { get; } = new();
     internal Session(string keyspace) => Keyspace = keyspace;
 
-    private RowSet Execute(IStatement statement) => ((Statement)statement).Run(this);
+    public RowSet Execute(IStatement statement) => ((Statement)statement).Run(this);
 
     public Task<RowSet> ExecuteAsync(IStatement statement) => Completed.Run(() => Execute(statement));
 

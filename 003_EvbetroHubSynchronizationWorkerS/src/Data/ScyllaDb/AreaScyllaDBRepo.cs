@@ -45,9 +45,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                     Specialities = item.Specialities,
                     Title = item.Title,
                 };
-                // The insert task is not awaited, so the method returns before the write completes
-                // and a failed write never reaches this catch.
-                table.Insert(area).ExecuteAsync();
+                // The insert runs synchronously, so a failed write reaches this catch.
+                table.Insert(area).Execute();
             }
             catch (Exception ex)
             {
@@ -60,18 +59,15 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
             try
             {
                 var table = new Table<Area>(_session);
-                // Copies each row's own column values into the update, so the target row is
-                // selected by AreaID only.
+                // Writes the item's title and specialities; the target row is selected by AreaID only.
                 var query = table.Where(c => c.AreaID == item.AreaID)
                     .Select(u => new Area()
                     {
-                        AreaID = u.AreaID,
-                        Specialities = u.Specialities,
-                        Title = u.Title,
+                        Specialities = item.Specialities,
+                        Title = item.Title,
                     }).Update();
-                // Not awaited either; errors from the database surface on the discarded task, not
-                // here.
-                _session.ExecuteAsync(query);
+                // Runs synchronously, so errors from the database surface here.
+                _session.Execute(query);
             }
             catch (Exception ex)
             {
