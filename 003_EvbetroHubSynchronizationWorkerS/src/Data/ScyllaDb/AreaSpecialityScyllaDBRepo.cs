@@ -114,9 +114,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                     SpecialityID = item.SpecialityID,
                     SpecialityName = item.SpecialityName,
                 };
-                // Fire-and-forget insert: the try/catch only covers building the statement, not
-                // the write itself.
-                table.Insert(areaSpeciality).ExecuteAsync();
+                // Synchronous insert: the try/catch covers both building the statement and the
+                // write itself.
+                table.Insert(areaSpeciality).Execute();
             }
             catch (Exception ex)
             {
@@ -133,12 +133,10 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                 var query = table.Where(c => c.AreaID == item.AreaID && c.SpecialityID == item.SpecialityID)
                     .Select(u => new AreaSpeciality()
                     {
-                        AreaID = u.AreaID,
-                        AreaName = u.AreaName,
-                        SpecialityID = u.SpecialityID,
-                        SpecialityName = u.SpecialityName,
+                        AreaName = item.AreaName,
+                        SpecialityName = item.SpecialityName,
                     }).Update();
-                _session.ExecuteAsync(query);
+                _session.Execute(query);
             }
             catch (Exception ex)
             {
