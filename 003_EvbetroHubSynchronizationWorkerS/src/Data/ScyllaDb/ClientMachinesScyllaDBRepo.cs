@@ -57,9 +57,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                 IsActive = item.IsActive,
                 LastSyncedOn = item.LastSyncedOn
             };
-            // The write is not awaited, and there is no try/catch around the insert, so the caller
-            // gets no signal of success or failure.
-            table.Insert(clientMachines).ExecuteAsync();
+            // The write runs synchronously and there is no try/catch around the insert, so a failure
+            // reaches the caller as an exception.
+            table.Insert(clientMachines).Execute();
         }
 
         public void Update(ClientMachines item)
@@ -76,8 +76,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                                      LastSyncedOn = item.LastSyncedOn
                                  }).Update();
 
-                // The returned task is discarded, so a failed update is not observed here.
-                _session.ExecuteAsync(query);
+                // The update runs synchronously, so a failed update is observed here.
+                _session.Execute(query);
             }
             catch (Exception ex)
             {
