@@ -57,12 +57,13 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                     ClientID = item.ClientID,
                     ModuleID = item.ModuleID
                 };
-                // Not awaited, so the write may still be running or may fail after this method
+                // Runs synchronously, so the write has completed or thrown when this method
                 // returns.
-                table.Insert(clientModule).ExecuteAsync();
+                table.Insert(clientModule).Execute();
             }
             catch (NoHostAvailableException)
             {
+                throw;
             }
             catch (Exception ex)
             {
