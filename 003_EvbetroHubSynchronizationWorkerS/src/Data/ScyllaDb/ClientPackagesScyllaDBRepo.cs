@@ -75,15 +75,16 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                     CreatedBy = item.CreatedBy,
                     CreatedOn = DateTime.Now
                 };
-                // The insert is started but not awaited, so the method returns before the write
-                // completes and later failures do not reach the catch blocks below.
-                clientPackages.Insert(ins).ExecuteAsync();
+                // The insert runs synchronously, so the method returns after the write
+                // completes and failures reach the catch blocks below.
+                clientPackages.Insert(ins).Execute();
             }
             catch (NoHostAvailableException be)
             {
                 foreach (var error in be.Errors)
                 {
                 }
+                throw;
             }
             catch (Exception e)
             {
