@@ -108,9 +108,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                     UpdatedOn = item.UpdatedOn,
                     Logo = item.Logo
                 };
-                // The insert is started but not awaited, so the method returns before the write
-                // completes and later failures do not reach the catch blocks below.
-                cl.Insert(ins).ExecuteAsync();
+                // The insert runs synchronously, so the method returns after the write
+                // completes and failures reach the catch blocks below.
+                cl.Insert(ins).Execute();
             }
             catch (NoHostAvailableException be)
             {
@@ -119,6 +119,7 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                 {
 
                 }
+                throw;
             }
             catch (Exception e)
             {
@@ -153,9 +154,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                             UpdatedOn = item.UpdatedOn,
                             Logo = item.Logo
                         }).Update();
-                // The update is started but not awaited, so a failure after it is sent is not
-                // caught here.
-                _session.ExecuteAsync(updateQuery);
+                // The update runs synchronously, so a failure after it is sent reaches the
+                // caller.
+                _session.Execute(updateQuery);
             }
             catch (Exception e)
             {
