@@ -59,9 +59,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                     Speciality = item.Speciality,
                     YearBatch= item.YearBatch
                 };
-                // The insert is started but not awaited, so the method returns before the write
-                // completes and later failures do not reach the catch blocks below.
-                clusers.Insert(ins).ExecuteAsync();
+                // The insert is executed synchronously, so the method returns after the write
+                // completes and failures reach the catch blocks below.
+                clusers.Insert(ins).Execute();
             }
             catch (NoHostAvailableException be)
             {
@@ -70,6 +70,7 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                 {
 
                 }
+                throw;
             }
             catch (Exception e)
             {
@@ -86,14 +87,12 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                         .Where(c => c.ClientID == item.ClientID && c.UserID == item.UserID)
                         .Select(u => new ScyllaDbModel.ClientUsers()
                         {
-                            ClientID = item.ClientID,
-                            UserID = item.UserID,
                             UserPin = item.UserPin,
                             Speciality = item.Speciality,
                             YearBatch= item.YearBatch  
                         }).Update();
-            // The update is started but not awaited, and no exception handling surrounds it.
-            _session.ExecuteAsync(updateQuery);
+            // The update is executed synchronously, and no exception handling surrounds it.
+            _session.Execute(updateQuery);
         }
     }
 }
