@@ -53,9 +53,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                 StorageConnectionString = item.StorageConnectionString,
                 ModuleInstallationPath = item.ModuleInstallationPath
             };
-            // The insert is started but not awaited, so the method returns before the write
+            // The insert is executed synchronously, so the method returns after the write
             // completes.
-            configurationSettings.Insert(configSettings).ExecuteAsync();
+            configurationSettings.Insert(configSettings).Execute();
         }
 
         public void Update(ConfigurationSettings item)
@@ -66,15 +66,14 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
             var updateQuery = configurationSettings.Where(c => c.ClientID == item.ClientID)
                     .Select(u => new ConfigurationSettings()
                     {
-                        ClientID = item.ClientID,
                         BlobStorageName = item.BlobStorageName,
                         BlobContainerName = item.BlobContainerName,
                         StorageConnectionString = item.StorageConnectionString,
                         ModuleInstallationPath = item.ModuleInstallationPath
                     }).Update();
-            // The update is started but not awaited, so the method returns before the write
+            // The update is executed synchronously, so the method returns after the write
             // completes.
-            _session.ExecuteAsync(updateQuery);
+            _session.Execute(updateQuery);
         }
     }
 }
