@@ -151,9 +151,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                     UpdatedBy = item.UpdatedBy,
                     UpdatedOn = item.UpdatedOn,
                 };
-                // The insert task is not awaited, so write errors do not reach this catch and the
-                // method may return before the row is stored.
-                table.Insert(insertObject).ExecuteAsync();
+                // The insert runs synchronously, so write errors reach this catch and the method
+                // returns only after the row is stored.
+                table.Insert(insertObject).Execute();
             }
             catch (Exception ex)
             {
@@ -166,13 +166,11 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
             try
             {
                 var table = new Table<ModulePracticals>(_session);
-                // The Select projection picks the columns to SET. The key columns appear in both
-                // the WHERE clause and the projection.
+                // The Select projection picks the columns to SET. The key columns appear only in
+                // the WHERE clause.
                 var updateQuery = table.Where(c => c.ModuleID == item.ModuleID && c.PracticalID == item.PracticalID)
                     .Select(a => new ModulePracticals
                     {
-                        ModuleID = item.ModuleID,
-                        PracticalID = item.PracticalID,
                         BuildInfo = item.BuildInfo,
                         CreatedBy = item.CreatedBy,
                         CreatedOn = item.CreatedOn,
@@ -190,9 +188,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                         UpdatedOn = item.UpdatedOn,
                     })
                     .Update();
-                // The update is sent without awaiting, so callers cannot tell whether it
-                // succeeded.
-                _session.ExecuteAsync(updateQuery);
+                // The update runs synchronously, so a failed update reaches the caller.
+                _session.Execute(updateQuery);
             }
             catch (Exception ex)
             {
