@@ -90,9 +90,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                     UpdatedBy = item.UpdatedBy,
                     UpdatedOn = item.UpdatedOn,
                 };
-                // The insert task is not awaited, so exceptions from the write are not caught
-                // here.
-                table.Insert(insertObject).ExecuteAsync();
+                // The insert runs synchronously, so exceptions from the write reach the caller.
+                table.Insert(insertObject).Execute();
             }
             catch (Exception ex)
             {
@@ -109,9 +108,6 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                 var updateQuery = table.Where(c => c.PackageID == item.PackageID && c.TopicID == item.TopicID && c.PracticalID == item.PracticalID)
                     .Select(a => new PackagePracticals
                     {
-                        PackageID = item.PackageID,
-                        TopicID = item.TopicID,
-                        PracticalID = item.PracticalID,
                         CreatedBy = item.CreatedBy,
                         CreatedOn = item.CreatedOn,
                         Description = item.Description,
@@ -130,8 +126,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                         UpdatedOn = item.UpdatedOn,
                     })
                     .Update();
-                // Sent fire-and-forget, so failures are not seen by the caller.
-                _session.ExecuteAsync(updateQuery);
+                // Sent synchronously, so failures reach the caller.
+                _session.Execute(updateQuery);
             }
             catch (Exception ex)
             {
