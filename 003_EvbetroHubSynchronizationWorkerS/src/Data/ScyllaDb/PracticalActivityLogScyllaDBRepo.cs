@@ -84,7 +84,6 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
             var updateQuery = table.Where(p => p.LogID == item.LogID)
                 .Select(u => new PracticalLog
                 {
-                    LogID = item.LogID,
                     LoggedInUser = item.LoggedInUser,
                     PracticalUser = item.PracticalUser,
                     PracticalID = item.PracticalID,
@@ -98,8 +97,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                     FormattedDuration = item.FormattedDuration,
                     CreatedOn = item.CreatedOn
                 }).Update();
-            // The update is not awaited, so errors are lost and the write may finish after return.
-            _session.ExecuteAsync(updateQuery);
+            // The update blocks until the row is written or the driver throws.
+            _session.Execute(updateQuery);
         }
 
         /// <summary>
