@@ -62,10 +62,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
         }
 
         /// <summary>
-        /// Being async void, the caller cannot await this or observe exceptions other than the one
-        /// caught here.
+        /// Runs synchronously, so exceptions from the insert reach the caller.
         /// </summary>
-        public async void Insert(UnityLog item)
+        public void Insert(UnityLog item)
         {
 
             try
@@ -111,6 +110,7 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
                 {
 
                 }
+                throw;
             }
         }
 
