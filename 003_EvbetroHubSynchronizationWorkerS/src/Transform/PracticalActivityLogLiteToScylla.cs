@@ -11,8 +11,8 @@ using Evbetro.HubSynchronization.WorkerService.Repositories;
 namespace Evbetro.HubSynchronization.WorkerService.Transform
 {
   /// <summary>
-  /// Builds a Scylla PracticalLog from a LiteDB PracticalActivityLog; only records missing from
-  /// Scylla are built, since modifiedChanges is never applied.
+  /// Builds a Scylla PracticalLog from a LiteDB PracticalActivityLog; records already in Scylla
+  /// have their timing fields refreshed from the source.
   /// </summary>
   public class PracticalActivityLogLiteToScylla : IDataTransformer<PracticalActivityLog, PracticalLog>
   {
@@ -28,8 +28,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
       try
       {
         IRepository<PracticalLog> repo = new PracticalActivityLogScyllaDBRepo(_session);
-        // A null result is the only case that produces a new record; an existing Scylla entity is
-        // returned exactly as stored.
+        // A null result is the only case that produces a new record; an existing Scylla entity has
+        // its timing fields refreshed from the source.
         PracticalLog existingEntity = repo.GetObject(source.LogId.ToString());
         var practicalActivityLite = _sharedDbService.Execute(
           db =>
@@ -56,6 +56,13 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
             FormattedDuration = source.FormattedDuration,
             CreatedOn = source.CreatedOn,
           };
+        }
+        else
+        {
+          existingEntity.StartTime = source.StartTime;
+          existingEntity.EndTime = source.EndTime;
+          existingEntity.Duration = source.Duration.HasValue ? source.Duration.Value.Ticks : (long?)null;
+          existingEntity.FormattedDuration = source.FormattedDuration;
         }
         
 
