@@ -43,8 +43,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
         });
         if (existingEntity == null)
         {
-          // Duration and FormattedDuration are not copied here, so a record created on this side
-          // lacks them.
+          // Duration and FormattedDuration are not copied; the local record derives them from
+          // StartTime and EndTime.
           existingEntity = new PracticalActivityLog
           {
             LogId = source.LogID,
