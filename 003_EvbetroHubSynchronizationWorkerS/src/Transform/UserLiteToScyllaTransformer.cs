@@ -44,13 +44,13 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
       {
         IRepository<ScyllaDbModel.Users> userRepo = new UserScyllaDBRepository(_session);
         ScyllaDbModel.Users existingUserEntity = userRepo.GetObject(source.UserId);
-        // The creator is looked up by source.UserId, so the CreatedBy name comes from this same
-        // user's local record.
+        // The creator is looked up by source.CreatedBy.UserId, so the CreatedBy name comes from the
+        // creator's local record.
         var existingCreator = _sharedDbService.Execute(
         db =>
         {
           IRepository<LiteDbModel.User> laptopRepo = new UserLiteDBRepository(db);
-          return laptopRepo.GetObject(source.UserId);
+          return source.CreatedBy == null ? null : laptopRepo.GetObject(source.CreatedBy.UserId);
         });
 
         if (existingUserEntity == null)
