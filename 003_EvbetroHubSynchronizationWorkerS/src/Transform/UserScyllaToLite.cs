@@ -132,7 +132,7 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                         if (change.PropertyName.StartsWith("Address"))
                         {
                             dest.Address = new LiteDbModel.Address();
-                            var address = JsonConvert.DeserializeObject<LiteDbModel.Address>(change.NewValue);
+                            var address = JsonConvert.DeserializeObject<LiteDbModel.Address>(change.NewValue) ?? new LiteDbModel.Address();
                             dest.Address.Street1 = address.Street1;
                             dest.Address.Street2 = address.Street2;
                             dest.Address.Area = address.Area;
@@ -143,10 +143,10 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                         }
                         else if (change.PropertyName.StartsWith("Contacts"))
                         {
-                            // The list is replaced, not merged; a JSON null in NewValue makes
-                            // AddRange throw.
+                            // The list is replaced, not merged; a JSON null in NewValue leaves
+                            // an empty list.
                             dest.Contacts = new List<LiteDbModel.ContactNumber>();
-                            var contacts = JsonConvert.DeserializeObject<List<LiteDbModel.ContactNumber>>(change.NewValue);
+                            var contacts = JsonConvert.DeserializeObject<List<LiteDbModel.ContactNumber>>(change.NewValue) ?? new List<LiteDbModel.ContactNumber>();
                             dest.Contacts.AddRange(contacts);
                         }
                         else if (change.PropertyName.StartsWith("FullName"))
