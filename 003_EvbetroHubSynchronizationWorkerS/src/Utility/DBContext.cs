@@ -10,7 +10,11 @@ namespace Evbetro.HubSynchronization.WorkerService.Utility
 
         public LiteDbContext(LiteDbSettings settings)
         {
-            Database = new LiteDatabase(settings.DatabasePath);
+            Database = new LiteDatabase(new ConnectionString
+            {
+                Filename = settings.DatabasePath,
+                Password = settings.Password
+            });
         }
     }
 
