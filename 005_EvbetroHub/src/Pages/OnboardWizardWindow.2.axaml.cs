@@ -849,9 +849,9 @@ namespace Evbetro.Hub.Pages
             // code are not registered automatically; this explicit registration is what lets
             // FindControl locate it by this name.
             nameScope.Register("OnboardLoadingOverlay", loadingOverlay);
-            // The overlay is added to the root grid with no row set, so it sits in row 0 (the
-            // header). Its ZIndex of 1000 keeps it above the header when shown, but it spans only
-            // the header row unless a row span is given.
+            // The overlay is added to the root grid starting at row 0 and spans both rows. Its
+            // ZIndex of 1000 keeps it above the header, step content and navigation when shown.
+            Grid.SetRowSpan(loadingOverlay, 2);
             rootGrid.Children.Add(loadingOverlay);
 
             // The scope is attached to the window and completed only after every named control is
