@@ -193,8 +193,8 @@ namespace Evbetro.Hub.Parts
                     });
                 }
 
-                // This counts module rows whose Status equals the literal text "Completed".
-                userData.CompletedModules = userData.ModuleProgress.Count(x => x.Status == "Completed");
+                // This counts module rows whose completion percentage is exactly 100.
+                userData.CompletedModules = userData.ModuleProgress.Count(x => x.CompletionPercentage == 100);
                 userData.TotalModules = userData.ModuleProgress.Count;
                 // For example, 3 completed of 4 modules gives 75. With no modules the rate is 0.
                 userData.OverallCompletionRate = userData.TotalModules > 0 ? (float)(userData.CompletedModules * 100d / userData.TotalModules) : 0;
