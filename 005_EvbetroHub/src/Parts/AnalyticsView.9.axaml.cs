@@ -302,10 +302,9 @@ namespace Evbetro.Hub.Parts
                 });
             }
 
-            // Counts the literal "Completed", but Status may hold the view model's localized
-            // CompletedStatus. When that text differs, CompletedModules stays 0 even for finished
-            // modules, and OverallCompletionRate with it.
-            analytics.CompletedModules = analytics.ModuleProgress.Count(x => x.Status == "Completed");
+            // Counts modules at 100 percent, the same test that sets the completed Status, so
+            // localized status text does not affect CompletedModules or OverallCompletionRate.
+            analytics.CompletedModules = analytics.ModuleProgress.Count(x => x.CompletionPercentage == 100);
             analytics.TotalModules = analytics.ModuleProgress.Count;
             analytics.OverallCompletionRate = analytics.TotalModules > 0 ? (float)(analytics.CompletedModules * 100.0 / analytics.TotalModules) : 0;
 
@@ -435,10 +434,9 @@ namespace Evbetro.Hub.Parts
                 });
             }
 
-            // Status is compared with the literal "Completed", while it was set from
-            // _viewModel?.CompletedStatus when present. Localized status text therefore leaves
-            // CompletedModules and OverallCompletionRate at 0.
-            result.CompletedModules = result.ModuleProgress.Count(x => x.Status == "Completed");
+            // Counts modules at 100 percent, the same test that sets the completed Status, so
+            // localized status text does not affect CompletedModules or OverallCompletionRate.
+            result.CompletedModules = result.ModuleProgress.Count(x => x.CompletionPercentage == 100);
             result.TotalModules = result.ModuleProgress.Count;
             result.OverallCompletionRate = result.TotalModules > 0 ? (float)(result.CompletedModules * 100.0 / result.TotalModules) : 0;
 
