@@ -148,8 +148,15 @@ namespace Evbetro.Hub.Parts
                 if (_authenticatedUser != null &&
                     (IsTrainee(_authenticatedUser) || IsAuthorizedRole(_authenticatedUser)))
                 {
-                    await LoadAnalyticsData();
-                    DrawCharts();
+                    try
+                    {
+                        await LoadAnalyticsData();
+                        DrawCharts();
+                    }
+                    catch (Exception retryEx)
+                    {
+                        LogError("OnViewLoaded Retry", retryEx);
+                    }
                 }
                 else
                 {
