@@ -391,6 +391,7 @@ public partial class AnalyticsView : UserControl
                     EngagementScore = cachedRanking.EngagementScore,
                     LargestSessionMinutes = cachedRanking.LargestSessionMinutes,
                     HasLargeSessions = cachedRanking.HasLargeSessions,
+                    MostPlayedPractical = cachedRanking.MostPlayedPractical,
                     PackageUsage = new List<PackageUsageData>(cachedRanking.PackageUsage)
                 };
 
@@ -439,7 +440,7 @@ public partial class AnalyticsView : UserControl
                     "Focused Learner" => new List<PackageUsageInsight> {
                 new PackageUsageInsight(
                     _viewModel.GetLocalizedText("PackageInsightFocusedLearningFormat", "{0} shows focused learning with primary emphasis on '{1}' ({2}%).") + " " +
-                    _viewModel.GetLocalizedText("PackageInsightOtherModulesExploredFormat", "Also explored {0} other module(s) with smaller focus areas."),
+                    string.Format(_viewModel.GetLocalizedText("PackageInsightOtherModulesExploredFormat", "Also explored {0} other module(s) with smaller focus areas."), user.PackageUsage.Count - 1),
                     user.UserName,
                     user.PackageUsage.FirstOrDefault()?.PackageTitle ?? "Unknown",
                     user.PackageUsage.FirstOrDefault()?.UsagePercentage.ToString("F1") ?? "0.0",
