@@ -30,7 +30,7 @@ public partial class Areas : UserControl
     private LoggingService? _loggingService;
     private bool _isNavigating = false;
     public static readonly StyledProperty<string> TitleProperty =
-        AvaloniaProperty.Register<Modules, string>(nameof(Title));
+        AvaloniaProperty.Register<Areas, string>(nameof(Title));
     
     public static readonly StyledProperty<IEnumerable> ItemsProperty =
         AvaloniaProperty.Register<Areas, IEnumerable>(nameof(Items));
@@ -74,7 +74,7 @@ public partial class Areas : UserControl
         // cleared in the finally block, so every exit path, including early returns, re-enables
         // taps.
         if (_isNavigating) return;
-        _loggingService.LogInformation(MethodBase.GetCurrentMethod()!.DeclaringType!.FullName!);
+        _loggingService?.LogInformation(MethodBase.GetCurrentMethod()!.DeclaringType!.FullName!);
         
         try
         {
