@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
-using Avalonia.VisualTree;
+using Avalonia.LogicalTree;
 using Evbetro.Hub.Utility;
 using Evbetro.Hub.Views;
 
@@ -19,9 +19,9 @@ namespace Evbetro.Hub.Parts
 
         private void OnCancelClicked(object sender, RoutedEventArgs e)
         {
-            // Closes only when this control is hosted directly in a popup; in any other root the
+            // Closes only when this control is hosted in a popup; in any other root the
             // click does nothing.
-            if (this.GetVisualRoot() is Popup popup)
+            if (this.FindLogicalAncestorOfType<Popup>() is Popup popup)
             {
                 popup.IsOpen = false;
             }
@@ -32,7 +32,7 @@ namespace Evbetro.Hub.Parts
             // Clears the session before swapping views, so the new main view never sees the old
             // session.
             AppState.Instance.ClearSession();
-            if ((this.GetVisualRoot() as Window)?.Content is ContentControl windowContent)
+            if (this.FindLogicalAncestorOfType<Window>()?.Content is ContentControl windowContent)
             {
                 windowContent.Content = new MainView();
             }
