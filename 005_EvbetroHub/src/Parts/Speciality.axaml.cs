@@ -95,10 +95,11 @@ public partial class Speciality : UserControl
                 // Reset clears it to an empty string.
                 if (Trade.SelectedItem != null)
                     spvm.SpecialityID = (Trade.SelectedItem as Evbetro.HubSynchronization.LiteDbModel.Trade).SpecialityID;
-                // Only a "Z-A" choice sets SortBy to "1"; picking "Title A-Z" leaves the previous
-                // value, so after a Z-A apply the order stays descending until Reset writes "0".
+                // A "Z-A" choice sets SortBy to "1"; any other chosen sort sets it to "0".
                 if (SortBy.SelectedItem != null && ((SortBy.SelectedItem as ComboBoxItem).Content).ToString().Contains("Z-A"))
                     spvm.SortBy = "1";
+                else if (SortBy.SelectedItem != null)
+                    spvm.SortBy = "0";
                 spvm.GetSpeciality();
             }
         }
