@@ -315,7 +315,7 @@ namespace Evbetro.Hub.Parts
                     
                     // Only refresh if there are actually downloads in progress
                     // Check once, and only continue refreshing if downloads are active
-                    _ = Task.Run(async () =>
+                    _ = Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
                     {
                         int refreshCount = 0;
                         // Exceptions also count as idle checks, so a check that keeps failing
