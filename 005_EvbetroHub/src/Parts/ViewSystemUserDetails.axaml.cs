@@ -20,7 +20,7 @@ namespace Evbetro.Hub.Parts
         }
 
         public static readonly StyledProperty<User?> UserProperty =
-         AvaloniaProperty.Register<ViewPracticalAccess, User?>(nameof(User));
+         AvaloniaProperty.Register<ViewSystemUserDetails, User?>(nameof(User));
 
       
         public User User
