@@ -72,7 +72,7 @@ namespace Evbetro.Hub.Services
             try
             {
                 // The check and the later insert are not atomic, so two calls arriving together
-                // can both pass this check.
+                // can both pass this check; only the one whose TryAdd succeeds goes on.
                 if (_activeDownloads.ContainsKey(downloadKey))
                 {
                     return false;
@@ -90,7 +90,11 @@ namespace Evbetro.Hub.Services
                 }
 
                 var cts = new CancellationTokenSource();
-                _activeDownloads[downloadKey] = cts;
+                if (!_activeDownloads.TryAdd(downloadKey, cts))
+                {
+                    cts.Dispose();
+                    return false;
+                }
 
                 var tempFilePath = Path.Combine(_downloadsPath, $"{fileName}.tmp");
                 var finalFilePath = Path.Combine(_downloadsPath, fileName);
@@ -179,6 +183,10 @@ namespace Evbetro.Hub.Services
                 if (!downloadSuccess)
                 {
                     CleanupDownloadFiles(downloadKey, progressFilePath);
+                    if (File.Exists(tempFilePath))
+                    {
+                        File.Delete(tempFilePath);
+                    }
                     return false;
                 }
 
@@ -267,7 +275,11 @@ namespace Evbetro.Hub.Services
                 }
 
                 var cts = new CancellationTokenSource();
-                _activeDownloads[downloadKey] = cts;
+                if (!_activeDownloads.TryAdd(downloadKey, cts))
+                {
+                    cts.Dispose();
+                    return false;
+                }
 
                 var tempFilePath = Path.Combine(_downloadsPath, $"{fileName}.tmp");
                 var finalFilePath = Path.Combine(_downloadsPath, fileName);
@@ -362,6 +374,10 @@ namespace Evbetro.Hub.Services
                 if (!downloadSuccess)
                 {
                     CleanupDownloadFiles(downloadKey, progressFilePath);
+                    if (File.Exists(tempFilePath))
+                    {
+                        File.Delete(tempFilePath);
+                    }
                     return false;
                 }
 
@@ -597,7 +613,9 @@ namespace Evbetro.Hub.Services
         {
             try
             {
+                // Cancelled before disposal, so a progress monitor still waiting on it stops.
                 _activeDownloads.TryRemove(downloadKey, out var cts);
+                cts?.Cancel();
                 cts?.Dispose();
 
                 _progressMonitorTasks.TryRemove(downloadKey, out _);
