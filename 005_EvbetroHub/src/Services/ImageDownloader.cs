@@ -103,10 +103,6 @@ namespace Evbetro.Hub.Services
                 // Images/Modules/42.jpg and blob "42.jpg" in the module container.
                 var localPath = Path.Combine(_assetsPath, "Images", "Modules", $"{moduleId}.jpg");
 
-                // Delete existing file to ensure overwrite
-                if (File.Exists(localPath))
-                    File.Delete(localPath);
-
                 var containerClient = _blobClient.GetBlobContainerClient(_moduleContainer);
                 var blobClient = containerClient.GetBlobClient($"{moduleId}.jpg");
 
@@ -116,13 +112,16 @@ namespace Evbetro.Hub.Services
                 if (!await blobClient.ExistsAsync())
                     return false;
 
-                // File.Create truncates or creates the file. If DownloadToAsync throws partway, a
-                // partial .jpg stays on disk and the method returns false.
-                using (var fileStream = File.Create(localPath))
+                // The blob is written to a temporary file first. If DownloadToAsync throws partway,
+                // the existing .jpg is left as it was and the method returns false.
+                var tempPath = localPath + ".tmp";
+                using (var fileStream = File.Create(tempPath))
                 {
                     await blobClient.DownloadToAsync(fileStream);
-                    return true;
                 }
+                File.Copy(tempPath, localPath, true);
+                File.Delete(tempPath);
+                return true;
             }
             catch (Exception)
             {
@@ -139,15 +138,15 @@ namespace Evbetro.Hub.Services
             {
                 var localPath = Path.Combine(_assetsPath, "Images", "Packages", $"{packageId}.jpg");
 
-                // Delete existing file to ensure overwrite
-                if (File.Exists(localPath))
-                    File.Delete(localPath);
-
                 var containerClient = _blobClient.GetBlobContainerClient(_packageContainer);
                 var blobClient = containerClient.GetBlobClient($"{packageId}.jpg");
 
                 if (!await blobClient.ExistsAsync())
                     return false;
+
+                // Delete existing file to ensure overwrite
+                if (File.Exists(localPath))
+                    File.Delete(localPath);
 
                 using (var fileStream = File.Create(localPath))
                 {
@@ -168,22 +167,20 @@ namespace Evbetro.Hub.Services
         {
             try
             {
-                // The Clients folder is created again here because every file in it is cleared on
-                // each call.
+                // The Clients folder is created again here if it is missing.
                 var assetsPath = Path.Combine(_assetsPath, "Images", "Clients");
 
-                // Delete ALL existing client images before downloading new one
+                // Delete this client's existing image before downloading new one
                 var localPath = Path.Combine(assetsPath, $"{clientId}.jpg");
 
-                // Delete all files in clients directory to prevent caching old images
+                // Delete this client's file in clients directory to prevent caching old images
                 try
                 {
-                    // Every file in the Clients folder is deleted, not just this client's logo, so
-                    // downloading one logo removes all logos fetched earlier. Within a batch from
-                    // DownloadClientLogosAsync, only the last successful logo remains on disk.
+                    // Only this client's logo is deleted, so logos fetched earlier in a batch from
+                    // DownloadClientLogosAsync stay on disk.
                     if (Directory.Exists(assetsPath))
                     {
-                        var existingFiles = Directory.GetFiles(assetsPath);
+                        var existingFiles = Directory.GetFiles(assetsPath, $"{clientId}.jpg");
                         if (existingFiles != null && existingFiles.Length > 0)
                         {
                             foreach (var file in existingFiles)

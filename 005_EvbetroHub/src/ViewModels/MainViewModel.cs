@@ -58,7 +58,7 @@ namespace Evbetro.Hub.ViewModels
                             "EvbetroHub", "Assets", "Images", "Clients");
                         if (Directory.Exists(clientImagesPath))
                         {
-                            string? firstImage = Directory.GetFiles(clientImagesPath, "*.jpg").FirstOrDefault();
+                            string? firstImage = Directory.GetFiles(clientImagesPath, "*.jpg").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
                             if (firstImage != null && File.Exists(firstImage))
                             {
                                 _clientLogoBitmap = new Bitmap(firstImage);
