@@ -4,6 +4,7 @@ using Evbetro.Hub.Utility;
 using Evbetro.HubSynchronization.LiteDbModel;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.Loader;
 using Module = Evbetro.HubSynchronization.LiteDbModel.Module;
 
 namespace Evbetro.Hub.Services
@@ -313,18 +314,30 @@ namespace Evbetro.Hub.Services
             {
                 // Loads the file as a managed assembly; native executables throw and yield null,
                 // so only the GUID step is skipped.
-                var assembly = Assembly.LoadFile(exeFilePath);
-                var guidAttribute = assembly.GetCustomAttribute<System.Runtime.InteropServices.GuidAttribute>();
-                var titleAttribute = assembly.GetCustomAttribute<AssemblyTitleAttribute>();
-                var descriptionAttribute = assembly.GetCustomAttribute<AssemblyDescriptionAttribute>();
-
-                // Every attribute is optional, so each field may be null independently.
-                return new AssemblyInfo
+                var loadContext = new AssemblyLoadContext(null, isCollectible: true);
+                try
                 {
-                    Guid = guidAttribute?.Value,
-                    Title = titleAttribute?.Title,
-                    Description = descriptionAttribute?.Description
-                };
+                    Assembly assembly;
+                    using (var stream = File.OpenRead(exeFilePath))
+                    {
+                        assembly = loadContext.LoadFromStream(stream);
+                    }
+                    var guidAttribute = assembly.GetCustomAttribute<System.Runtime.InteropServices.GuidAttribute>();
+                    var titleAttribute = assembly.GetCustomAttribute<AssemblyTitleAttribute>();
+                    var descriptionAttribute = assembly.GetCustomAttribute<AssemblyDescriptionAttribute>();
+
+                    // Every attribute is optional, so each field may be null independently.
+                    return new AssemblyInfo
+                    {
+                        Guid = guidAttribute?.Value,
+                        Title = titleAttribute?.Title,
+                        Description = descriptionAttribute?.Description
+                    };
+                }
+                finally
+                {
+                    loadContext.Unload();
+                }
             }
             catch (Exception)
             {
