@@ -33,7 +33,7 @@ namespace Evbetro.Hub.Services
             
             if (_popupControl == null)
             {
-                _popupControl = new PopupControl();
+                _popupControl = new PopupControl { DataContext = _viewModel };
             }
 
             // Set popup content and title
@@ -43,7 +43,8 @@ namespace Evbetro.Hub.Services
             // Add popup to main window
             if (_mainWindow.FindControl<Panel>("PopupHost") is Panel host)
             { 
-                host.Children.Add(_popupControl); 
+                if (!host.Children.Contains(_popupControl))
+                    host.Children.Add(_popupControl); 
             }
         }
 
