@@ -202,7 +202,7 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
             }
             catch (Exception)
             {
-                return new Dictionary<Guid, DateTimeOffset?>();
+                throw;
             }
         }
 
@@ -235,7 +235,7 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
             }
             catch (Exception)
             {
-                return new List<PackagePracticals>();
+                throw;
             }
         }
 
