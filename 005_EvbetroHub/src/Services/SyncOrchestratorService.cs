@@ -540,14 +540,18 @@ public class SyncOrchestratorService
             // Get pending migration tables from migration markers
             _sharedLiteDbService.Execute(db =>
             {
-                // Every marker whose id starts with the pending prefix is selected, including ones
-                // already upserted as "synced" below, since that upsert keeps the id.
+                // Every marker whose id starts with the pending prefix is selected. Ones already
+                // upserted as "synced" below keep the id, so they are skipped by status.
                 var markers = db.GetCollection("_MigrationMarkers")
                     .Find(Query.StartsWith("_id", MigrationConstants.PendingSyncMarkerPrefix))
                     .ToList();
                 
                 foreach (var marker in markers)
                 {
+                    if (marker.TryGetValue("status", out var status) && status.IsString && status.AsString == "synced")
+                    {
+                        continue;
+                    }
                     if (marker.TryGetValue("table_name", out var tableName))
                     {
                         // The ! only silences the compiler. A non-string table_name makes AsString
