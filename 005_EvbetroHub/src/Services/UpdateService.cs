@@ -191,7 +191,7 @@ namespace Evbetro.Hub.Services
                 // Check if file already exists and verify integrity
                 if (File.Exists(downloadPath))
                 {
-                    if (await VerifyFileIntegrityAsync(downloadPath, manifest.ChecksumSha256))
+                    if (!string.IsNullOrEmpty(manifest.ChecksumSha256) && await VerifyFileIntegrityAsync(downloadPath, manifest.ChecksumSha256))
                     {
                         SetUpdateStatus(UpdateStatus.DownloadCompleted, "Update already downloaded and verified");
                         return true;
@@ -279,8 +279,8 @@ namespace Evbetro.Hub.Services
                 
                 var startInfo = new ProcessStartInfo
                 {
-                    FileName = installerPath,
-                    Arguments = "/S", // Silent install
+                    FileName = "msiexec",
+                    Arguments = $"/i \"{installerPath}\" /qn /norestart", // Silent install, no reboot
                     UseShellExecute = true,
                     Verb = "runas" // Run as administrator
                 };
