@@ -33,7 +33,7 @@ namespace Evbetro.Hub.Services
         {
             try
             {
-                // Invalidate any existing sessions for this user on this machine BEFORE creating new session
+                // Invalidate any existing sessions on this machine BEFORE creating new session
                 await InvalidateExistingSessionsAsync(user.UserId, machineMacId);
 
                 // Serialize user data to cache for offline access
@@ -194,7 +194,7 @@ namespace Evbetro.Hub.Services
         }
 
         /// <summary>
-        /// Invalidates all existing sessions for a user on a specific machine
+        /// Invalidates all existing sessions on a specific machine
         /// CRITICAL: This enforces "only one active session per machine" rule
         /// </summary>
         private async Task InvalidateExistingSessionsAsync(string userId, string machineMacId)
@@ -204,7 +204,7 @@ namespace Evbetro.Hub.Services
                 var invalidatedSessions = _liteDbService.Execute(db =>
                 {
                     var collection = db.GetCollection<UserSession>("user_sessions");
-                    var sessions = collection.Find(s => s.UserId == userId && s.MachineMacId == machineMacId && s.IsActive && s.LogoutTime == null).ToList();
+                    var sessions = collection.Find(s => s.MachineMacId == machineMacId && s.IsActive && s.LogoutTime == null).ToList();
                     
                     foreach (var session in sessions)
                     {
