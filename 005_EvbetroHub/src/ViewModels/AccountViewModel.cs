@@ -68,6 +68,10 @@ namespace Evbetro.Hub.ViewModels
             _pin = AppState.Instance.CurrentUser?.Pin ?? "";
             _userName = AppState.Instance.CurrentUser?.UserName ?? "";
         }
-        public event PropertyChangedEventHandler PropertyChanged;
+        public new event PropertyChangedEventHandler PropertyChanged
+        {
+            add => base.PropertyChanged += value;
+            remove => base.PropertyChanged -= value;
+        }
     }
 }
