@@ -37,15 +37,16 @@ namespace Evbetro.Hub.ViewModels
         public ObservableCollection<PackageViewModel> Packages { get; set; }
 
         /// <summary>
-        /// This event is separate from the one ReactiveObject raises. SelectedPackage notifies only
-        /// through it, while RaiseAndSetIfChanged properties notify only through the ReactiveUI
-        /// path.
+        /// This event is separate from the one ReactiveObject raises. SelectedPackage notifies
+        /// through it and through the ReactiveUI path, while RaiseAndSetIfChanged properties notify
+        /// only through the ReactiveUI path.
         /// </summary>
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            this.RaisePropertyChanged(propertyName);
         }
         public bool IsPopupOpen { get; set; }
 
