@@ -66,7 +66,7 @@ namespace Evbetro.Hub.ViewModels
             get { return areaList; }
             set 
             { 
-                areaList = value;
+                this.RaiseAndSetIfChanged(ref areaList, value);
             }
         }
 
@@ -218,16 +218,16 @@ namespace Evbetro.Hub.ViewModels
                 this.areaRepository = App.ServiceProvider.GetRequiredService<AreaRepository>();
                 var areaList1 = this.areaRepository.GetAllAreas().ToList();
                 
-                // Clear existing list instead of setting to null
+                // Create the list, or replace the existing one with a fresh list
                 if (AreaList == null)
                 {
                     AreaList = new List<Area>();
                 }
                 else
                 {
-                    // The existing list instance is reused, but List<T> raises no change events,
-                    // so bindings are not told that it was refilled.
-                    AreaList.Clear();
+                    // A new list instance is assigned, so bindings are told that the areas changed.
+                    AreaList = new List<Area>(areaList1);
+                    return;
                 }
                 
                 // Add all areas to the list
