@@ -347,7 +347,9 @@ namespace Evbetro.Hub.ViewModels
             this.WhenAnyValue(x => x.ModulePath)
                 .Where(path => !string.IsNullOrEmpty(path) && Directory.Exists(path))
                 .Throttle(TimeSpan.FromMilliseconds(1500)) // Wait 1.5 seconds after path changes to give user time to finish typing
-                .Subscribe(async path => await DetectModulesInPath(path));
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .SelectMany(path => Observable.FromAsync(() => DetectModulesInPath(path)))
+                .Subscribe(_ => { }, ex => _loggingService?.LogError($"[OnboardWizardViewModel] Error in module auto-detection: {ex.Message}", ex));
         }
 
         /// <summary>
