@@ -65,14 +65,15 @@ namespace Evbetro.Hub.ViewModels
 
         }
         /// <summary>
-        /// This event sits beside ReactiveObject's own change notification, so bindings that use
-        /// the ReactiveObject event do not see IsPracticalVisible changes.
+        /// This event sits beside ReactiveObject's own change notification; OnPropertyChanged
+        /// raises both, so bindings on either event see IsPracticalVisible changes.
         /// </summary>
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            this.RaisePropertyChanged(propertyName);
         }
 
         public string Id { get; set; }
