@@ -430,8 +430,9 @@ namespace Evbetro.Hub.ViewModels
                     process.Start();
 
                     // Read output before WaitForExit to prevent deadlocks
+                    var stderrTask = process.StandardError.ReadToEndAsync();
                     stdout = process.StandardOutput.ReadToEnd();
-                    stderr = process.StandardError.ReadToEnd();
+                    stderr = stderrTask.Result;
 
                     process.WaitForExit();
                     exitCode = process.ExitCode;
