@@ -45,8 +45,8 @@ namespace Evbetro.Hub.ViewModels
         // Popup properties
         private bool _isPopupOpen;
         /// <summary>
-        /// The popup and loading-overlay properties raise through this class's own PropertyChanged
-        /// event below, while the package and topic properties use RaiseAndSetIfChanged.
+        /// The popup and loading-overlay properties raise through OnPropertyChanged below, while
+        /// the package and topic properties use RaiseAndSetIfChanged.
         /// </summary>
         public bool IsPopupOpen
         {
@@ -429,6 +429,7 @@ namespace Evbetro.Hub.ViewModels
         
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
+            this.RaisePropertyChanged(propertyName);
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
