@@ -27,8 +27,8 @@ namespace Evbetro.Hub.ViewModels
         private string _actionButtonText = "Download Update";
         private bool _isActionEnabled = true;
         /// <summary>
-        /// Only UpdateAvailable and DownloadCompleted give the action button work; any other status
-        /// is just logged.
+        /// Only UpdateAvailable, Error, Cancelled and DownloadCompleted give the action button work;
+        /// any other status is just logged.
         /// </summary>
         private UpdateStatus _currentStatus = UpdateStatus.UpdateAvailable;
 
@@ -128,6 +128,8 @@ namespace Evbetro.Hub.ViewModels
                 switch (_currentStatus)
                 {
                     case UpdateStatus.UpdateAvailable:
+                    case UpdateStatus.Error:
+                    case UpdateStatus.Cancelled:
                         await DownloadUpdateAsync();
                         break;
 
