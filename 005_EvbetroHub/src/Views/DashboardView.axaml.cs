@@ -673,7 +673,7 @@ public partial class DashboardView : UserControl
         }
         catch (Exception ex)
         {
-            throw ex;
+            LogAnalyticsError("Report Export Failed", ex);
         }
     }
 
@@ -719,6 +719,7 @@ public partial class DashboardView : UserControl
             // Track sync start time for time-based progress simulation
             var syncStartTime = DateTime.Now;
             var syncCompleted = false;
+            var syncSucceeded = false;
 
             // Start sync operation with proper task management
             var syncTask = Task.Run(async () =>
@@ -728,6 +729,7 @@ public partial class DashboardView : UserControl
                     // Give UI a moment to show the loading overlay
                     await Task.Delay(100, cts.Token);
                     await worker.SyncData();
+                    syncSucceeded = true;
                 }
                 finally
                 {
@@ -792,8 +794,8 @@ public partial class DashboardView : UserControl
                     await Task.Delay(1000, cts.Token); // Check every second
                 }
 
-                // Ensure we reach 100% when sync actually completes
-                if (syncCompleted)
+                // Ensure we reach 100% when sync actually succeeds
+                if (syncSucceeded)
                 {
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
