@@ -84,8 +84,7 @@ namespace Evbetro.Hub.Views
 
 
                 // A null clickedButton or any other text falls to null and clears the content;
-                // "Login" ends up null too when HandleLoginLogoutClick logs out, replacing the
-                // HomeView it just set.
+                // "Login" shows the HomeView when HandleLoginLogoutClick logs out.
                 BoxContents.Content = clickedButton switch
                 {
                     "Home" => AppState.Instance.CurrentUser != null ? new DashboardView() : new LoginView(BoxContents),
@@ -93,6 +92,8 @@ namespace Evbetro.Hub.Views
                     "Login" => HandleLoginLogoutClick(),
                     _ => null,
                 };
+
+                clickedButton = ((MainViewModel)DataContext).OptSelected;
 
                 // Change theme and style for Active Option Button
 				StaticResourceTools.ChangeTheme(this, OptHome, (clickedButton == "Home") ? "MenuItemActive" : "MenuItem");
@@ -117,10 +118,8 @@ namespace Evbetro.Hub.Views
                 StaticResourceTools.ChangeTheme(this, Optabout, "MenuItem");
                 StaticResourceTools.ChangeTheme(this, OptLogin, "MenuItem");
 
-                // Returning null makes the caller's assignment overwrite the HomeView set above
-                // with empty content; the menu themes set here are also overwritten by the caller
-                // to mark Login active.
-                return null;
+                // The caller assigns the returned HomeView and themes the menu from OptSelected.
+                return new HomeView();
 
 
 			}
