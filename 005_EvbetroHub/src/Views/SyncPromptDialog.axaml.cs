@@ -316,6 +316,7 @@ public partial class SyncPromptDialog : Window
 
             // Track sync progress
             bool syncCompleted = false;
+            bool syncSucceeded = false;
             DateTime syncStartTime = DateTime.Now;
 
             // Create the sync task
@@ -328,6 +329,7 @@ public partial class SyncPromptDialog : Window
 
                     // Perform the actual sync
                     await worker.SyncData();
+                    syncSucceeded = true;
                 }
                 finally
                 {
@@ -394,8 +396,8 @@ public partial class SyncPromptDialog : Window
                     }
                 }
 
-                // Ensure we show 100% if sync completed
-                if (syncCompleted)
+                // Ensure we show 100% if sync succeeded
+                if (syncSucceeded)
                 {
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
