@@ -6,7 +6,7 @@ namespace Evbetro.Core.Adapters;
 /// <summary>
 /// A concrete implementation of IDatabaseRelational interface to store data onto SQLite - an open source relational database. https://sqlite.org/
 /// </summary>
-public class SQLiteAdapter : IDatabaseRelational
+public class SQLiteAdapter : IDatabaseRelational, IDisposable
 {
     // Property to store the instance of SQLite Database
     private readonly SQLiteConnection _db;
@@ -17,8 +17,7 @@ public class SQLiteAdapter : IDatabaseRelational
     /// <param name="dbPath">Full Path of the database file name</param>
 	public SQLiteAdapter(string dbPath)
     { 
-        // The connection stays open for the life of the object and is closed only by the
-        // finalizer.
+        // The connection stays open until Dispose, or otherwise until the finalizer.
         _db = new SQLiteConnection(dbPath);
     }
 
@@ -131,6 +130,15 @@ public class SQLiteAdapter : IDatabaseRelational
     {
         // Runs on the finalizer thread at a time the garbage collector chooses.
         _db.Close();
+    }
+
+    /// <summary>
+    /// Closes the database connection at once.
+    /// </summary>
+    public void Dispose()
+    {
+        _db.Close();
+        GC.SuppressFinalize(this);
     }
 
 }
