@@ -7,6 +7,6 @@ namespace Evbetro.HubSynchronization.WorkerService.Utility
     /// </summary>
     public static class AppDatabase
     {
-        public static DatabaseService Instance { get; } = new DatabaseService(@"D:/Projects/Evbetro.Hub.Desktop/Evbetro.Hub.Desktop/bin/Debug/net8.0/Data/Evbetro.db");
+        public static DatabaseService Instance { get; } = new DatabaseService(Path.Combine(AppContext.BaseDirectory, "Data", "Evbetro.db"));
     }
 }
