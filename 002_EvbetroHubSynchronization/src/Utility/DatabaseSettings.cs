@@ -24,7 +24,7 @@ namespace Evbetro.HubSynchronization.Utility
     public class LiteDbSettings
     {
         /// <summary>
-        /// Used by LiteDbContext, which opens this file and ignores Password.
+        /// Used by LiteDbContext, which opens this file with Password.
         /// </summary>
         public string DatabasePath { get; set; }
         public string Password { get; set; }

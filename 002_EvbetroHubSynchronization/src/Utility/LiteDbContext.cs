@@ -7,11 +7,15 @@ namespace Evbetro.HubSynchronization.Utility
         public LiteDatabase Database { get; }
 
         /// <summary>
-        /// Opens the file without a password, so Password from the settings is never applied here.
+        /// Opens the file with the Password from the settings.
         /// </summary>
         public LiteDbContext(LiteDbSettings settings)
         {
-            Database = new LiteDatabase(settings.DatabasePath);
+            Database = new LiteDatabase(new ConnectionString
+            {
+                Filename = settings.DatabasePath,
+                Password = settings.Password
+            });
         }
     }
 }
