@@ -20,7 +20,7 @@ namespace Evbetro.Hub.Parts
         }
 
         private static readonly StyledProperty<User> UserProperty =
-    AvaloniaProperty.Register<ViewPracticalAccess, User>(nameof(User), null, defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+    AvaloniaProperty.Register<AddUser, User>(nameof(User), null, defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
 
         public User User
         {
@@ -30,7 +30,7 @@ namespace Evbetro.Hub.Parts
 
         // Dynamic Title property
         private static readonly StyledProperty<string> TitleProperty =
-            AvaloniaProperty.Register<ViewPracticalAccess, string>(nameof(Title), null, defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+            AvaloniaProperty.Register<AddUser, string>(nameof(Title), null, defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
 
         /// <summary>
         /// Defaults to null, which leaves the header label blank until a value is set.
