@@ -15,7 +15,7 @@ public partial class Packages : UserControl
     /// The heading binds to this through $parent, so it works whatever DataContext the host sets.
     /// </summary>
     public static readonly StyledProperty<string> TitleProperty =
-       AvaloniaProperty.Register<Modules, string>(nameof(Title));
+       AvaloniaProperty.Register<Packages, string>(nameof(Title));
 
     public string Title
     {
@@ -28,7 +28,7 @@ public partial class Packages : UserControl
     /// from each element; a null list shows an empty grid.
     /// </summary>
     public static readonly StyledProperty<System.Collections.IEnumerable> ItemsProperty =
-       AvaloniaProperty.Register<Areas, System.Collections.IEnumerable>(nameof(Items));
+       AvaloniaProperty.Register<Packages, System.Collections.IEnumerable>(nameof(Items));
 
     public System.Collections.IEnumerable Items
     {
