@@ -73,18 +73,14 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
 
 
         /// <summary>
-        /// forceDownload is not read; the old file is always deleted first, so a missing blob or
-        /// failed download leaves no local image.
+        /// forceDownload is not read; the old file is deleted once the blob is found, so a missing
+        /// blob leaves the local image as it was.
         /// </summary>
         private static async Task<bool> DownloadModuleImage(string moduleId, bool forceDownload = false)
         {
             try
             {
                 string localPath = Path.Combine(_assetsPath, "Images", "Modules", $"{moduleId}.jpg");
-                if (File.Exists(localPath))
-                {
-                    File.Delete(localPath);
-                }
                 var containerClient = _blobClient.GetBlobContainerClient(_moduleContainer);
                 var blobClient = containerClient.GetBlobClient($"{moduleId}.jpg");
 
@@ -93,6 +89,10 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
                 if (!await blobClient.ExistsAsync())
                 {
                     return false;
+                }
+                if (File.Exists(localPath))
+                {
+                    File.Delete(localPath);
                 }
                 // File.Create truncates; if the download throws, a partial file can remain while
                 // false is returned.
@@ -113,16 +113,16 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
             try
             {
                 string localPath = Path.Combine(_assetsPath, "Images", "Packages", $"{packageId}.jpg");
-                if (File.Exists(localPath))
-                {
-                    File.Delete(localPath);
-                }
                 var containerClient = _blobClient.GetBlobContainerClient(_packageContainer);
                 var blobClient = containerClient.GetBlobClient($"{packageId}.jpg");
 
                 if (!await blobClient.ExistsAsync())
                 {
                     return false;
+                }
+                if (File.Exists(localPath))
+                {
+                    File.Delete(localPath);
                 }
 
                 using (var fileStream = File.Create(localPath))
@@ -138,8 +138,7 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
         }
 
         /// <summary>
-        /// Deletes every file in the clients folder first, so only the most recently requested
-        /// client's logo is kept locally.
+        /// Deletes this client's logo first, so logos of other clients are kept locally.
         /// </summary>
         private static async Task<bool> DownloadClientLogo(string clientId, bool forceDownload = false)
         {
@@ -151,7 +150,7 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
                 {
                     if (Directory.Exists(clientDir))
                     {
-                        var existingFiles = Directory.GetFiles(clientDir);
+                        var existingFiles = Directory.GetFiles(clientDir, $"{clientId}.jpg");
 
                         if (existingFiles != null && existingFiles.Length > 0)
                         {
