@@ -217,6 +217,28 @@ public sealed class DataSynchronizerServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Push_FinishedPracticalLogGivesTheCloudLogItsEndTimeAndDuration()
+    {
+        Guid logId = Guid.NewGuid(), userId = Guid.NewGuid(), practicalId = Guid.NewGuid(), moduleId = Guid.NewGuid();
+        var start = new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc);
+        new Table<PracticalLog>(_cloud).Insert(new PracticalLog
+        {
+            LogID = logId, ClientID = _clientId, LoggedInUser = userId, PracticalID = practicalId, ModuleID = moduleId, StartTime = start, CreatedOn = start
+        }).Execute();
+        var log = AddPending("PracticalActivityLog", logId.ToString(), new PracticalActivityLog
+        {
+            LogId = logId, ClientID = _clientId.ToString(), LoggedInUser = userId.ToString(), PracticalID = practicalId.ToString(),
+            ModuleID = moduleId.ToString(), StartTime = start, EndTime = start.AddMinutes(30), CreatedOn = start
+        }, "PracticalActivityLogs");
+
+        await Sync();
+
+        var cloud = new Table<PracticalLog>(_cloud).Where(p => p.LogID == logId).FirstOrDefault().Execute();
+        Assert.Equal((start.AddMinutes(30), TimeSpan.FromMinutes(30).Ticks), (cloud.EndTime?.ToUniversalTime(), cloud.Duration));
+        Assert.Equal("S", LocalStatus(log.SyncActivityLogID));
+    }
+
+    [Fact]
     public async Task Pull_UserChangePatchesTheExistingLocalUserInPlace()
     {
         var userId = Guid.NewGuid();
