@@ -103,6 +103,19 @@ public class LoginTests
         Assert.False(HubSeed.Local(db => db.GetCollection<UserSession>("user_sessions").FindById(session.Id).IsActive));
     }
 
+    [AvaloniaFact]
+    public async Task A_login_ends_another_users_session_on_the_same_machine()
+    {
+        await HubTestApp.StartAsync();
+        var sessions = App.ServiceProvider.GetRequiredService<IUserSessionService>();
+        var mac = AppState.GetMacAddress().First();
+        var first = await sessions.CreateSessionAsync(NewUser(TraineeId, "trainee", "x", true), new List<string>(), mac, "");
+        var second = await sessions.CreateSessionAsync(NewUser(Guid.NewGuid().ToString(), "nurse", "x", true), new List<string>(), mac, "");
+
+        Assert.False(HubSeed.Local(db => db.GetCollection<UserSession>("user_sessions").FindById(first.Id).IsActive));
+        HubSeed.Local(db => db.GetCollection<UserSession>("user_sessions").UpdateMany(s => new UserSession { IsActive = false }, s => s.Id == second.Id));
+    }
+
     [AvaloniaTheory]
     [InlineData("password", "Invalid password!")]
     [InlineData("inactive", "User account is not active.")]
