@@ -15,6 +15,7 @@ using Evbetro.Hub.Parts;
 using Evbetro.Hub.Services;
 using Evbetro.Hub.Utility;
 using Evbetro.Hub.ViewModels;
+using Evbetro.Hub.Views;
 using Evbetro.HubSynchronization.LiteDbModel;
 using Evbetro.HubSynchronization.ScyllaDbModel;
 using Microsoft.Extensions.DependencyInjection;
@@ -159,6 +160,34 @@ public class LoginTests
         }
         finally
         {
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task After_declining_the_terms_Login_signs_out_and_shows_the_home_view()
+    {
+        await HubTestApp.StartAsync();
+        var trainee = NewUser(TraineeId, "trainee", "Trainee@123", false);
+        SetLocal(true, trainee);
+        AppState.Instance.CurrentUser = trainee;
+        var host = new ContentControl { Content = new TermsConditionsApproval(trainee) };
+        var window = new Window { Content = host };
+        window.Show();
+        try
+        {
+            var decline = ((Control)host.Content).GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == "Decline");
+            decline.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var main = Assert.IsType<MainView>(host.Content);
+
+            UiSteps.Press(main.FindControl<TextBlock>("OptLogin")!);
+
+            Assert.Null(AppState.Instance.CurrentUser);
+            Assert.IsType<HomeView>(main.FindControl<ContentControl>("BoxContents")!.Content);
+        }
+        finally
+        {
+            AppState.Instance.CurrentUser = null;
             window.Close();
         }
     }
