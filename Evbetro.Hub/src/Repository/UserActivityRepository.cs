@@ -57,8 +57,8 @@ namespace Evbetro.Hub.Repository
             });
             // The sync entry is queued even if no stored log matched, and a missing or non-Guid
             // ClientId or UserId on the current user throws here.
-            var _repo = App.ServiceProvider.GetRequiredService<SyncActivityLogRepository>();
-            var Prator = new SyncActivityLog()
+            var syncActivityLogRepository = App.ServiceProvider.GetRequiredService<SyncActivityLogRepository>();
+            var syncEntry = new SyncActivityLog()
             {
 
 
@@ -71,7 +71,7 @@ namespace Evbetro.Hub.Repository
                 Status = "P",
                 CreatedOn = DateTime.Now,
             };
-            _repo.InsertSyncActivityLog(Prator);
+            syncActivityLogRepository.InsertSyncActivityLog(syncEntry);
         }
         /// <summary>
         /// The session row is written first, so if building the sync entry fails, the row stays
@@ -80,8 +80,8 @@ namespace Evbetro.Hub.Repository
         public void InsertSessionData(VRAnalytics vRAnalytics)
         {
             Execute(db => db.GetCollection<VRAnalytics>("VRAnalytics").Insert(vRAnalytics));
-            var _repo = App.ServiceProvider.GetRequiredService<SyncActivityLogRepository>();
-            var Prator = new SyncActivityLog()
+            var syncActivityLogRepository = App.ServiceProvider.GetRequiredService<SyncActivityLogRepository>();
+            var syncEntry = new SyncActivityLog()
             {
 
 
@@ -94,7 +94,7 @@ namespace Evbetro.Hub.Repository
                 Status = "P",
                 CreatedOn = DateTime.Now,
             };
-            _repo.InsertSyncActivityLog(Prator);
+            syncActivityLogRepository.InsertSyncActivityLog(syncEntry);
         }
 
         public void AddUserActivityLog(UserActivityLog userActivityLog)
@@ -107,8 +107,8 @@ namespace Evbetro.Hub.Repository
             {
                 Execute(db => db.GetCollection<UserActivityLog>("UserActivityLog").Insert(userActivityLog));
 
-                var _repo = App.ServiceProvider.GetRequiredService<SyncActivityLogRepository>();
-                var Prator = new SyncActivityLog()
+                var syncActivityLogRepository = App.ServiceProvider.GetRequiredService<SyncActivityLogRepository>();
+                var syncEntry = new SyncActivityLog()
                 {
 
 
@@ -121,7 +121,7 @@ namespace Evbetro.Hub.Repository
                     Status = "P",
                     CreatedOn = DateTime.Now,
                 };
-                _repo.InsertSyncActivityLog(Prator);
+                syncActivityLogRepository.InsertSyncActivityLog(syncEntry);
             }
             catch (Exception ex)
             {
@@ -155,7 +155,7 @@ namespace Evbetro.Hub.Repository
         /// modules and practicals by id, and all packages. A trainee gets only the sessions
         /// recorded under their own PIN.
         /// </summary>
-        public (List<VRAnalytics>, Dictionary<string, User>, Dictionary<string, Module>, Dictionary<string, Practical>, List<Package>) fetchAllActivityDatas(
+        public (List<VRAnalytics>, Dictionary<string, User>, Dictionary<string, Module>, Dictionary<string, Practical>, List<Package>) FetchAllActivityData(
             UserRepository? userRepository, ModuleRepository? moduleRepository, PracticalRepository? practicalRepository,
             PackageRepository? packageRepository, bool isTraineeMode, User authenticatedUser)
         {

@@ -446,13 +446,13 @@ public class SyncOrchestratorService
             await Task.Run(() =>
             {
                 // Clear module images directory
-                var healthGameDirectory = Path.Combine(
+                var imagesDirectory = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "EvbetroHub", "Assets", "Images");
 
                 // Only files are deleted. The folder tree under Modules and Packages stays in
                 // place.
-                var modulesDirectory = Path.Combine(healthGameDirectory, "Modules");
+                var modulesDirectory = Path.Combine(imagesDirectory, "Modules");
                 if (Directory.Exists(modulesDirectory))
                 {
                     var files = Directory.GetFiles(modulesDirectory, "*.*", SearchOption.AllDirectories);
@@ -470,7 +470,7 @@ public class SyncOrchestratorService
                 }
 
                 // Clear package images directory
-                var packagesDirectory = Path.Combine(healthGameDirectory, "Packages");
+                var packagesDirectory = Path.Combine(imagesDirectory, "Packages");
                 if (Directory.Exists(packagesDirectory))
                 {
                     var files = Directory.GetFiles(packagesDirectory, "*.*", SearchOption.AllDirectories);

@@ -17,7 +17,7 @@ namespace Evbetro.Hub.Services
         public UserRepository(SharedLiteDbService sharedDbService) : base(sharedDbService)
         {
         }
-        public User GetUserByEmail(string email)
+        public User GetUserByEmail(string userName)
         {
             try
             {
@@ -25,7 +25,7 @@ namespace Evbetro.Hub.Services
                 {
                     var users = db.GetCollection<User>("User");
                     // If multiple users have the same email, FindOne might return any. Ideally they are unique.
-                    return users.FindOne(u => u.UserName == email);
+                    return users.FindOne(u => u.UserName == userName);
                 });
             }
             catch (Exception)
@@ -159,7 +159,7 @@ namespace Evbetro.Hub.Services
         /// Updates terms and conditions acceptance in both LiteDB and ScyllaDB
         /// CRITICAL: Requires internet connectivity
         /// </summary>
-        public async Task<bool> AcceptTermsandConditionWithScyllaAsync(string email, bool accept)
+        public async Task<bool> AcceptTermsandConditionWithScyllaAsync(string userName, bool accept)
         {
             // CRITICAL: Check internet connectivity first
             if (!await InternetChecker.IsInternetAvailableAsync())
@@ -173,7 +173,7 @@ namespace Evbetro.Hub.Services
                 var user = Execute(db =>
                 {
                     var users = db.GetCollection<User>("User");
-                    var userToUpdate = users.FindOne(u => u.UserName == email);
+                    var userToUpdate = users.FindOne(u => u.UserName == userName);
                     if (userToUpdate != null)
                     {
                         userToUpdate.IsTermsAccepted = accept;
@@ -206,7 +206,7 @@ namespace Evbetro.Hub.Services
         /// Updates user guide acceptance in both LiteDB and ScyllaDB
         /// CRITICAL: Requires internet connectivity
         /// </summary>
-        public async Task<bool> AcceptUserGuideWithScyllaAsync(string email, bool accept)
+        public async Task<bool> AcceptUserGuideWithScyllaAsync(string userName, bool accept)
         {
             // CRITICAL: Check internet connectivity first
             if (!await InternetChecker.IsInternetAvailableAsync())
@@ -220,7 +220,7 @@ namespace Evbetro.Hub.Services
                 var user = Execute(db =>
                 {
                     var users = db.GetCollection<User>("User");
-                    var userToUpdate = users.FindOne(u => u.UserName == email);
+                    var userToUpdate = users.FindOne(u => u.UserName == userName);
                     if (userToUpdate != null)
                     {
                         userToUpdate.IsUserGuide = accept;

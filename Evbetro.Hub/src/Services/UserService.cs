@@ -37,7 +37,7 @@ namespace Evbetro.Hub.Services
                 throw new UserNotFoundException("User not found!");
             }
             return _userRepository.AcceptTermsandCondition(email,accept);
-        }   public User? AcceptUserGuid(string email,bool accept)
+        }   public User? AcceptUserGuide(string email,bool accept)
         {
             var user = _userRepository.GetUserByEmail(email);
             if (user == null)

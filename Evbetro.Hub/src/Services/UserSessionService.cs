@@ -127,13 +127,13 @@ namespace Evbetro.Hub.Services
                         expiredSession.Logout();
                         collection.Update(expiredSession);
                     }
-                    var tempsession= collection
+                    var activeSession= collection
                         .Find(s => s.MachineMacId == machineMacId && s.IsActive && s.LogoutTime == null).OrderByDescending(s => s.LoginTime).FirstOrDefault();
-                    if (tempsession is not null)
+                    if (activeSession is not null)
                     {
-                        tempsession.UpdateActivity(); collection.Update(tempsession);
+                        activeSession.UpdateActivity(); collection.Update(activeSession);
                     }
-                    return tempsession;
+                    return activeSession;
                 });
 
                 if (session != null && session.IsExpired())

@@ -82,18 +82,18 @@ public class ScyllaAuthService
         return _session;
     }
 
-    public async Task<AuthValidationResult> ValidateUserAsync(string userId, string password)
+    public async Task<AuthValidationResult> ValidateUserAsync(string userName, string password)
     {
         try
         {
             // Hash the entered password using SHA3-256
-            var hashedpassword = SecurityService.HashSHA3_256(password);
+            var hashedPassword = SecurityService.HashSHA3_256(password);
 
             // Get all users and filter in memory to avoid ALLOW FILTERING
             var user = _session.GetTable<Users>()
                 .Execute()
                 .ToList()
-                .Where(u => u.UserName == userId && u.Password == hashedpassword)
+                .Where(u => u.UserName == userName && u.Password == hashedPassword)
                 .FirstOrDefault();
 
             if (user == null)
@@ -176,9 +176,9 @@ public class ScyllaAuthService
     /// Legacy method for backward compatibility. Returns null on validation failure.
     /// </summary>
     [Obsolete("Use ValidateUserAsync(string, string) that returns AuthValidationResult instead")]
-    public async Task<User> ValidateUserLegacyAsync(string userId, string password)
+    public async Task<User> ValidateUserLegacyAsync(string userName, string password)
     {
-        var result = await ValidateUserAsync(userId, password);
+        var result = await ValidateUserAsync(userName, password);
         return result.IsSuccess ? result.User : null;
     }
 }

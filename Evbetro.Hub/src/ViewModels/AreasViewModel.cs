@@ -64,11 +64,11 @@ namespace Evbetro.Hub.ViewModels
             _loggingService.LogInformation(MethodBase.GetCurrentMethod().DeclaringType.FullName!);
             try
             {
-                IEnumerable<Area> getAreas = App.ServiceProvider.GetRequiredService<AreaRepository>().GetAllAreas();
+                IEnumerable<Area> areas = App.ServiceProvider.GetRequiredService<AreaRepository>().GetAllAreas();
                 // Assigning Areas raises PropertyChanged before the items are added. Later
                 // additions are reported only through the collection's own events.
                 Areas = new ObservableCollection<IconItem>();
-                foreach (var item in getAreas)
+                foreach (var item in areas)
                 {
                     Areas.Add(new IconItem(item.Title, item.IconName, item.AreaID));
                 }

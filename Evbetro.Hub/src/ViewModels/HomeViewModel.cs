@@ -216,7 +216,7 @@ namespace Evbetro.Hub.ViewModels
             try
             {   // Areas
                 this.areaRepository = App.ServiceProvider.GetRequiredService<AreaRepository>();
-                var areaList1 = this.areaRepository.GetAllAreas().ToList();
+                var areas = this.areaRepository.GetAllAreas().ToList();
                 
                 // Create the list, or replace the existing one with a fresh list
                 if (AreaList == null)
@@ -226,12 +226,12 @@ namespace Evbetro.Hub.ViewModels
                 else
                 {
                     // A new list instance is assigned, so bindings are told that the areas changed.
-                    AreaList = new List<Area>(areaList1);
+                    AreaList = new List<Area>(areas);
                     return;
                 }
                 
                 // Add all areas to the list
-                foreach (var area in areaList1)
+                foreach (var area in areas)
                 {
                     AreaList.Add(area);
                 }

@@ -131,12 +131,12 @@ namespace Evbetro.Hub.ViewModels
                 var macAddressList = AppState.GetMacAddress();
                 var clients = _clientRepository.GetAllClients();
                 bool anyMachineMatch = false;
-                foreach (var MID in macAddressList)
+                foreach (var macAddress in macAddressList)
                 {
-                    anyMachineMatch = clients.Any(c => c.Machines != null && c.Machines.Any(m => m.MachineID == MID));
+                    anyMachineMatch = clients.Any(c => c.Machines != null && c.Machines.Any(m => m.MachineID == macAddress));
                     if (anyMachineMatch)
                     {
-                        AppState.Instance.MachineMacID = MID;
+                        AppState.Instance.MachineMacID = macAddress;
                         break;
                     }
                 }
@@ -167,7 +167,7 @@ namespace Evbetro.Hub.ViewModels
                         // Continue anyway
                     }
                     // Log login
-                    var userActLog = new UserActivityLog()
+                    var loginActivity = new UserActivityLog()
                     {
                         UserID = AppState.Instance.CurrentUser.UserId,
                         ClientID = AppState.Instance.CurrentUser.ClientId,
@@ -177,8 +177,8 @@ namespace Evbetro.Hub.ViewModels
                     };
 
                     // Get repository
-                    var useractLogRepo = App.ServiceProvider.GetService<UserActivityRepository>();
-                    useractLogRepo.AddUserActivityLog(userActLog);
+                    var userActivityRepository = App.ServiceProvider.GetService<UserActivityRepository>();
+                    userActivityRepository.AddUserActivityLog(loginActivity);
                     StatusMessage = "Login successful! Redirecting...";
                     await Task.Delay(1000); // Show success message briefly
                     OnLoginSuccess?.Invoke(user);

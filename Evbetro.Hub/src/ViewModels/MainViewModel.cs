@@ -58,10 +58,10 @@ namespace Evbetro.Hub.ViewModels
                             "EvbetroHub", "Assets", "Images", "Clients");
                         if (Directory.Exists(clientImagesPath))
                         {
-                            string? firstImage = Directory.GetFiles(clientImagesPath, "*.jpg").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
-                            if (firstImage != null && File.Exists(firstImage))
+                            string? newestLogoPath = Directory.GetFiles(clientImagesPath, "*.jpg").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
+                            if (newestLogoPath != null && File.Exists(newestLogoPath))
                             {
-                                _clientLogoBitmap = new Bitmap(firstImage);
+                                _clientLogoBitmap = new Bitmap(newestLogoPath);
                             }
                         }
                     }

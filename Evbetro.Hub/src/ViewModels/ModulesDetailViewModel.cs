@@ -67,8 +67,8 @@ namespace Evbetro.Hub.ViewModels
         {
             try
             {
-                var _moduleRepository = App.ServiceProvider.GetService<ModuleRepository>();
-                Module = _moduleRepository.GetModuleByID(ModuleID);
+                var moduleRepository = App.ServiceProvider.GetService<ModuleRepository>();
+                Module = moduleRepository.GetModuleByID(ModuleID);
                 
                 if (Module == null)
                 {
@@ -104,8 +104,8 @@ namespace Evbetro.Hub.ViewModels
         {
             try
             {
-                var _specialityRepository = App.ServiceProvider.GetService<SpecialityRepository>();
-                var allSpecialities = _specialityRepository.GetAllSpecialities();
+                var specialityRepository = App.ServiceProvider.GetService<SpecialityRepository>();
+                var allSpecialities = specialityRepository.GetAllSpecialities();
                 // Check all specialities
                 
                 foreach (var speciality in allSpecialities)
@@ -152,8 +152,8 @@ namespace Evbetro.Hub.ViewModels
         {
             try
             {
-                var _specilityRepository = App.ServiceProvider.GetService<SpecialityRepository>();
-                Speciality = _specilityRepository.GetSpecialityByModule (ModuleID);
+                var specialityRepository = App.ServiceProvider.GetService<SpecialityRepository>();
+                Speciality = specialityRepository.GetSpecialityByModule (ModuleID);
             }
             catch (Exception)
             {
@@ -166,8 +166,8 @@ namespace Evbetro.Hub.ViewModels
         {
             try
             {
-                var _areaRepository = App.ServiceProvider.GetService<AreaRepository>();
-                Area = _areaRepository.GetAreaBySpeciality(Speciality.SpecialityID);
+                var areaRepository = App.ServiceProvider.GetService<AreaRepository>();
+                Area = areaRepository.GetAreaBySpeciality(Speciality.SpecialityID);
             }
             catch (Exception)
             {

@@ -999,10 +999,10 @@ namespace Evbetro.Hub.ViewModels
                 // Get the machines registered for this client
                 var clientMachineTable = new Table<ClientMachines>(scyllaSession);
                 var clientMachines = await clientMachineTable.Where(cm => cm.ClientID == clientId).AllowFiltering().ExecuteAsync();
-                var existingClient = clientMachines.ToList();
+                var clientMachineRows = clientMachines.ToList();
                 // OldValue is the client's machine list without the new machine and NewValue is
                 // the full list, so the change record describes just the addition.
-                var transformedClient = existingClient
+                var otherMachineRows = clientMachineRows
                     .Where(x => x.MachineID != newMachine.MachineID)  // Exclude the new machine
                     .ToList();
 
@@ -1012,13 +1012,13 @@ namespace Evbetro.Hub.ViewModels
                     new ModifiedChanges
                     {
                         PropertyName = "Machines",
-                        OldValue = SerializeValue(transformedClient),
-                        NewValue = SerializeValue(existingClient)
+                        OldValue = SerializeValue(otherMachineRows),
+                        NewValue = SerializeValue(clientMachineRows)
                     }
                 };
 
                 // Create sync records
-                foreach (var machine in existingClient)
+                foreach (var machine in clientMachineRows)
                 {
                     var logSyncTable = new Table<LogSync>(scyllaSession);
                     var logSyncData = new LogSync()

@@ -375,16 +375,16 @@ namespace Evbetro.Hub.ViewModels
         /// closes the activity log, imports the results and then raises RequestClose. Any exception
         /// is logged only, so the popup stays open.
         /// </summary>
-        private void RunCommand(string filePath, string arguments, PracticalActivityLog activityLog, string modulename)
+        private void RunCommand(string filePath, string arguments, PracticalActivityLog activityLog, string buildName)
         {
             var execDir = Path.GetDirectoryName(filePath);
-            LogDiag($"RunCommand: ENTER exe='{filePath}', exeExists={File.Exists(filePath)}, exeDir='{execDir}', modulename='{modulename}', diagLog='{_diagLogPath}'");
+            LogDiag($"RunCommand: ENTER exe='{filePath}', exeExists={File.Exists(filePath)}, exeDir='{execDir}', modulename='{buildName}', diagLog='{_diagLogPath}'");
             try
             {
 
                 // The data folder is "<build name without .exe>_data/StreamingAssets" beside the
                 // executable; for Train.exe that gives Train_data/StreamingAssets/analytics.json.
-                var analyticsPath = Path.Combine(execDir ?? string.Empty, modulename.Replace(".exe", "") + "_data", "StreamingAssets");
+                var analyticsPath = Path.Combine(execDir ?? string.Empty, buildName.Replace(".exe", "") + "_data", "StreamingAssets");
                 var filepath = Path.Combine(analyticsPath, "analytics.json");
 
                 LogDiag($"RunCommand: pre-run analyticsPath='{filepath}', folderExists={Directory.Exists(analyticsPath)}, fileExists={File.Exists(filepath)}");
@@ -450,7 +450,7 @@ namespace Evbetro.Hub.ViewModels
                 _pracEndDate = activityLog.EndTime;
 
                 // This rebuilds the same path as analyticsPath and filepath above.
-                var analyticsFolder = Path.Combine(execDir ?? string.Empty, $"{modulename.Replace(".exe", "")}_data", "StreamingAssets");
+                var analyticsFolder = Path.Combine(execDir ?? string.Empty, $"{buildName.Replace(".exe", "")}_data", "StreamingAssets");
                 var analyticsPath2 = Path.Combine(Path.Combine(analyticsFolder), "analytics.json");
                 LogDiag($"RunCommand: post-run analyticsPath='{analyticsPath2}', folderExists={Directory.Exists(analyticsFolder)}, fileExists={File.Exists(analyticsPath2)}");
 
@@ -500,7 +500,7 @@ namespace Evbetro.Hub.ViewModels
             }
             catch (Exception ex)
             {
-                LogDiag($"RunCommand: unhandled exception for exe='{filePath}', modulename='{modulename}'", ex);
+                LogDiag($"RunCommand: unhandled exception for exe='{filePath}', modulename='{buildName}'", ex);
             }
 
         }

@@ -266,7 +266,7 @@ namespace Evbetro.Hub.ViewModels
         /// Picks exactly one main button for a row. All flags are reset first so no state from an
         /// earlier call remains. Launch only shows next to Update or Uninstall.
         /// </summary>
-        private void SetInitialButtonState(Practical practical, Module modulename)
+        private void SetInitialButtonState(Practical practical, Module module)
         {
             // Reset all visibility flags
             practical.IsDownloadVisible = false;
@@ -277,7 +277,7 @@ namespace Evbetro.Hub.ViewModels
             practical.IsButtonEnabled = true;
             practical.Progress = 0;
 
-            if (modulename == null)
+            if (module == null)
             {
                 // Module doesn't exist, show Download button
                 practical.IsDownloadVisible = true;
@@ -286,11 +286,11 @@ namespace Evbetro.Hub.ViewModels
             else
             {
                 // Check if module exists in downloads
-                var moduleZipPath = Path.Combine(AppState.DownloadsPath, $"{modulename.ModuleID}.exe");
-                var moduleExtractPath = Path.Combine(AppState.ConfigurationSettings.ModuleInstallationPath, modulename.ModuleID);
+                var installerPath = Path.Combine(AppState.DownloadsPath, $"{module.ModuleID}.exe");
+                var moduleExtractPath = Path.Combine(AppState.ConfigurationSettings.ModuleInstallationPath, module.ModuleID);
                 
                 // Get current update status
-                var updateStatus = _hubModuleManagementRepository?.CheckModuleUpdateStatus(modulename.ModuleID);
+                var updateStatus = _hubModuleManagementRepository?.CheckModuleUpdateStatus(module.ModuleID);
 
                 // If currently downloading, show Downloading state
                 if (updateStatus == "Downloading...")
@@ -300,13 +300,13 @@ namespace Evbetro.Hub.ViewModels
                     practical.IsDownloadVisible = true; // Show the button (even if disabled) to display the "Downloading..." text
                 }
                 // If module not downloaded, show Download button
-                else if (!File.Exists(moduleZipPath) && !Directory.Exists(moduleExtractPath))
+                else if (!File.Exists(installerPath) && !Directory.Exists(moduleExtractPath))
                 {
                     practical.IsDownloadVisible = true;
                     practical.ButtonText = "Download";
                 }
                 // If downloaded but not installed, show Install button
-                else if (File.Exists(moduleZipPath) && !Directory.Exists(moduleExtractPath))
+                else if (File.Exists(installerPath) && !Directory.Exists(moduleExtractPath))
                 {
                     practical.IsInstallVisible = true;
                     practical.ButtonText = "Install";

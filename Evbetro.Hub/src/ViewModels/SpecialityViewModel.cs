@@ -85,14 +85,14 @@ public class SpecialityViewModel : INotifyPropertyChanged
     {
         // Specialities with no modules are dropped before any filter or sort, so the list and the
         // trades built from it never include them. The query is deferred, so the repository call
-        // and filters run again each time Data is enumerated.
-        var Data = App.ServiceProvider.GetRequiredService<SpecialityRepository>().GetSpecialitiesByArea(AreaID).Where(s => s.Module.Count > 0).OrderBy(o => o.Title);
+        // and filters run again each time specialities is enumerated.
+        var specialities = App.ServiceProvider.GetRequiredService<SpecialityRepository>().GetSpecialitiesByArea(AreaID).Where(s => s.Module.Count > 0).OrderBy(o => o.Title);
 
         if (!string.IsNullOrEmpty(SpecialityID))
         {
             // Re-sorting by title keeps ascending order after the filter, so narrowing to one
             // speciality never changes the default ordering.
-            Data = Data.Where(s => s.SpecialityID == SpecialityID).OrderBy(o => o.Title);
+            specialities = specialities.Where(s => s.SpecialityID == SpecialityID).OrderBy(o => o.Title);
         }
 
 
@@ -100,7 +100,7 @@ public class SpecialityViewModel : INotifyPropertyChanged
         {
             // SortBy is compared as a string: only "1" reverses the order; "0", null or any other
             // value leaves titles ascending.
-            Data = Data.OrderByDescending(o => o.Title);
+            specialities = specialities.OrderByDescending(o => o.Title);
 
         }
 
@@ -112,7 +112,7 @@ public class SpecialityViewModel : INotifyPropertyChanged
 
         // Count() enumerates the deferred query once here and the loop below enumerates it again,
         // so the repository is queried twice per load.
-        _loggingService?.LogInformation($"[SpecialityViewModel] Loading {Data.Count()} specialities for area {AreaID}");
+        _loggingService?.LogInformation($"[SpecialityViewModel] Loading {specialities.Count()} specialities for area {AreaID}");
 
         // Debug paths
         string baseDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -137,7 +137,7 @@ public class SpecialityViewModel : INotifyPropertyChanged
             _loggingService?.LogInformation($"[SpecialityViewModel] Available image IDs: {string.Join(", ", imageIds.Take(10))}");
         }
 
-        foreach (var item in Data)
+        foreach (var item in specialities)
         {
             // Start with the default image
             foreach (var moduleItem in item.Module)

@@ -132,8 +132,8 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
                 {
                     // Logos are requested by the client ID string. A failure here is swallowed, so
                     // the sync still reports success once the clients are saved.
-                    var logoFileNames = clients.Select(c => c.ClientID).ToList();
-                    await ImageDownloader.DownloadClientLogosAsync(logoFileNames, true);
+                    var savedClientIds = clients.Select(c => c.ClientID).ToList();
+                    await ImageDownloader.DownloadClientLogosAsync(savedClientIds, true);
                 }
                 catch { }
 

@@ -318,17 +318,17 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
                         collection.InsertBulk(specialities, batchSize);
 
                         // Create flat list of all modules from all specialities, ensuring uniqueness
-                        var moduleCollection = specialities
+                        var uniqueModules = specialities
                             .SelectMany(s => s.Module ?? Enumerable.Empty<Module>())
                             .GroupBy(m => m.ModuleID)
                             .Select(g => g.First()) // Take first occurrence of each ModuleID
                             .ToList();
 
-                        var collectionModule = db.GetCollection<Module>("Module");
-                        collectionModule.DeleteAll();
+                        var moduleCollection = db.GetCollection<Module>("Module");
+                        moduleCollection.DeleteAll();
 
                         // Insert the unique modules to Module collection
-                        collectionModule.InsertBulk(moduleCollection, batchSize);
+                        moduleCollection.InsertBulk(uniqueModules, batchSize);
 
                     });
             }
