@@ -220,9 +220,9 @@ namespace Evbetro.Hub.Parts
                         // Only tasks with a non-empty TaskName get their own row. A session with
                         // no taskData, or only unnamed tasks, ends up with an empty list here and
                         // still takes exactly one row.
-                        var tSource = c.taskData?.Where(t => !string.IsNullOrEmpty(t.TaskName)).ToList()
+                        var namedTasks = c.taskData?.Where(t => !string.IsNullOrEmpty(t.TaskName)).ToList()
                                       ?? new List<Evbetro.HubSynchronization.LiteDbModel.TaskData>();
-                        var taskList = tSource.Count > 0 ? tSource : new List<Evbetro.HubSynchronization.LiteDbModel.TaskData>();
+                        var taskList = namedTasks.Count > 0 ? namedTasks : new List<Evbetro.HubSynchronization.LiteDbModel.TaskData>();
                         // This is the number of sheet rows this session uses, never less than 1.
                         // Example: 3 named tasks give rows currentRow..currentRow+2, and 0 tasks
                         // give a single row with blank task columns.

@@ -52,7 +52,7 @@ public partial class AnalyticsView : UserControl
             User authenticatedUser = _authenticatedUser;
             // The repository fetch runs off the UI thread. The mode flag and user are copied into
             // locals first so the background call reads fixed values rather than the fields.
-            var (listAnalytics, allUsers, allModules, allPracticals, allPackages) = await Task.Run(() => userActivityRepository.fetchAllActivityDatas(userRepository, moduleRepository, practicalRepository, packageRepository, isTraineeMode, authenticatedUser));
+            var (listAnalytics, allUsers, allModules, allPracticals, allPackages) = await Task.Run(() => userActivityRepository.FetchAllActivityData(userRepository, moduleRepository, practicalRepository, packageRepository, isTraineeMode, authenticatedUser));
 
             _allPackages = allPackages;
 

@@ -26,9 +26,9 @@ namespace Evbetro.Hub.Parts
         /// </summary>
         private void DrawModulePerformanceChart()
         {
-            var _chartComicStrip = ModulePerformanceChart;
-            if (_chartComicStrip == null) return;
-            _chartComicStrip.Children.Clear();
+            var chartCanvas = ModulePerformanceChart;
+            if (chartCanvas == null) return;
+            chartCanvas.Children.Clear();
 
             // The canvas is cleared before this check, so with no data an empty chart is left on
             // screen rather than a stale one.
@@ -36,17 +36,17 @@ namespace Evbetro.Hub.Parts
 
             // A zero or unset canvas size falls back to a 900 x 500 layout. All later positions
             // are fixed offsets from these two numbers.
-            double width = _chartComicStrip.Width > 0 ? _chartComicStrip.Width : 900;
-            double height = _chartComicStrip.Height > 0 ? _chartComicStrip.Height : 500;
+            double width = chartCanvas.Width > 0 ? chartCanvas.Width : 900;
+            double height = chartCanvas.Height > 0 ? chartCanvas.Height : 500;
 
             // Get selected chart view type and metric
             var chartViewSelector = this.FindControl<ComboBox>("ModuleChartViewSelector");
-            var metricSelector = this.FindControl<ComboBox>("ModuleFilterSelector");
+            var filterSelector = this.FindControl<ComboBox>("ModuleFilterSelector");
             
             int chartViewIndex = chartViewSelector?.SelectedIndex ?? 0;
             // When the filter selector is missing, the default is 1 (top by completion), not the
             // paginated view at index 0.
-            int selectedMetric = metricSelector?.SelectedIndex ?? 1;
+            int selectedFilter = filterSelector?.SelectedIndex ?? 1;
 
             // Aggregate data by module
             var moduleAggregates = _analyticsData
@@ -69,7 +69,7 @@ namespace Evbetro.Hub.Parts
             
             // Only this branch uses paging. _currentPage is not clamped here, so a page past the
             // end yields an empty slice and the method returns before drawing anything further.
-            if (selectedMetric == 0) // Paginated View
+            if (selectedFilter == 0) // Paginated View
             {
                 // Sort by completion rate for consistent pagination
                 var sortedModules = moduleAggregates.OrderByDescending(x => x.AvgCompletion).ToList();
@@ -97,7 +97,7 @@ namespace Evbetro.Hub.Parts
                 _currentPage = 1;
                 
                 // Smart filtering based on selected filter
-                switch (selectedMetric)
+                switch (selectedFilter)
                 {
                     // Ties keep their original grouping order, because OrderBy and
                     // OrderByDescending are stable sorts.
@@ -158,7 +158,7 @@ namespace Evbetro.Hub.Parts
 
             // Add chart title that adapts to the selected filter
             string titleText;
-            switch (selectedMetric)
+            switch (selectedFilter)
             {
                 case 0: // Paginated
                     // The only title that reports the actual count. The fixed titles below state
@@ -198,7 +198,7 @@ namespace Evbetro.Hub.Parts
             // measuring the text.
             Canvas.SetLeft(titleBlock, width / 2 - 120);
             Canvas.SetTop(titleBlock, 5);
-            _chartComicStrip.Children.Add(titleBlock);
+            chartCanvas.Children.Add(titleBlock);
 
             // Determine max value for scaling based on metric
             double maxValue;
@@ -231,7 +231,7 @@ namespace Evbetro.Hub.Parts
             // Calculate bar dimensions - adaptive for all modules with padding between bars
             double availableWidth = width - 140;
             // The paginated view shows up to 30 bars, so it uses a slightly tighter gap.
-            int barPadding = selectedMetric == 0 ? 12 : 15;
+            int barPadding = selectedFilter == 0 ? 12 : 15;
             // Worked example at width 900: 760 px available. With 10 modules at 15 px padding this
             // gives 61 px per bar, under the 90 px cap.
             double barWidth = availableWidth / modules.Count - barPadding;
@@ -266,7 +266,7 @@ namespace Evbetro.Hub.Parts
             // lines and bars use the same margins.
             Canvas.SetLeft(chartArea, 60);
             Canvas.SetTop(chartArea, 30);
-            _chartComicStrip.Children.Add(chartArea);
+            chartCanvas.Children.Add(chartArea);
 
             // Horizontal grid lines
             var gridBrush = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255));
@@ -283,7 +283,7 @@ namespace Evbetro.Hub.Parts
                     StrokeThickness = 1,
                     StrokeDashArray = new AvaloniaList<double> { 2, 2 }
                 };
-                _chartComicStrip.Children.Add(gridLine);
+                chartCanvas.Children.Add(gridLine);
 
                 // Y-axis labels
                 double value = maxValue * (5 - i) / 5;
@@ -317,7 +317,7 @@ namespace Evbetro.Hub.Parts
                 };
                 Canvas.SetLeft(yLabel, 15);
                 Canvas.SetTop(yLabel, y - 8);
-                _chartComicStrip.Children.Add(yLabel);
+                chartCanvas.Children.Add(yLabel);
             }
 
             // Draw bars for each module
@@ -412,7 +412,7 @@ namespace Evbetro.Hub.Parts
                 
                 Canvas.SetLeft(bar, x);
                 Canvas.SetTop(bar, y);
-                _chartComicStrip.Children.Add(bar);
+                chartCanvas.Children.Add(bar);
 
                 // Session count indicator on top
                 double sessionBarHeight = (module.SessionCount / (double)modules.Max(m => (int)m.SessionCount)) * 10;
@@ -432,35 +432,35 @@ namespace Evbetro.Hub.Parts
                 Canvas.SetLeft(sessionBar, x);
                 // Sits 2 px above the main bar, between the bar and the value label at y - 25.
                 Canvas.SetTop(sessionBar, y - sessionBarHeight - 2);
-                _chartComicStrip.Children.Add(sessionBar);
+                chartCanvas.Children.Add(sessionBar);
 
                 // Percentage label on top
-                string percentLabel;
+                string valueLabel;
                 switch (chartViewIndex)
                 {
                     case 0: // Task Completion
-                        percentLabel = $"{value:F1}%";
+                        valueLabel = $"{value:F1}%";
                         break;
                     case 1: // Sessions
-                        percentLabel = $"{value:F0}";
+                        valueLabel = $"{value:F0}";
                         break;
                     case 2: // Duration
-                        percentLabel = $"{value:F0}s";
+                        valueLabel = $"{value:F0}s";
                         break;
                     case 3: // Issues
-                        percentLabel = $"{value:F1}%";
+                        valueLabel = $"{value:F1}%";
                         break;
                     case 4: // Engagement
-                        percentLabel = $"{value:F1}";
+                        valueLabel = $"{value:F1}";
                         break;
                     default:
-                        percentLabel = $"{value:F1}%";
+                        valueLabel = $"{value:F1}%";
                         break;
                 }
                 
                 var percentText = new TextBlock
                 {
-                    Text = percentLabel,
+                    Text = valueLabel,
                     FontSize = 10,
                     FontWeight = FontWeight.Bold,
                     Foreground = new SolidColorBrush(Colors.White),
@@ -477,7 +477,7 @@ namespace Evbetro.Hub.Parts
                 // wide.
                 Canvas.SetLeft(percentText, x + barWidth / 2 - 15);
                 Canvas.SetTop(percentText, y - 25);
-                _chartComicStrip.Children.Add(percentText);
+                chartCanvas.Children.Add(percentText);
 
                 // Session count label
                 string sessionLabel;
@@ -509,7 +509,7 @@ namespace Evbetro.Hub.Parts
                 // Placed 15 px above the bottom of the bar. On bars shorter than that, it overlaps
                 // the area above the bar.
                 Canvas.SetTop(sessionText, y + barHeight - 15);
-                _chartComicStrip.Children.Add(sessionText);
+                chartCanvas.Children.Add(sessionText);
 
                 // Module number
                 var moduleNumber = (i + 1).ToString();
@@ -531,7 +531,7 @@ namespace Evbetro.Hub.Parts
                 
                 Canvas.SetLeft(moduleLabel, x + barWidth / 2 - 6);
                 Canvas.SetTop(moduleLabel, height - 55);
-                _chartComicStrip.Children.Add(moduleLabel);
+                chartCanvas.Children.Add(moduleLabel);
                 
                 // Invisible hover area for the entire bar group with same tooltip
                 var hoverArea = new Rectangle
@@ -549,11 +549,11 @@ namespace Evbetro.Hub.Parts
                 
                 Canvas.SetLeft(hoverArea, x - 5);
                 Canvas.SetTop(hoverArea, y - 30);
-                _chartComicStrip.Children.Add(hoverArea);
+                chartCanvas.Children.Add(hoverArea);
             }
 
             // Legend with performance categories
-            AddPerformanceLegend(_chartComicStrip, width, height);
+            AddPerformanceLegend(chartCanvas, width, height);
         }
     }
 }

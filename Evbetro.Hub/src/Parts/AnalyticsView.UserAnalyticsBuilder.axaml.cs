@@ -71,17 +71,17 @@ namespace Evbetro.Hub.Parts
                     var packageList = packageGroup.ToList();
                     // Practicals are counted once each, however many sessions were recorded for
                     // them.
-                    var totalPrac = packageList.Select(x => x.PracticalID).Distinct().ToList();
+                    var practicalIds = packageList.Select(x => x.PracticalID).Distinct().ToList();
                     // A practical counts as completed if any one of its sessions is completed. For
                     // example, sessions for practicals A, A and B where only one A session is
                     // completed give 1 of 2 practicals.
-                    var completedPrac = packageList.Where(x => x.IsModuleCompleted).Select(x => x.PracticalID).Distinct().Count();
+                    var completedPracticalCount = packageList.Where(x => x.IsModuleCompleted).Select(x => x.PracticalID).Distinct().Count();
 
                     var progress = new UserPackageProgress
                     {
                         PackageTitle = packageGroup.Key,
-                        TotalPracticals = totalPrac.Count,
-                        CompletedPracticals = completedPrac,
+                        TotalPracticals = practicalIds.Count,
+                        CompletedPracticals = completedPracticalCount,
                         AverageDuration = packageList.Average(x => x.SessionDuration),
                         FirstStarted = packageList.Min(x => x.StartTime),
                         LastActivity = packageList.Max(x => x.StartTime)
@@ -104,15 +104,15 @@ namespace Evbetro.Hub.Parts
                 foreach (var moduleGroup in moduleGroups.ToList())
                 {
                     var moduleList = moduleGroup.ToList();
-                    var totalPrac = moduleList.Select(x => x.PracticalID).Distinct().ToList();
-                    var completedPrac = moduleList.Where(x => x.IsModuleCompleted).Select(x => x.PracticalID).Distinct().Count();
+                    var practicalIds = moduleList.Select(x => x.PracticalID).Distinct().ToList();
+                    var completedPracticalCount = moduleList.Where(x => x.IsModuleCompleted).Select(x => x.PracticalID).Distinct().Count();
 
                     var progress = new UserModuleProgress
                     {
                         ModuleID = moduleGroup.Key.ModuleID,
                         ModuleTitle = moduleGroup.Key.ModuleTitle ?? _viewModel?.UnknownModuleText ?? "Unknown Module",
-                        TotalPracticals = totalPrac.Count,
-                        CompletedPracticals = completedPrac,
+                        TotalPracticals = practicalIds.Count,
+                        CompletedPracticals = completedPracticalCount,
                         AverageDuration = moduleList.Average(x => x.SessionDuration),
                         FirstStarted = moduleList.Min(x => x.StartTime),
                         LastActivity = moduleList.Max(x => x.StartTime)

@@ -81,10 +81,10 @@ namespace Evbetro.Hub.Parts
             // Check for Enter key
             if (e.Key == Avalonia.Input.Key.Enter)
             {
-                // This looks up the PIN text box despite the variable name. Enter only submits at
+                // This looks up the PIN text box. Enter only submits at
                 // exactly six characters and is marked handled either way.
-                var submitButton = this.FindControl<TextBox>("PinTextBox");
-                if (submitButton != null && submitButton.Text?.Length == 6)
+                var pinTextBox = this.FindControl<TextBox>("PinTextBox");
+                if (pinTextBox != null && pinTextBox.Text?.Length == 6)
                 {
                     // A null RoutedEventArgs is accepted because OnSubmitClick never reads its
                     // arguments.

@@ -21,19 +21,19 @@ namespace Evbetro.Hub.Parts;
 
 public partial class Speciality : UserControl
 {
-    public static readonly StyledProperty<string> _title = AvaloniaProperty.Register<Speciality, string>(nameof(Title));
-    public static readonly StyledProperty<string> _areaID = AvaloniaProperty.Register<Speciality, string>(nameof(AreaID));
+    public static readonly StyledProperty<string> TitleProperty = AvaloniaProperty.Register<Speciality, string>(nameof(Title));
+    public static readonly StyledProperty<string> AreaIDProperty = AvaloniaProperty.Register<Speciality, string>(nameof(AreaID));
 
     public string Title
     {
-        get => GetValue(_title);
-        set => SetValue(_title, value);
+        get => GetValue(TitleProperty);
+        set => SetValue(TitleProperty, value);
     }
 
     public string AreaID
     {
-        get => GetValue(_areaID);
-        set => SetValue(_areaID, value);
+        get => GetValue(AreaIDProperty);
+        set => SetValue(AreaIDProperty, value);
     }
     public Speciality()
     {

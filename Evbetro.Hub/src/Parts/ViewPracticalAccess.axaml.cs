@@ -50,15 +50,15 @@ namespace Evbetro.Hub.Parts
         /// <summary>
         /// Registered under the name "Title" despite the field name, so bindings to Title resolve.
         /// </summary>
-        public static readonly StyledProperty<string> _title =
+        public static readonly StyledProperty<string> TitleProperty =
          AvaloniaProperty.Register<ViewPracticalAccess, string>(nameof(Title),null, defaultBindingMode: BindingMode.OneWay);
 
         public string Title
         {
-            get { return GetValue<string>(_title); }
+            get { return GetValue<string>(TitleProperty); }
             set
             {
-                SetValue<string>(_title, value);
+                SetValue<string>(TitleProperty, value);
             }
         }
 

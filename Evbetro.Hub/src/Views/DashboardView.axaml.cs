@@ -565,15 +565,15 @@ public partial class DashboardView : UserControl
         {
             var logs = App.ServiceProvider.GetService<UserActivityRepository>().GetVRAnalyticsData();
 
-            var userService = App.ServiceProvider.GetService<UserRepository>();
-            var moduleService = App.ServiceProvider.GetService<ModuleRepository>();
-            var practicalService = App.ServiceProvider.GetService<PracticalRepository>();
+            var userRepository = App.ServiceProvider.GetService<UserRepository>();
+            var moduleRepository = App.ServiceProvider.GetService<ModuleRepository>();
+            var practicalRepository = App.ServiceProvider.GetService<PracticalRepository>();
             var list = new List<AnalyticsData>();
             foreach (var log in logs)
             {
-                var UserData = userService.GetUserByPin(Convert.ToString(log.UserPin));
-                var ModuleData = moduleService.GetModuleByID(log.ModuleId);
-                var PracticalData = practicalService.GetPracticalById(log.PracticalId);
+                var UserData = userRepository.GetUserByPin(Convert.ToString(log.UserPin));
+                var ModuleData = moduleRepository.GetModuleByID(log.ModuleId);
+                var PracticalData = practicalRepository.GetPracticalById(log.PracticalId);
 
                 // Logs whose PIN matches no user are left out of the export. Missing module or
                 // practical titles become empty strings.
@@ -605,10 +605,10 @@ public partial class DashboardView : UserControl
             }
 
             // The Downloads folder under the user profile folder.
-            var userProfilePath = AppState.DownloadsPath;
+            var downloadsPath = AppState.DownloadsPath;
             // The file name carries a yyyyMMdd_HHmmss timestamp, so repeated exports do not
             // overwrite each other.
-            var filePath = Path.Combine(userProfilePath, $"AnalyticsData_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
+            var filePath = Path.Combine(downloadsPath, $"AnalyticsData_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
 
             using (var workbook = new XLWorkbook())
             {

@@ -47,9 +47,9 @@ public partial class LoginView : UserControl
             // inside one, the else branch swaps the whole window content instead.
             MainView main = this.GetVisualAncestors().OfType<MainView>().FirstOrDefault();
             if (main != null) {
-                var button = main.FindControl<TextBlock>("OptLogin");
-                if (button!=null) {
-                    button.Text = "Logout";
+                var loginMenuText = main.FindControl<TextBlock>("OptLogin");
+                if (loginMenuText!=null) {
+                    loginMenuText.Text = "Logout";
                 }
 
                 ContentControl boxContents = main.FindControl<ContentControl>("BoxContents");

@@ -413,10 +413,10 @@ public partial class PackageView : UserControl
                             // Only top-level entries of Packages are searched. A topic nested
                             // deeper is not found, and the breadcrumb shows just the package
                             // title.
-                            var topicTitle = currentPackageViewModel.Packages?.FirstOrDefault(p => p.Id == topicIdToReturn);
-                            if (topicTitle != null)
+                            var topicNode = currentPackageViewModel.Packages?.FirstOrDefault(p => p.Id == topicIdToReturn);
+                            if (topicNode != null)
                             {
-                                dashboardHome.OptSelected = $"{currentPackageViewModel.Title} > {topicTitle.Title}";
+                                dashboardHome.OptSelected = $"{currentPackageViewModel.Title} > {topicNode.Title}";
                             }
                             else
                             {

@@ -48,15 +48,15 @@ namespace Evbetro.Hub.Views
             if (dashboard is not null)
             {
                 // Replace the box content with the package view
-                var pView = new PackageView(practical.PackageId, practical.TopicId);
+                var packageView = new PackageView(practical.PackageId, practical.TopicId);
                 // Replacing the content swaps out this grid view, so nothing after this point
                 // should rely on it still being shown.
-                dashboard.BoxContents.Content = pView;
+                dashboard.BoxContents.Content = packageView;
 
                 // Update the current path in the header
-                var dashCtx = dashboard.DataContext as DashboardHomeViewModel;
-                if (dashCtx is not null)
-                    dashCtx.OptSelected = practical.PackageTitle ?? "Package";
+                var dashboardViewModel = dashboard.DataContext as DashboardHomeViewModel;
+                if (dashboardViewModel is not null)
+                    dashboardViewModel.OptSelected = practical.PackageTitle ?? "Package";
             }
         }
 

@@ -21,9 +21,9 @@ public partial class SettingsView : UserControl
         }
         // The entry's displayed text is the only key: it must match the Text set in the markup
         // exactly, or the switch falls through to release notes and no entry gets highlighted.
-        var m = (sender as TextBlock)?.Text;
+        var linkText = (sender as TextBlock)?.Text;
         // Each click builds a new page, so state in the previous page is not kept.
-        this.BoxContents.Content = m switch
+        this.BoxContents.Content = linkText switch
         {
             "User Guide" => (new UserGuide()),
             "Terms and Conditions" => (new TermsConditions()),
@@ -31,9 +31,9 @@ public partial class SettingsView : UserControl
             _ => (new ReleaseNotes())
         };
         // All four entries are restyled on every click so only one stays active.
-        StaticResourceTools.ChangeTheme(this, LnkGuide, m == "User Guide" ? "LinkItemActive" : "LinkItem");
-        StaticResourceTools.ChangeTheme(this, LnkTerms, m == "Terms and Conditions" ? "LinkItemActive" : "LinkItem");
-        StaticResourceTools.ChangeTheme(this, LnkPrivacy, m == "Privacy Policy" ? "LinkItemActive" : "LinkItem");
-        StaticResourceTools.ChangeTheme(this, LnkRelease, m == "Release Notes" ? "LinkItemActive" : "LinkItem");
+        StaticResourceTools.ChangeTheme(this, LnkGuide, linkText == "User Guide" ? "LinkItemActive" : "LinkItem");
+        StaticResourceTools.ChangeTheme(this, LnkTerms, linkText == "Terms and Conditions" ? "LinkItemActive" : "LinkItem");
+        StaticResourceTools.ChangeTheme(this, LnkPrivacy, linkText == "Privacy Policy" ? "LinkItemActive" : "LinkItem");
+        StaticResourceTools.ChangeTheme(this, LnkRelease, linkText == "Release Notes" ? "LinkItemActive" : "LinkItem");
     }
 }
