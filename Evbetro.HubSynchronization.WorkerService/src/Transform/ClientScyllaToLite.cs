@@ -127,7 +127,7 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                         {
                             target.Address = new List<LiteDbModel.Addres>() { new Addres() };
                             // The value must be a JSON object shaped like the Scylla Address.
-                            var jsonObjValue = JsonConvert.DeserializeObject<ScyllaDbModel.Address>(change.NewValue!);
+                            var jsonObjValue = JsonConvert.DeserializeObject<ScyllaDbModel.Address>(change.NewValue!) ?? new ScyllaDbModel.Address();
                             target.Address[0].Street1 = jsonObjValue.Street1;
                             target.Address[0].Street2 = jsonObjValue.Street2;
                             target.Address[0].Area = jsonObjValue.Area;
@@ -139,15 +139,15 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                         else if (change.PropertyName.StartsWith("Contacts"))
                         {
                             // Contacts and Machines changes carry the whole list as JSON and
-                            // replace the stored list, e.g. "[]" empties it.
+                            // replace the stored list, e.g. "[]" or null empties it.
                             target.Contacts = new List<LiteDbModel.ContactPerson>();
-                            var jsonObjValue = JsonConvert.DeserializeObject<List<LiteDbModel.ContactPerson>>(change.NewValue!);
+                            var jsonObjValue = JsonConvert.DeserializeObject<List<LiteDbModel.ContactPerson>>(change.NewValue!) ?? new List<LiteDbModel.ContactPerson>();
                             target.Contacts.AddRange(jsonObjValue);
                         }
                         else if (change.PropertyName.StartsWith("Machines"))
                         {
                             target.Machines = new List<LiteDbModel.Machines>();
-                            var jsonObjValue = JsonConvert.DeserializeObject<List<LiteDbModel.Machines>>(change.NewValue!);
+                            var jsonObjValue = JsonConvert.DeserializeObject<List<LiteDbModel.Machines>>(change.NewValue!) ?? new List<LiteDbModel.Machines>();
                             target.Machines.AddRange(jsonObjValue);
                         }
                         else
