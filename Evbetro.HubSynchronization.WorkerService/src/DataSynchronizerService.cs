@@ -1316,8 +1316,8 @@ namespace Evbetro.HubSynchronization.WorkerService
             {
                 await _sharedDbService.ExecuteAsync(db =>
                 {
-                    IRepository<VRAnalytics> userLiteDbRepository = new VRAnalyticsLiteDBRepo(db);
-                    userLiteDbRepository.Insert(vrAnalytics);
+                    IRepository<VRAnalytics> vrAnalyticsLiteDbRepository = new VRAnalyticsLiteDBRepo(db);
+                    vrAnalyticsLiteDbRepository.Insert(vrAnalytics);
                 });
                 IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
@@ -1860,10 +1860,10 @@ namespace Evbetro.HubSynchronization.WorkerService
             try
             {
                 // Ensure the DateTime is in UTC format
-                var utcUnspecified = DateTime.SpecifyKind(utcDateTime, DateTimeKind.Utc);
+                var utc = DateTime.SpecifyKind(utcDateTime, DateTimeKind.Utc);
 
                 // Convert to local time zone
-                return utcUnspecified.ToLocalTime();
+                return utc.ToLocalTime();
             }
             catch (Exception ex)
             {
@@ -2300,10 +2300,10 @@ namespace Evbetro.HubSynchronization.WorkerService
                     packages[packageId] = package;
                 }
 
-                ModulePracticalsScyllaDBRepo modelPracticalScyllaRepo = new ModulePracticalsScyllaDBRepo(_session);
+                ModulePracticalsScyllaDBRepo modulePracticalsScyllaRepo = new ModulePracticalsScyllaDBRepo(_session);
                 // A practical not found in any module makes ModuleID throw, and the practical is
                 // left out of the package.
-                ModulePracticals modulePackages = modelPracticalScyllaRepo.GetModuleByPractical(practicalId.ToString());
+                ModulePracticals modulePractical = modulePracticalsScyllaRepo.GetModuleByPractical(practicalId.ToString());
 
                 // Create practical object
                 var practical = new Practical
@@ -2312,7 +2312,7 @@ namespace Evbetro.HubSynchronization.WorkerService
                     Title = packagePractical.PracticalTitle ?? packagePractical.Title ?? "Unknown Practical",
                     Description = packagePractical.PracticalDescription ?? packagePractical.Description ?? "",
                     Order = (int)packagePractical.PracticalOrder,
-                    Module = modulePackages.ModuleID.ToString(),
+                    Module = modulePractical.ModuleID.ToString(),
                     CreatedOn = packagePractical.CreatedOn,
                     CreatedBy = packagePractical.CreatedBy.Item1.ToString(),
                     UpdatedOn = packagePractical.UpdatedOn.HasValue ? ConvertUtcToLocal(packagePractical.UpdatedOn.Value) : DateTime.MinValue,

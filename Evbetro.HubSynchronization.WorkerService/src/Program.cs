@@ -17,16 +17,16 @@ class Program
         builder.Services.AddHostedService<Worker>();
 
         //Bind configuration to the DatabaseSettings class
-        IConfiguration configurationSection = builder.Configuration;
+        IConfiguration configuration = builder.Configuration;
         // Get returns null when the "DatabaseSettings" section is missing or empty, so the next
         // two lines throw at startup rather than when a store is first used.
-        DatabaseSettings dbSettings = configurationSection.GetSection("DatabaseSettings").Get<DatabaseSettings>();
+        DatabaseSettings dbSettings = configuration.GetSection("DatabaseSettings").Get<DatabaseSettings>();
         ScyllaDbSettings scyllaDbSettings = dbSettings.ScyllaDb;
-        LiteDbSettings LiteDbSettings = dbSettings.LiteDb;
+        LiteDbSettings liteDbSettings = dbSettings.LiteDb;
         //Register the Database configuration object as singleton
-        builder.Services.AddSingleton(LiteDbSettings);
+        builder.Services.AddSingleton(liteDbSettings);
         builder.Services.AddSingleton(scyllaDbSettings);
-        builder.Services.AddSingleton(_ => new SharedLiteDbService(LiteDbSettings.DatabasePath, LiteDbSettings.Password));
+        builder.Services.AddSingleton(_ => new SharedLiteDbService(liteDbSettings.DatabasePath, liteDbSettings.Password));
         //Register the scylladb context
         builder.Services.AddSingleton<ScyllaDbContext>();
         builder.Services.AddSingleton<LiteDbContext>();

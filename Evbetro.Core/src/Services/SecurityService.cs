@@ -260,9 +260,9 @@ public static class SecurityService
         rsa.ImportRSAPrivateKey(Base64StringToBytes(base64PrivateKey), out _);
 
         // The padding must be OAEP-SHA256, as in EncryptRSA_OAEP, or decryption throws.
-        var encryptedData = rsa.Decrypt(encryptedBytes, RSAEncryptionPadding.OaepSHA256);
+        var plainBytes = rsa.Decrypt(encryptedBytes, RSAEncryptionPadding.OaepSHA256);
 
-        return BytesToUTF8String(encryptedData);
+        return BytesToUTF8String(plainBytes);
     }
 
     #endregion

@@ -41,10 +41,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
         }
 
         /// <summary>
-        /// Each argument is a single id used both as the file name and as the result key, despite
-        /// the plural names.
+        /// Each argument is a single id used both as the file name and as the result key.
         /// </summary>
-        public static async Task<DownloadResults> DownloadImagesAsync(string moduleIds = null, string packageIds = null, string clientIds = null)
+        public static async Task<DownloadResults> DownloadImagesAsync(string moduleId = null, string packageId = null, string clientId = null)
         {
             if (_blobClient == null)
             {
@@ -53,19 +52,19 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
 
             var results = new DownloadResults();
 
-            if (moduleIds != null)
+            if (moduleId != null)
             {
-                results.ModuleResults[moduleIds] = await DownloadModuleImage(moduleIds);
+                results.ModuleResults[moduleId] = await DownloadModuleImage(moduleId);
             }
 
-            if (packageIds != null)
+            if (packageId != null)
             {
-                results.PackageResults[packageIds] = await DownloadPackageImage(packageIds);
+                results.PackageResults[packageId] = await DownloadPackageImage(packageId);
             }
 
-            if (clientIds != null)
+            if (clientId != null)
             {
-                results.ClientResults[clientIds] = await DownloadClientLogo(clientIds);
+                results.ClientResults[clientId] = await DownloadClientLogo(clientId);
             }
 
             return results;

@@ -12,13 +12,13 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
         private readonly Dictionary<LogTargets, object> _logTargets;
         private SerilogAdapter? _serilogAdapter;
         private string _message = "";
-        private string _appPath = "";
-        public LoggingService(string appPath)
+        private string _logFilePath = "";
+        public LoggingService(string logFilePath)
         {
-            _appPath = appPath;
+            _logFilePath = logFilePath;
             _logTargets = new()
             {
-                { LogTargets.FileLogger, _appPath },
+                { LogTargets.FileLogger, _logFilePath },
             };
             _serilogAdapter = new SerilogAdapter(logMinimum: LogLevels.Information, logTargets: _logTargets);
         }

@@ -80,14 +80,14 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                             }
                             else
                             {
-                                bool isSpecialityExist = !target.Speciality.Exists(s => s.SpecialityID == specialityId);
+                                bool isSpecialityMissing = !target.Speciality.Exists(s => s.SpecialityID == specialityId);
                                 var specialityInfo = target.Speciality.Find(s => s.SpecialityID == specialityId) ?? new LiteDbModel.Speciality();
                                 // Renaming also clears IsDeleted, so an entry marked deleted
                                 // becomes live again.
                                 specialityInfo.Title = specialityName;
                                 specialityInfo.IsDeleted = false;
 
-                                if (isSpecialityExist)
+                                if (isSpecialityMissing)
                                 {
                                     specialityInfo.SpecialityID = specialityId;
                                     target.Speciality.Add(specialityInfo);

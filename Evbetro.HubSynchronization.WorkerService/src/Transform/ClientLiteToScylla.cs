@@ -115,8 +115,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
 
                 return _sharedDbService.Execute(db =>
                 {
-                    IRepository<User> ur = new UserLiteDBRepository(db);
-                    var userInfo = ur.GetObject(userId);
+                    IRepository<User> userLiteRepo = new UserLiteDBRepository(db);
+                    var userInfo = userLiteRepo.GetObject(userId);
                     return userInfo?.UserName ?? "";
                 });
             }

@@ -127,28 +127,28 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                         {
                             target.Address = new List<LiteDbModel.Addres>() { new Addres() };
                             // The value must be a JSON object shaped like the Scylla Address.
-                            var jsonObjValue = JsonConvert.DeserializeObject<ScyllaDbModel.Address>(change.NewValue!) ?? new ScyllaDbModel.Address();
-                            target.Address[0].Street1 = jsonObjValue.Street1;
-                            target.Address[0].Street2 = jsonObjValue.Street2;
-                            target.Address[0].Area = jsonObjValue.Area;
-                            target.Address[0].City = jsonObjValue.City;
-                            target.Address[0].State = jsonObjValue.State;
-                            target.Address[0].Country = jsonObjValue.Country;
-                            target.Address[0].Zip = jsonObjValue.Zip;
+                            var address = JsonConvert.DeserializeObject<ScyllaDbModel.Address>(change.NewValue!) ?? new ScyllaDbModel.Address();
+                            target.Address[0].Street1 = address.Street1;
+                            target.Address[0].Street2 = address.Street2;
+                            target.Address[0].Area = address.Area;
+                            target.Address[0].City = address.City;
+                            target.Address[0].State = address.State;
+                            target.Address[0].Country = address.Country;
+                            target.Address[0].Zip = address.Zip;
                         }
                         else if (change.PropertyName.StartsWith("Contacts"))
                         {
                             // Contacts and Machines changes carry the whole list as JSON and
                             // replace the stored list, e.g. "[]" or null empties it.
                             target.Contacts = new List<LiteDbModel.ContactPerson>();
-                            var jsonObjValue = JsonConvert.DeserializeObject<List<LiteDbModel.ContactPerson>>(change.NewValue!) ?? new List<LiteDbModel.ContactPerson>();
-                            target.Contacts.AddRange(jsonObjValue);
+                            var contacts = JsonConvert.DeserializeObject<List<LiteDbModel.ContactPerson>>(change.NewValue!) ?? new List<LiteDbModel.ContactPerson>();
+                            target.Contacts.AddRange(contacts);
                         }
                         else if (change.PropertyName.StartsWith("Machines"))
                         {
                             target.Machines = new List<LiteDbModel.Machines>();
-                            var jsonObjValue = JsonConvert.DeserializeObject<List<LiteDbModel.Machines>>(change.NewValue!) ?? new List<LiteDbModel.Machines>();
-                            target.Machines.AddRange(jsonObjValue);
+                            var machines = JsonConvert.DeserializeObject<List<LiteDbModel.Machines>>(change.NewValue!) ?? new List<LiteDbModel.Machines>();
+                            target.Machines.AddRange(machines);
                         }
                         else
                         {

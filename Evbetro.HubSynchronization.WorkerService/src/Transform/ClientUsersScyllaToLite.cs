@@ -40,8 +40,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                 {
                      target = _sharedDbService.Execute(db =>
                     {
-                        IRepository<User> ur = new UserLiteDBRepository(db);
-                        return ur.GetObject(Convert.ToString(source.UserID));
+                        IRepository<User> userLiteRepo = new UserLiteDBRepository(db);
+                        return userLiteRepo.GetObject(Convert.ToString(source.UserID));
                     });
                 }
 

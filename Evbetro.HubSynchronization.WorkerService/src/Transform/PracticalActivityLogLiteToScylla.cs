@@ -34,8 +34,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
         var practicalActivityLite = _sharedDbService.Execute(
           db =>
           {
-            IRepository<PracticalActivityLog> laptopRepo = new PracticalActivityLogLiteDBRepo(db);
-            return laptopRepo.GetObject(source.LogId.ToString());
+            IRepository<PracticalActivityLog> practicalActivityLogLiteRepo = new PracticalActivityLogLiteDBRepo(db);
+            return practicalActivityLogLiteRepo.GetObject(source.LogId.ToString());
           });
 
         if (existingEntity == null)

@@ -45,8 +45,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
         var activityLog = _sharedDbService.Execute(
           db =>
           {
-            IRepository<UserActivityLog> laptopRepo = new UserActivityLogLiteDBRepo(db);
-            return laptopRepo.GetObject(source.UserActivityLogID.ToString());
+            IRepository<UserActivityLog> userActivityLogLiteRepo = new UserActivityLogLiteDBRepo(db);
+            return userActivityLogLiteRepo.GetObject(source.UserActivityLogID.ToString());
           });
 
 

@@ -49,8 +49,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
         var existingCreator = _sharedDbService.Execute(
         db =>
         {
-          IRepository<LiteDbModel.User> laptopRepo = new UserLiteDBRepository(db);
-          return source.CreatedBy == null ? null : laptopRepo.GetObject(source.CreatedBy.UserId);
+          IRepository<LiteDbModel.User> userLiteRepo = new UserLiteDBRepository(db);
+          return source.CreatedBy == null ? null : userLiteRepo.GetObject(source.CreatedBy.UserId);
         });
 
         if (existingUserEntity == null)
@@ -181,10 +181,10 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
               var user = _sharedDbService.Execute(
               db =>
               {
-                IRepository<LiteDbModel.User> laptopRepo = new UserLiteDBRepository(db);
+                IRepository<LiteDbModel.User> userLiteRepo = new UserLiteDBRepository(db);
                 // The updater's name is read from the local LiteDB user; NewValue must be both a
                 // stored user id and a GUID string.
-                return laptopRepo.GetObject(change.NewValue);
+                return userLiteRepo.GetObject(change.NewValue);
               });
               existingUserEntity.UpdatedBy = new Tuple<Guid, string>(new Guid(change.NewValue), user.UserName);
             }

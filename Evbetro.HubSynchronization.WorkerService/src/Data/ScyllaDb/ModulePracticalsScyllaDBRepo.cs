@@ -86,14 +86,14 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
             if (string.IsNullOrWhiteSpace(id) || !id.Contains("~")) return null;
             try
             {
-                var parsedModuleID = Convert.ToString(id.Split("~")[0]);
-                var parsedPracticalID = Convert.ToString(id.Split("~")[1]);
-                if (!Guid.TryParse(parsedModuleID, out var moduleID)) return null;
-                if (!Guid.TryParse(parsedPracticalID, out var practicalID)) return null;
+                var moduleIdText = id.Split("~")[0];
+                var practicalIdText = id.Split("~")[1];
+                if (!Guid.TryParse(moduleIdText, out var moduleId)) return null;
+                if (!Guid.TryParse(practicalIdText, out var practicalId)) return null;
                 var table = new Table<ModulePracticals>(_session);
                 // Both key parts are matched, so at most one row comes back. It is null when none
                 // exists.
-                var result = table.Where(x => x.ModuleID == moduleID && x.PracticalID == practicalID).FirstOrDefault().Execute();
+                var result = table.Where(x => x.ModuleID == moduleId && x.PracticalID == practicalId).FirstOrDefault().Execute();
                 return result;
             }
             catch (Exception ex)
