@@ -1818,7 +1818,7 @@ namespace Evbetro.HubSynchronization.WorkerService
                             CreatedBy = item.CreatedBy != null ? Convert.ToString(item.CreatedBy.Item1) : null,
                             CreatedOn = item.CreatedOn,
                             Description = item.PracticalDescription,
-                            Order = (int)item.PracticalOrder,
+                            Order = item.PracticalOrder,
                             Title = item.PracticalTitle,
                             Module = moduleID,
                             UpdatedBy = item.UpdatedBy != null ? Convert.ToString(item.UpdatedBy.Item1) : null,
@@ -2311,7 +2311,7 @@ namespace Evbetro.HubSynchronization.WorkerService
                     PracticalID = practicalId.ToString(),
                     Title = packagePractical.PracticalTitle ?? packagePractical.Title ?? "Unknown Practical",
                     Description = packagePractical.PracticalDescription ?? packagePractical.Description ?? "",
-                    Order = (int)packagePractical.PracticalOrder,
+                    Order = packagePractical.PracticalOrder,
                     Module = modulePractical.ModuleID.ToString(),
                     CreatedOn = packagePractical.CreatedOn,
                     CreatedBy = packagePractical.CreatedBy.Item1.ToString(),
@@ -2358,7 +2358,7 @@ namespace Evbetro.HubSynchronization.WorkerService
                                 PackageFolderID = Guid.NewGuid().ToString(),
                                 Title = folder.Title,
                                 NodeType = "Folder",
-                                Order = (int)packagePractical.TopicOrder,
+                                Order = packagePractical.TopicOrder,
                                 Children = new List<PackageFolder>(),
                                 Practicals = new List<Practical>()
                             };
@@ -2367,7 +2367,7 @@ namespace Evbetro.HubSynchronization.WorkerService
                         else if (existingFolder.Order == 0 || packagePractical.TopicOrder < existingFolder.Order)
                         {
                             // Update folder order to minimum topic order within this folder
-                            existingFolder.Order = (int)packagePractical.TopicOrder;
+                            existingFolder.Order = packagePractical.TopicOrder;
                         }
 
                         currentFolder = existingFolder;
@@ -2387,7 +2387,7 @@ namespace Evbetro.HubSynchronization.WorkerService
                         PackageFolderID = packagePractical.TopicID.ToString(),
                         Title = packagePractical.TopicTitle ?? "Unknown Topic",
                         NodeType = "Topic",
-                        Order = (int)packagePractical.TopicOrder,
+                        Order = packagePractical.TopicOrder,
                         Children = new List<PackageFolder>(),
                         Practicals = new List<Practical>()
                     };

@@ -19,7 +19,7 @@ namespace Evbetro.Hub.Parts
                 .Select(g => new
                 {
                     Date = g.Key,
-                    AvgDuration = (float)g.Average(x => x.SessionDuration)
+                    AvgDuration = g.Average(x => x.SessionDuration)
                 })
                 .OrderBy(x => x.Date)
                 .Take(30)
@@ -218,7 +218,7 @@ namespace Evbetro.Hub.Parts
                 .Select(g => new
                 {
                     Week = g.Key,
-                    AvgDuration = (float)g.Average(x => x.SessionDuration),
+                    AvgDuration = g.Average(x => x.SessionDuration),
                     FirstDate = g.Min(x => x.StartDateTime)
                 })
                 .OrderBy(x => x.FirstDate)
@@ -240,7 +240,7 @@ namespace Evbetro.Hub.Parts
                 .Select(g => new
                 {
                     Period = g.Key,
-                    AvgDuration = (float)g.Average(x => x.SessionDuration),
+                    AvgDuration = g.Average(x => x.SessionDuration),
                     SessionCount = g.Count()
                 })
                 .OrderBy(x => x.Period.Year)
@@ -263,7 +263,7 @@ namespace Evbetro.Hub.Parts
                 .Select(g => new
                 {
                     Module = GetModuleName(g.Key),
-                    AvgDuration = (float)g.Average(x => x.SessionDuration)
+                    AvgDuration = g.Average(x => x.SessionDuration)
                 })
                 .OrderByDescending(x => x.AvgDuration)
                 .Take(10)
@@ -284,7 +284,7 @@ namespace Evbetro.Hub.Parts
                 .Select(g => new
                 {
                     User = g.Key,
-                    AvgDuration = (float)g.Average(x => x.SessionDuration)
+                    AvgDuration = g.Average(x => x.SessionDuration)
                 })
                 .OrderByDescending(x => x.AvgDuration)
                 .Take(10)
@@ -303,8 +303,8 @@ namespace Evbetro.Hub.Parts
             var scatterData = _analyticsData
                 .Select(x => new
                 {
-                    Duration = (float)x.SessionDuration,
-                    Completion = (float)x.TaskCompletionRate
+                    Duration = x.SessionDuration,
+                    Completion = x.TaskCompletionRate
                 })
                 .Where(x => x.Completion > 0)
                 .ToList();
@@ -325,7 +325,7 @@ namespace Evbetro.Hub.Parts
                 .Select(g => new
                 {
                     Device = g.Key,
-                    AvgDuration = (float)g.Average(x => x.SessionDuration),
+                    AvgDuration = g.Average(x => x.SessionDuration),
                     SessionCount = g.Count()
                 })
                 .OrderByDescending(x => x.AvgDuration)
@@ -341,7 +341,7 @@ namespace Evbetro.Hub.Parts
 
         private void DrawDurationDistributionChart(Canvas canvas, double width, double height)
         {
-            var durations = _analyticsData.Select(x => (float)x.SessionDuration).ToList();
+            var durations = _analyticsData.Select(x => x.SessionDuration).ToList();
 
             if (!durations.Any()) return;
 

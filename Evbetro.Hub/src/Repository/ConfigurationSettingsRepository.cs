@@ -84,7 +84,7 @@ namespace Evbetro.Hub.Repository
         public void Update(ConfigurationSettings settings)
         {
             if (settings == null)
-                throw new ArgumentNullException(CollectionName);
+                throw new ArgumentNullException(nameof(settings));
 
             try
             {
@@ -137,7 +137,7 @@ namespace Evbetro.Hub.Repository
                 {
                     using (var db = OpenDatabase())
                     {
-                        var collection = db.GetCollection<ConfigurationSettings>("settings");
+                        var collection = db.GetCollection<ConfigurationSettings>(CollectionName);
                         collection.EnsureIndex(x => x.Id, true);
                         collection.Insert(settings);
                     }

@@ -579,13 +579,11 @@ public class SyncOrchestratorService
                         // Mark as synced
                         _sharedLiteDbService.Execute(db =>
                         {
-                            // Rewrites the marker under the id "pending_sync_" plus the table
-                            // name, replacing created_at with the sync time and setting status to
-                            // "synced". This assumes PendingSyncMarkerPrefix builds ids the same
-                            // way.
+                            // Rewrites the marker under its id, replacing created_at with the
+                            // sync time and setting status to "synced".
                             db.GetCollection("_MigrationMarkers").Upsert(new BsonDocument
                             {
-                                ["_id"] = "pending_sync_" + tableName,
+                                ["_id"] = MigrationConstants.PendingSyncMarkerPrefix + tableName,
                                 ["table_name"] = tableName,
                                 ["created_at"] = DateTime.UtcNow,
                                 ["status"] = "synced"

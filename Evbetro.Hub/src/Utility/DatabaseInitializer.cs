@@ -218,7 +218,7 @@ namespace Evbetro.Hub.Utility
                 // replaces the marker instead of adding another one.
                 var syncMarker = new BsonDocument
                 {
-                    ["_id"] = "pending_sync_" + tableName,
+                    ["_id"] = MigrationConstants.PendingSyncMarkerPrefix + tableName,
                     ["table_name"] = tableName,
                     ["created_at"] = DateTime.UtcNow,
                     ["status"] = "pending_initial_sync"

@@ -292,7 +292,7 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
                         Module = mp.ModuleID.ToString(),
                         Title = mp.PracticalTitle ?? mp.Title ?? "Untitled Practical",
                         Description = mp.PracticalDescription ?? mp.Description ?? "",
-                        Order = (int)mp.PracticalOrder,
+                        Order = mp.PracticalOrder,
                         CreatedOn = mp.CreatedOn,
                         CreatedBy = ExtractCreatedBy(mp.CreatedBy),
                         UpdatedOn = mp.UpdatedOn.HasValue ? ConvertUtcToLocal(mp.UpdatedOn.Value) : DateTime.MinValue,

@@ -335,7 +335,7 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
                     PracticalID = practicalId.ToString(),
                     Title = packagePractical.PracticalTitle ?? packagePractical.Title ?? "Unknown Practical",
                     Description = packagePractical.PracticalDescription ?? packagePractical.Description ?? "",
-                    Order = (int)packagePractical.PracticalOrder,
+                    Order = packagePractical.PracticalOrder,
                     Module = moduleLookup.TryGetValue(practicalId, out string module) ? module : "Unknown",
                     CreatedOn = packagePractical.CreatedOn,
                     CreatedBy = ExtractCreatedBy(packagePractical.CreatedBy),
@@ -406,7 +406,7 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
                                 PackageFolderID = Guid.NewGuid().ToString(),
                                 Title = folder.Title,
                                 NodeType = "Folder",
-                                Order = (int)packagePractical.TopicOrder,
+                                Order = packagePractical.TopicOrder,
                                 Children = new List<PackageFolder>(),
                                 Practicals = new List<Practical>()
                             };
@@ -418,7 +418,7 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
                             // This ensures topics are ordered correctly even if they're added in different orders
                             if (existingFolder.Order == 0 || packagePractical.TopicOrder < existingFolder.Order)
                             {
-                                existingFolder.Order = (int)packagePractical.TopicOrder;
+                                existingFolder.Order = packagePractical.TopicOrder;
                             }
                         }
 
@@ -437,7 +437,7 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
                         PackageFolderID = packagePractical.TopicID.ToString(),
                         Title = packagePractical.TopicTitle ?? "Unknown Topic",
                         NodeType = "Topic",
-                        Order = (int)packagePractical.TopicOrder,
+                        Order = packagePractical.TopicOrder,
                         Children = new List<PackageFolder>(),
                         Practicals = new List<Practical>()
                     };

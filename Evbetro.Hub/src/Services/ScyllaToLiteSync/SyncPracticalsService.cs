@@ -170,7 +170,7 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
                     Description = string.IsNullOrEmpty(modulePractical.PracticalDescription)
                                  ? (modulePractical.Description ?? "")
                                  : modulePractical.PracticalDescription,
-                    Order = (int)modulePractical.PracticalOrder,
+                    Order = modulePractical.PracticalOrder,
                     CreatedOn = modulePractical.CreatedOn,
                     CreatedBy = ExtractCreatedBy(modulePractical.CreatedBy),
                     UpdatedOn = modulePractical.UpdatedOn ?? DateTime.MinValue,

@@ -135,14 +135,13 @@ namespace Evbetro.Hub.Services.ScyllaToLiteSync
                 if (!practicalsLookup.ContainsKey(mp.ModuleID))
                     practicalsLookup[mp.ModuleID] = new List<Practical>();
 
-                // PracticalOrder is cast to int, so the fractional part of a non-integral order is
-                // dropped before sorting. A missing UpdatedOn becomes DateTime.MinValue.
+                // A missing UpdatedOn becomes DateTime.MinValue.
                 practicalsLookup[mp.ModuleID].Add(new Practical()
                 {
                     PracticalID = mp.PracticalID.ToString(),
                     Title = mp.PracticalTitle ?? "Unknown Practical",
                     Description = mp.PracticalDescription ?? "Practical description not available",
-                    Order = (int)mp.PracticalOrder,
+                    Order = mp.PracticalOrder,
                     Module = mp.ModuleID.ToString(),
                     CreatedOn = mp.CreatedOn,
                     CreatedBy = ExtractCreatedBy(mp.CreatedBy),
