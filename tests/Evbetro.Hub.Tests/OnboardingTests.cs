@@ -65,10 +65,10 @@ public static class HubSeed
     {
         if (_listener == null)
         {
-            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            port.Start();
-            var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
-            port.Stop();
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
             _listener = new System.Net.HttpListener();
             _listener.Prefixes.Add(url);
             _listener.Start();

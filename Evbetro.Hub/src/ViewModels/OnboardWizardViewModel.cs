@@ -30,7 +30,7 @@ namespace Evbetro.Hub.ViewModels
 {
     public class OnboardWizardViewModel : ReactiveObject
     {
-        //Step 1: Module installation path
+        //Step 2: Module installation path
 
         private string _modulePath;
         private readonly SyncOrchestratorService _syncOrchestratorService;
@@ -57,7 +57,7 @@ namespace Evbetro.Hub.ViewModels
         }
         public ReactiveCommand<Unit, Unit> FinishCommand { get; }
 
-        //Step 2: User validation
+        //Step 1: User validation
 
         private readonly ConfigurationSettingsRepository _configRepo;
         private string _userId;
@@ -227,7 +227,7 @@ namespace Evbetro.Hub.ViewModels
         /// Close appears only after SaveAndCloseAsync has set IsSetupComplete. A failed run returns
         /// to step 4 instead.
         /// </summary>
-        public bool ShowCloseButton => CurrentStep == 5 && IsSetupComplete; // ✅ Only show when setup is complete
+        public bool ShowCloseButton => CurrentStep == 5 && IsSetupComplete; // Only show when setup is complete
         // Progress properties
         public double StepProgress => (double)CurrentStep / TotalSteps;
 
@@ -800,7 +800,7 @@ namespace Evbetro.Hub.ViewModels
                         IsActive = true
                     };
 
-                    // ✅ Include ClientId from current client
+                    // Include ClientId from current client
                     if (_currentClient != null)
                     {
                         existingConfig.ClientID = _currentClient.ClientID;
@@ -1211,7 +1211,7 @@ namespace Evbetro.Hub.ViewModels
                     ValidationMessage = "User validated successfully. Syncing data...";
                     ValidationMessageBrush = Brushes.Green;
 
-                    // ✅ Sync data from ScyllaDB to LiteDB
+                    // Sync data from ScyllaDB to LiteDB
                     await SyncAllDataAsync(authService, validationResult.User);
                 }
                 else
@@ -1265,14 +1265,14 @@ namespace Evbetro.Hub.ViewModels
                     ValidationMessage = "Data synchronized successfully.";
                     ValidationMessageBrush = Brushes.Green;
 
-                    // ✅ Load client data for machine validation
+                    // Load client data for machine validation
                     await LoadClientDataAsync(user.UserId);
 
                     if (_currentClient != null)
                     {
                         IsAuthenticated = true;
 
-                        // **Use reusable methods for user feedback**
+                        // Use reusable methods for user feedback
                         var hasPackages = await CheckClientHasPackagesAsync();
 
                         if (hasPackages)

@@ -173,7 +173,7 @@ public class SpecialityViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Not called in the shown code; the synchronous loader replaces the placeholder instead.
+    /// Not called; the synchronous loader replaces the placeholder instead.
     /// </summary>
     private async Task LoadModuleImagesAsync()
     {

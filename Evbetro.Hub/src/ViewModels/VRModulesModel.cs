@@ -232,7 +232,7 @@ namespace Evbetro.Hub.ViewModels
                 var primaryActionCommand = ReactiveCommand.Create(ExecutePrimaryAction);
                 var uninstallCommand = ReactiveCommand.Create(ExecuteUninstall);
 
-                // OPTIMIZED: Load modules into memory cache only
+                // Load modules into memory cache only
                 if (_cachedModulesData == null || !_isCacheInitialized)
                 {
                     lock (_cacheLock)
@@ -278,7 +278,7 @@ namespace Evbetro.Hub.ViewModels
         }
 
         /// <summary>
-        /// OPTIMIZED: Load modules into memory cache
+        /// Load modules into memory cache
         /// </summary>
         private void LoadModulesIntoCache()
         {
@@ -294,7 +294,7 @@ namespace Evbetro.Hub.ViewModels
             {
                 var moduleRepo = App.ServiceProvider.GetRequiredService<ModuleRepository>();
 
-                // OPTIMIZED: Cache in memory only - single database load
+                // Cache in memory only - single database load
                 var modules = moduleRepo.GetModulesEnrolled();
                 // The cache is replaced before the loop runs, so readers can see modules whose
                 // button state is not yet set.
@@ -617,7 +617,7 @@ namespace Evbetro.Hub.ViewModels
         {
             try
             {
-                // OPTIMIZED: Try memory cache first, then database
+                // Try memory cache first, then database
                 if (_cachedModulesData != null)
                 {
                     _modules = new ObservableCollection<Module>(_cachedModulesData);

@@ -64,7 +64,7 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                             string specialityId = source.SpecialityID.ToString()!;
                             string specialityName = change.NewValue!;
 
-                            // 2. Speciality operations
+                            // Speciality operations
                             target.Speciality ??= new List<LiteDbModel.Speciality>();
 
                             var specialityCount = target.Speciality.Select(x => x.SpecialityID == specialityId).Count();
