@@ -216,25 +216,8 @@ namespace Evbetro.Hub.ViewModels
             try
             {   // Areas
                 this.areaRepository = App.ServiceProvider.GetRequiredService<AreaRepository>();
-                var areas = this.areaRepository.GetAllAreas().ToList();
-                
-                // Create the list, or replace the existing one with a fresh list
-                if (AreaList == null)
-                {
-                    AreaList = new List<Area>();
-                }
-                else
-                {
-                    // A new list instance is assigned, so bindings are told that the areas changed.
-                    AreaList = new List<Area>(areas);
-                    return;
-                }
-                
-                // Add all areas to the list
-                foreach (var area in areas)
-                {
-                    AreaList.Add(area);
-                }
+                // A new list instance is assigned, so bindings are told that the areas changed.
+                AreaList = this.areaRepository.GetAllAreas().ToList();
             }
             catch (Exception ex)
             {
