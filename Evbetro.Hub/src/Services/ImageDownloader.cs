@@ -119,8 +119,7 @@ namespace Evbetro.Hub.Services
                 {
                     await blobClient.DownloadToAsync(fileStream);
                 }
-                File.Copy(tempPath, localPath, true);
-                File.Delete(tempPath);
+                File.Move(tempPath, localPath, true);
                 return true;
             }
             catch (Exception)
