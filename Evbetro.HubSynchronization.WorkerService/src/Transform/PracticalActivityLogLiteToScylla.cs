@@ -50,20 +50,14 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
             ClientID = new Guid(source.ClientID),
             MachineID = string.IsNullOrEmpty(source.MachineID) ? "" : source.MachineID,
             ModuleID = new Guid(source.ModuleID),
-            StartTime = source.StartTime,
-            EndTime = source.EndTime,
-            Duration = source.Duration.HasValue ? source.Duration.Value.Ticks : (long?)null,
-            FormattedDuration = source.FormattedDuration,
             CreatedOn = source.CreatedOn,
           };
         }
-        else
-        {
-          existingEntity.StartTime = source.StartTime;
-          existingEntity.EndTime = source.EndTime;
-          existingEntity.Duration = source.Duration.HasValue ? source.Duration.Value.Ticks : (long?)null;
-          existingEntity.FormattedDuration = source.FormattedDuration;
-        }
+        // New and existing records alike take their timing fields from the source.
+        existingEntity.StartTime = source.StartTime;
+        existingEntity.EndTime = source.EndTime;
+        existingEntity.Duration = source.Duration.HasValue ? source.Duration.Value.Ticks : (long?)null;
+        existingEntity.FormattedDuration = source.FormattedDuration;
         
 
 
