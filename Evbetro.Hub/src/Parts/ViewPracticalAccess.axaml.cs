@@ -48,7 +48,7 @@ namespace Evbetro.Hub.Parts
 
 
         /// <summary>
-        /// Registered under the name "Title" despite the field name, so bindings to Title resolve.
+        /// Registered under the name "Title", so bindings to Title resolve.
         /// </summary>
         public static readonly StyledProperty<string> TitleProperty =
          AvaloniaProperty.Register<ViewPracticalAccess, string>(nameof(Title),null, defaultBindingMode: BindingMode.OneWay);
