@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Cassandra;
 using Cassandra.Data.Linq;
 using Evbetro.Hub.Repository;
@@ -113,6 +114,8 @@ public class OnboardingTests
 
             await SignInAsync(wizard, "admin", "Admin@123");
             Assert.True(wizard.IsAuthenticated, wizard.ValidationMessage);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(100, wizard.SyncProgressPercentage);
             Assert.Equal("Acme Hospital", HubSeed.Local(db => db.GetCollection<Client>("Client").FindAll().Single().Name));
             Assert.Equal(2, HubSeed.Local(db => db.GetCollection<User>("User").Count()));
             Assert.Equal(1, HubSeed.Local(db => db.GetCollection<HubSynchronization.LiteDbModel.Module>("Module").Count()));

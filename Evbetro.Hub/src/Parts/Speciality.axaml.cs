@@ -166,9 +166,9 @@ public partial class Speciality : UserControl
     {
         try
         {
-            // The sender is the image Border inside the module template, whose DataContext is the
-            // bound Module item.
-            var module = (sender as Border)?.DataContext as Evbetro.HubSynchronization.LiteDbModel.Module;
+            // The sender is the image Border or the title TextBlock inside the module template,
+            // whose DataContext is the bound Module item.
+            var module = (sender as Control)?.DataContext as Evbetro.HubSynchronization.LiteDbModel.Module;
             if (module != null)
             {
                 if (AppState.Instance.CurrentUser != null)
@@ -193,17 +193,12 @@ public partial class Speciality : UserControl
     {
         try
         {
-            // LoadModuleDetails has an empty body, so tapping a title does nothing, unlike tapping
-            // the image.
-            LoadModuleDetails();
+            // Tapping a title opens the module's details, as tapping the image does.
+            ModuleImage_PointerPressed(sender, e);
         }
         catch (Exception ex)
         {
 
         }
-    }
-
-    private void LoadModuleDetails()
-    {
     }
 }

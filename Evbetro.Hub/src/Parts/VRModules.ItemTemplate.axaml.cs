@@ -167,17 +167,15 @@ namespace Evbetro.Hub.Parts
             };
             progressPanel.Children.Add(progressTrack);
 
-            var progressFill = new Border
+            var progressFill = new ProgressBar
             {
-                Background = Brush.Parse("#FF00D4FF"),
+                Foreground = Brush.Parse("#FF00D4FF"),
+                Background = Brushes.Transparent,
                 CornerRadius = new CornerRadius(3),
-                HorizontalAlignment = HorizontalAlignment.Left
+                Maximum = 100
             };
-            // The fill width is bound straight to Progress, so the value is read as pixels, not
-            // percent: a Progress of 50 draws a bar 50 wide. The track has no fixed width, so the
-            // bar lines up with the percent text only while the box stays near its 140 minimum
-            // width.
-            progressFill.Bind(WidthProperty, new Binding("Progress"));
+            // Progress is read as percent of the track's width, so 100 fills the whole track.
+            progressFill.Bind(ProgressBar.ValueProperty, new Binding("Progress"));
             progressTrack.Child = progressFill;
 
             var progressText = new TextBlock

@@ -106,13 +106,6 @@ namespace Evbetro.Hub.Services
                 {
                     File.Delete(tempFilePath);
                 }
-                
-                // An earlier copy is removed before downloading, so a failed download leaves no
-                // final file at all.
-                if (File.Exists(finalFilePath))
-                {
-                    File.Delete(finalFilePath);
-                }
 
                 var properties = await blobClient.GetPropertiesAsync();
                 // The expected length is used both to compute progress and to check the finished
@@ -213,8 +206,9 @@ namespace Evbetro.Hub.Services
                     return false;
                 }
 
-                // The final file was deleted earlier, so Move does not find a file already there.
-                File.Move(tempFilePath, finalFilePath);
+                // The complete temp file replaces an earlier copy in one overwriting move, so a
+                // failed download keeps the installer downloaded before.
+                File.Move(tempFilePath, finalFilePath, true);
 
 
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>

@@ -61,9 +61,9 @@ public class SyncOrchestratorService
         try
         {
             var currentStep = 0;
-            // totalSteps must match the number of reportProgress calls, which is 12 in total
-            // counting the final one. The final report therefore shows 12/11, about 109%.
-            const int totalSteps = 11;
+            // totalSteps matches the number of reportProgress calls, 13 counting the final one,
+            // so the final report shows 100%.
+            const int totalSteps = 13;
 
             void reportProgress(string stepName)
             {

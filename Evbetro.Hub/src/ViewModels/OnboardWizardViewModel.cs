@@ -844,9 +844,10 @@ namespace Evbetro.Hub.ViewModels
         /// </summary>
         private async Task<bool> SaveMachineDataAsync()
         {
+            Machines newMachine = null;
             try
             {
-                var newMachine = new Machines
+                newMachine = new Machines
                 {
                     MachineID = SelectedInterface.MacAddress,
                     Name = SelectedInterface.Name,
@@ -859,8 +860,8 @@ namespace Evbetro.Hub.ViewModels
                 {
                     _currentClient.Machines = new List<Machines>();
                 }
-                // The in-memory list is changed before LiteDB is written, so Machines.Count
-                // already includes this machine if a later step fails.
+                // The in-memory list is changed before LiteDB is written; a failed save takes
+                // the machine out again below.
                 _currentClient.Machines.Add(newMachine);
 
                 // Update LiteDB
@@ -891,6 +892,7 @@ namespace Evbetro.Hub.ViewModels
             catch (Exception ex)
             {
                 _loggingService?.LogError($"[OnboardWizardViewModel] Error in SaveMachineDataAsync: {ex.Message}", ex);
+                _currentClient.Machines?.Remove(newMachine);
                 ValidationMessage = $"Error saving machine data: {ex.Message}";
                 ValidationMessageBrush = Brushes.Red;
                 return false;
@@ -1032,7 +1034,7 @@ namespace Evbetro.Hub.ViewModels
                         TableName = "clients",
                         CreatedOn = DateTime.Now
                     };
-                    logSyncTable.Insert(logSyncData).ExecuteAsync();
+                    await logSyncTable.Insert(logSyncData).ExecuteAsync();
                 }
             }
             catch (Exception ex)

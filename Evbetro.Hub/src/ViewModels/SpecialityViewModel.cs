@@ -352,13 +352,14 @@ public class SpecialityViewModel : INotifyPropertyChanged
                     try
                     {
                         moduleCount++;
-                        // A null result without an exception leaves ImageBitmap null, so the
-                        // placeholder set earlier is lost and only an error is logged.
-                        module.ImageBitmap = ImagePathHelper.CreateModuleBitmap(module.ModuleID);
-                        module.ImageURL = ImagePathHelper.GetModuleImagePath(module.ModuleID);
+                        // A null result without an exception keeps the placeholder set earlier,
+                        // and only an error is logged.
+                        var bitmap = ImagePathHelper.CreateModuleBitmap(module.ModuleID);
                         
-                        if (module.ImageBitmap != null)
+                        if (bitmap != null)
                         {
+                            module.ImageBitmap = bitmap;
+                            module.ImageURL = ImagePathHelper.GetModuleImagePath(module.ModuleID);
                             successCount++;
                             _loggingService?.LogInformation($"[SpecialityViewModel] Successfully loaded image for module {module.ModuleID}: {module.ImageURL}");
                         }

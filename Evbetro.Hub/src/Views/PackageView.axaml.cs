@@ -410,12 +410,11 @@ public partial class PackageView : UserControl
                         // If we're returning to a specific topic, show "Package > Topic"
                         if (!string.IsNullOrEmpty(topicIdToReturn))
                         {
-                            // Only top-level entries of Packages are searched. A topic nested
-                            // deeper is not found, and the breadcrumb shows just the package
-                            // title.
-                            var topicNode = currentPackageViewModel.Packages?.FirstOrDefault(p => p.Id == topicIdToReturn);
-                            if (topicNode != null)
+                            // The topic is found at any depth, as the way forward finds it.
+                            var topicPath = new System.Collections.Generic.List<PackageViewModel>();
+                            if (FindPathToTopic(currentPackageViewModel.Packages, topicIdToReturn, topicPath))
                             {
+                                var topicNode = topicPath[^1];
                                 dashboardHome.OptSelected = $"{currentPackageViewModel.Title} > {topicNode.Title}";
                             }
                             else
