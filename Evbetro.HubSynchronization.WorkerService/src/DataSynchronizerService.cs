@@ -813,7 +813,8 @@ namespace Evbetro.HubSynchronization.WorkerService
             try
             {
                 _session = OpenSession();
-                foreach (SyncActivityLog item in syncCollection)
+                // Only entries pushed in this run (marked "S" by the push) are copied.
+                foreach (SyncActivityLog item in syncCollection.Where(x => x.Status == "S"))
                 {
                     // The original log id is kept for this machine's row, so repeated runs write
                     // the same key.
@@ -1552,9 +1553,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     area.Speciality = new System.Collections.Generic.List<Speciality>();
                     // Insert speciality
                     var _areaSpecialityScyllaDBRepo = new AreaSpecialityScyllaDBRepo(_session);
-                    // Looks up by the full entity id, so an "area~speciality" id queries with the
-                    // composite string and not the bare area id.
-                    var specialitiesData = _areaSpecialityScyllaDBRepo.GetAllByArea(syncLogItem.EntityID).ToList();
+                    // Looks up by the area's own id, not the entity id, which may be "area~speciality".
+                    var specialitiesData = _areaSpecialityScyllaDBRepo.GetAllByArea(area.AreaID).ToList();
                     foreach (var specialityItem in specialitiesData)
                     {
                         var speciality = new Speciality()
@@ -1768,6 +1768,10 @@ namespace Evbetro.HubSynchronization.WorkerService
                 // skipped and their log entry is not marked.
                 if (clientModule == null) { return; }
 
+                // An empty cloud list (a failed read also comes back empty) leaves the local
+                // module as it is and the entry unmarked.
+                if (modulePracticalsList.Count == 0) { return; }
+
                 var moduleExpiryDate = clientModule.ExpiresOn;
 
                 await _sharedDbService.ExecuteAsync(db =>
@@ -1785,8 +1789,7 @@ namespace Evbetro.HubSynchronization.WorkerService
                             Practical practical = practicalLiteRepo.GetObject(item.PracticalID);
                             practicalLiteRepo.Delete(practical);
                         }
-                        // The old copy is deleted before the new list is checked; an empty cloud
-                        // list then throws at the index below, leaving the module removed.
+                        // The old copy is deleted before the new one is built from the cloud list.
                         moduleLiteRepo.Delete(module);
                     }
 
@@ -2218,9 +2221,10 @@ namespace Evbetro.HubSynchronization.WorkerService
                     tasks.Add(InsertPackageToLiteDbAsync(package, syncActivityLog));
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                loggingService.LogError(MethodBase.GetCurrentMethod().DeclaringType.FullName, syncActivityLog.LogID, ex);
+                // A failed read reaches the caller, which logs it and leaves the entry pending.
+                throw;
             }
         }
 

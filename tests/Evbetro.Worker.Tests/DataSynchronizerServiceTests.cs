@@ -13,6 +13,7 @@ using LiteDB;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using Address = Evbetro.HubSynchronization.LiteDbModel.Address;
+using Area = Evbetro.HubSynchronization.LiteDbModel.Area;
 using ConfigurationSettings = Evbetro.HubSynchronization.LiteDbModel.ConfigurationSettings;
 using ContactNumber = Evbetro.HubSynchronization.LiteDbModel.ContactNumber;
 using CreatedBy = Evbetro.HubSynchronization.LiteDbModel.CreatedBy;
@@ -126,9 +127,13 @@ public sealed class DataSynchronizerServiceTests : IDisposable
     {
         var userId = Guid.NewGuid();
         var log = AddPending("User", userId.ToString(), LocalUser(userId, "asha@example.org"), "User");
+        var vr = new VRAnalytics { VRAnalyticsLogID = Guid.NewGuid(), ClientID = _clientId, UserPin = 1234, FpsDrop = 3, VrDeviceModel = "Quest 3", TaskSkipRate = 0.5f };
+        AddPending("VRAnalytics", vr.VRAnalyticsLogID.ToString(), vr, "VRAnalytics");
 
         await Sync();
 
+        var session = new Table<UnityLog>(_cloud).Where(u => u.LogID == vr.VRAnalyticsLogID).FirstOrDefault().Execute();
+        Assert.Equal((3f, "Quest 3", 0.5f), (session.FPSDrop, session.VRDeviceModel, session.TaskSkipRate));
         Assert.Equal("asha@example.org", CloudUser(userId)?.Email);
         var link = new Table<ClientUsers>(_cloud).Where(c => c.UserID == userId).FirstOrDefault().Execute();
         Assert.Equal((_clientId, "1234"), (link.ClientID, link.UserPin));
@@ -268,6 +273,35 @@ public sealed class DataSynchronizerServiceTests : IDisposable
         var entries = new Table<LogSync>(_cloud).Execute().Where(l => l.EntityID == activity.UserActivityLogID.ToString()).OrderBy(l => l.MachineID).ToList();
         Assert.Equal(new[] { (Machine, "S", "log_users"), ("M2", "P", "log_users") }, entries.Select(l => (l.MachineID, l.Status, l.TableName)));
         Assert.Equal(log.SyncActivityLogID, entries[0].LogID);
+    }
+
+    [Fact]
+    public async Task Push_AnEntryWhosePushFailsIsNotFannedOut()
+    {
+        // No local record stands behind the entry, so its push fails and it stays pending.
+        var log = AddPending("UserActivityLog", Guid.NewGuid().ToString(), new UserActivityLog { UserActivityLogID = Guid.NewGuid() }, "UserActivityLog");
+
+        await Sync();
+
+        Assert.Equal("P", LocalStatus(log.SyncActivityLogID));
+        Assert.DoesNotContain(new Table<LogSync>(_cloud).Execute(), l => l.EntityID == log.EntityID);
+    }
+
+    [Fact]
+    public async Task Pull_NewAreaFromASpecialityEntryKeepsItsSpecialities()
+    {
+        Guid areaId = Guid.NewGuid(), specialityId = Guid.NewGuid();
+        new Table<AreaSpeciality>(_cloud).Insert(new AreaSpeciality { AreaID = areaId, AreaName = "Surgery", SpecialityID = specialityId, SpecialityName = "Knee" }).Execute();
+        new SyncScyllaDBRepo(_cloud).Insert(new LogSync
+        {
+            LogID = Guid.NewGuid(), ClientID = _clientId, MachineID = Machine, TableName = "area_speciality",
+            EntityID = $"{areaId}~{specialityId}", Status = "P", CreatedOn = DateTime.UtcNow
+        });
+
+        await Sync();
+
+        var area = Assert.Single(_lite.Execute(db => db.GetCollection<Area>("Area").Find(a => a.AreaID == areaId.ToString()).ToList()));
+        Assert.Equal("Knee", Assert.Single(area.Speciality).Title);
     }
 
     [Fact]

@@ -72,8 +72,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
 
 
         /// <summary>
-        /// forceDownload is not read; the old file is deleted once the blob is found, so a missing
-        /// blob leaves the local image as it was.
+        /// forceDownload is not read; the old file is replaced once the blob is downloaded, so a
+        /// missing blob or a broken download leaves the local image as it was.
         /// </summary>
         private static async Task<bool> DownloadModuleImage(string moduleId, bool forceDownload = false)
         {
@@ -89,17 +89,15 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
                 {
                     return false;
                 }
-                if (File.Exists(localPath))
-                {
-                    File.Delete(localPath);
-                }
-                // File.Create truncates; if the download throws, a partial file can remain while
-                // false is returned.
-                using (var fileStream = File.Create(localPath))
+                // The blob is written to a temporary file first, which replaces the old image once
+                // complete; if the download throws, the old image is left as it was.
+                var tempPath = localPath + ".tmp";
+                using (var fileStream = File.Create(tempPath))
                 {
                     await blobClient.DownloadToAsync(fileStream);
-                    return true;
                 }
+                File.Move(tempPath, localPath, true);
+                return true;
             }
             catch (Exception ex)
             {
@@ -119,16 +117,13 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
                 {
                     return false;
                 }
-                if (File.Exists(localPath))
-                {
-                    File.Delete(localPath);
-                }
-
-                using (var fileStream = File.Create(localPath))
+                var tempPath = localPath + ".tmp";
+                using (var fileStream = File.Create(tempPath))
                 {
                     await blobClient.DownloadToAsync(fileStream);
-                    return true;
                 }
+                File.Move(tempPath, localPath, true);
+                return true;
             }
             catch (Exception ex)
             {

@@ -11,7 +11,6 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
     {
         private readonly Dictionary<LogTargets, object> _logTargets;
         private SerilogAdapter? _serilogAdapter;
-        private string _message = "";
         private string _logFilePath = "";
         public LoggingService(string logFilePath)
         {
@@ -24,14 +23,14 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
         }
 
         /// <summary>
-        /// The message is built in a shared field, so concurrent calls on one instance can
-        /// interleave their text.
+        /// Each call builds its entry in a local, so concurrent calls on one instance keep their
+        /// text apart.
         /// </summary>
         public void LogMessage(string methodName, string message)
         {
-            _message = "MethodName : " + methodName + " ,";
-            _message += "Message : " + message + " ";
-            _serilogAdapter?.WriteInformation(_message);
+            var entry = "MethodName : " + methodName + " ,";
+            entry += "Message : " + message + " ";
+            _serilogAdapter?.WriteInformation(entry);
         }
 
         /// <summary>
@@ -40,9 +39,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
         /// </summary>
         public void LogInformation(string methodName, Guid id)
         {
-            _message = $"LogID : {id} , ";
-            _message += "MethodName : " + methodName + " ";
-            _serilogAdapter?.WriteInformation(_message);
+            var entry = $"LogID : {id} , ";
+            entry += "MethodName : " + methodName + " ";
+            _serilogAdapter?.WriteInformation(entry);
         }
 
         /// <summary>
@@ -50,9 +49,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Services
         /// </summary>
         public void LogError(string methodName, Guid id, Exception exception)
         {
-            _message = $"LogID : {id} , ";
-            _message += "MethodName : " + methodName + " ";
-            _serilogAdapter?.WriteError(_message, exception);
+            var entry = $"LogID : {id} , ";
+            entry += "MethodName : " + methodName + " ";
+            _serilogAdapter?.WriteError(entry, exception);
         }
     }
 }

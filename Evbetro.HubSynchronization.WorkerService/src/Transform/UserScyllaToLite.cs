@@ -166,10 +166,10 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                                     dest.FullName.LastName = change.NewValue;
                                     break;
                                 // Any other "FullName..." name is read as the whole object in
-                                // JSON; a JSON null leaves FullName null.
+                                // JSON; a JSON null gives an empty FullName.
                                 default:
                                     dest.FullName = new LiteDbModel.FullName();
-                                    var fullName = JsonConvert.DeserializeObject<LiteDbModel.FullName>(change.NewValue);
+                                    var fullName = JsonConvert.DeserializeObject<LiteDbModel.FullName>(change.NewValue) ?? new LiteDbModel.FullName();
                                     dest.FullName = fullName;
                                     break;
                             }

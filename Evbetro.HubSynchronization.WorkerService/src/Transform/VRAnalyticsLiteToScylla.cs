@@ -91,8 +91,10 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                     ClientID = source.ClientID,
                     UserPIN = true ? Convert.ToString(source.UserPin) : "",
                     PracticalID = source.PracticalId,
+                    FPSDrop = source.FpsDrop,
                     DeviceModel = source.DeviceModel,
                     DeviceName = source.DeviceName,
+                    VRDeviceModel = source.VrDeviceModel,
                     SessionDuration = source.SessionDuration,
                     EngagementTime = source.EngagementTime,
                     IsModuleCompleted = source.IsModuleCompleted,
@@ -103,7 +105,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Transform
                     StartTime = source.StartTime,
                     EndTime = source.EndTime,
                     TaskData = task,
-                    TaskCompletionRate = source.TaskCompletionRate
+                    TaskCompletionRate = source.TaskCompletionRate,
+                    TaskSkipRate = source.TaskSkipRate
                 };
                 return dest;
 

@@ -113,9 +113,9 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
             try
             {
                 var table = new Table<ModulePracticals>(_session);
-                // PracticalID alone is queried without AllowFiltering, so whether this works
-                // depends on the table's key layout. Any failure comes back as null.
-                var result = table.Where(x => x.PracticalID == parsedPracticalID).FirstOrDefault().Execute();
+                // PracticalID is a clustering key, so querying it alone needs AllowFiltering. Any
+                // failure comes back as null.
+                var result = table.Where(x => x.PracticalID == parsedPracticalID).AllowFiltering().FirstOrDefault().Execute();
                 return result;
             }
             catch (Exception ex)
