@@ -59,6 +59,7 @@ public class PackageBrowsingTests
         Box(dashboard).GetVisualDescendants().OfType<Button>().First(b => "‹ Back".Equals(b.Content)).Command!.Execute(null);
         await Until(() => dashboard.FindDescendant<TreeViewItem>(c => c is PackageViewModel { Title: "Valve Repair" })?.IsSelected == true);
         Assert.IsType<PackageView>(Box(dashboard).Content);
+        Assert.Equal("Heart Valve > Valve Repair", ((DashboardHomeViewModel)dashboard.DataContext!).OptSelected);
         window.Close();
     }
 

@@ -238,9 +238,8 @@ namespace Evbetro.Hub.ViewModels
                 }
                 else
                 {
-                    // FullName and LastName are dereferenced without null checks, so a user with
-                    // no FullName throws here.
-                    return AppState.Instance.CurrentUser?.FullName.FirstName + " " + AppState.Instance.CurrentUser?.FullName.LastName.ToString();
+                    // A missing FullName or name part reads as empty.
+                    return AppState.Instance.CurrentUser?.FullName?.FirstName + " " + AppState.Instance.CurrentUser?.FullName?.LastName;
                 }
             }
         }
