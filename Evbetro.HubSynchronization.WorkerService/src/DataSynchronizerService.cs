@@ -265,6 +265,9 @@ namespace Evbetro.HubSynchronization.WorkerService
 
                     loggingService.LogMessage(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.FullName, "Cloud to Local Sync");
 
+                    // The push handlers dispose the session they left in _session, so the pull
+                    // reads through a new one.
+                    _session = OpenSession();
                     var _syncScyllaDBLocalRepositoryByClientID = new SyncScyllaDBRepo(_session);
                     _syncScyllaDBLocalRepositoryByClientID.LastSyncedOn = _lastSyncDate;
                     _syncScyllaDBLocalRepositoryByClientID.ClientID = _clientID;
@@ -527,8 +530,8 @@ namespace Evbetro.HubSynchronization.WorkerService
         {
             try
             {
-                _session = OpenSession();
-                IRepository<PracticalLog> _practicalActivityLogScyllaDBLocalRepository = new PracticalActivityLogScyllaDBRepo(_session);
+                ISession session = OpenSession();
+                IRepository<PracticalLog> _practicalActivityLogScyllaDBLocalRepository = new PracticalActivityLogScyllaDBRepo(session);
                 _practicalActivityLogScyllaDBLocalRepository.Insert(practicalActivityLog);
                 await _sharedDbService.ExecuteAsync(db =>
                 {
@@ -537,7 +540,7 @@ namespace Evbetro.HubSynchronization.WorkerService
                 });
                 // Disposed only on success; if the insert throws, the session opened above stays
                 // open.
-                _session.Dispose();
+                session.Dispose();
             }
             catch (Exception ex)
             {
@@ -549,15 +552,15 @@ namespace Evbetro.HubSynchronization.WorkerService
         {
             try
             {
-                _session = OpenSession();
-                IRepository<PracticalLog> _practicalActivityLogScyllaDBLocalRepository = new PracticalActivityLogScyllaDBRepo(_session);
+                ISession session = OpenSession();
+                IRepository<PracticalLog> _practicalActivityLogScyllaDBLocalRepository = new PracticalActivityLogScyllaDBRepo(session);
                 _practicalActivityLogScyllaDBLocalRepository.Update(practicalActivityLog);
                 await _sharedDbService.ExecuteAsync(db =>
                 {
                     IRepository<SyncActivityLog> _syncLiteDbLocalRepository = new SyncLiteDBRepository(db);
                     _syncLiteDbLocalRepository.Update(syncLogItem);
                 });
-                _session.Dispose();
+                session.Dispose();
             }
             catch (Exception ex)
             {
@@ -607,15 +610,15 @@ namespace Evbetro.HubSynchronization.WorkerService
         {
             try
             {
-                _session = OpenSession();
-                IRepository<UserLog> _userActivityLogScyllaDBLocalRepository = new UserActivityLogScyllaDBRepo(_session);
+                ISession session = OpenSession();
+                IRepository<UserLog> _userActivityLogScyllaDBLocalRepository = new UserActivityLogScyllaDBRepo(session);
                 _userActivityLogScyllaDBLocalRepository.Insert(userActivityLog);
                 await _sharedDbService.ExecuteAsync(db =>
                 {
                     IRepository<SyncActivityLog> _syncLiteDbLocalRepository = new SyncLiteDBRepository(db);
                     _syncLiteDbLocalRepository.Update(syncLogItem);
                 });
-                _session?.Dispose();
+                session.Dispose();
             }
             catch (Exception ex)
             {
@@ -627,15 +630,15 @@ namespace Evbetro.HubSynchronization.WorkerService
         {
             try
             {
-                _session = OpenSession();
-                IRepository<UserLog> _userActivityLogScyllaDBLocalRepository = new UserActivityLogScyllaDBRepo(_session);
+                ISession session = OpenSession();
+                IRepository<UserLog> _userActivityLogScyllaDBLocalRepository = new UserActivityLogScyllaDBRepo(session);
                 _userActivityLogScyllaDBLocalRepository.Update(userActivityLog);
                 await _sharedDbService.ExecuteAsync(db =>
                 {
                     IRepository<SyncActivityLog> _syncLiteDbLocalRepository = new SyncLiteDBRepository(db);
                     _syncLiteDbLocalRepository.Update(syncLogItem);
                 });
-                _session?.Dispose();
+                session.Dispose();
             }
             catch (Exception ex)
             {
@@ -684,21 +687,21 @@ namespace Evbetro.HubSynchronization.WorkerService
         }
 
         /// <summary>
-        /// Uses whatever _session holds when the task runs; the one opened by the calling handler
-        /// has been disposed by then.
+        /// Opens its own session, because the calling handler has disposed its one by then.
         /// </summary>
         private async Task InsertClientItemAsync(Clients clients, SyncActivityLog syncLogItem)
         {
             try
             {
-                IRepository<Clients> _clientScyllaDBLocalRepository = new ClientScyllaDBRepo(_session);
+                ISession session = OpenSession();
+                IRepository<Clients> _clientScyllaDBLocalRepository = new ClientScyllaDBRepo(session);
                 _clientScyllaDBLocalRepository.Insert(clients);
                 await _sharedDbService.ExecuteAsync(db =>
                 {
                     IRepository<SyncActivityLog> _syncLiteDbLocalRepository = new SyncLiteDBRepository(db);
                     _syncLiteDbLocalRepository.Update(syncLogItem);
                 });
-                _session?.Dispose();
+                session.Dispose();
             }
             catch (Exception ex)
             {
@@ -710,14 +713,16 @@ namespace Evbetro.HubSynchronization.WorkerService
         {
             try
             {
-                IRepository<Clients> _clientScyllaDBLocalRepository = new ClientScyllaDBRepo(_session);
+                // The handler disposed its session before queuing this write, so it opens its own.
+                ISession session = OpenSession();
+                IRepository<Clients> _clientScyllaDBLocalRepository = new ClientScyllaDBRepo(session);
                 _clientScyllaDBLocalRepository.Update(clients);
                 await _sharedDbService.ExecuteAsync(db =>
                 {
                     IRepository<SyncActivityLog> _syncLiteDbLocalRepository = new SyncLiteDBRepository(db);
                     _syncLiteDbLocalRepository.Update(syncLogItem);
                 });
-                _session?.Dispose();
+                session.Dispose();
             }
             catch (Exception ex)
             {
@@ -726,8 +731,7 @@ namespace Evbetro.HubSynchronization.WorkerService
         }
 
         /// <summary>
-        /// Pushes one analytics record; the insert opens its own session, while the update uses the
-        /// shared field as it stands.
+        /// Pushes one analytics record; the queued insert or update opens its own session.
         /// </summary>
         private async Task ProcessVRAnalyticsLiteToScylla(SyncActivityLog syncActivityLog)
         {
@@ -768,15 +772,15 @@ namespace Evbetro.HubSynchronization.WorkerService
         {
             try
             {
-                _session = OpenSession();
-                IRepository<UnityLog> _vrAnalyticsScyllaDBLocalRepository = new VRAnalyticsScyllaDBRepo(_session);
+                ISession session = OpenSession();
+                IRepository<UnityLog> _vrAnalyticsScyllaDBLocalRepository = new VRAnalyticsScyllaDBRepo(session);
                 _vrAnalyticsScyllaDBLocalRepository.Insert(vrAnalytics);
                 await _sharedDbService.ExecuteAsync(db =>
                 {
                     IRepository<SyncActivityLog> _syncLiteDbLocalRepository = new SyncLiteDBRepository(db);
                     _syncLiteDbLocalRepository.Update(syncLogItem);
                 });
-                _session?.Dispose();
+                session.Dispose();
             }
             catch (Exception ex)
             {
@@ -788,14 +792,16 @@ namespace Evbetro.HubSynchronization.WorkerService
         {
             try
             {
-                IRepository<UnityLog> _vrAnalyticsScyllaDBLocalRepository = new VRAnalyticsScyllaDBRepo(_session);
+                // The handler disposed its session before queuing this write, so it opens its own.
+                ISession session = OpenSession();
+                IRepository<UnityLog> _vrAnalyticsScyllaDBLocalRepository = new VRAnalyticsScyllaDBRepo(session);
                 _vrAnalyticsScyllaDBLocalRepository.Update(vrAnalytics);
                 await _sharedDbService.ExecuteAsync(db =>
                 {
                     IRepository<SyncActivityLog> _syncLiteDbLocalRepository = new SyncLiteDBRepository(db);
                     _syncLiteDbLocalRepository.Update(syncLogItem);
                 });
-                _session?.Dispose();
+                session.Dispose();
             }
             catch (Exception ex)
             {
@@ -1007,9 +1013,10 @@ namespace Evbetro.HubSynchronization.WorkerService
                     loggingService.LogError("Client logo download failed", syncLogItem.LogID, ex);
                 }
 
-                // Uses the shared session field, which may already be disposed or replaced by the
-                // time this task runs.
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                // Opens its own session, because the handler has disposed its one by the time this
+                // task runs.
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -1045,7 +1052,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     }
                 }
 
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -1103,7 +1111,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     IRepository<User> userLiteDbRepository = new UserLiteDBRepository(db);
                     userLiteDbRepository.Insert(user);
                 });
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -1121,7 +1130,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     IRepository<User> userLiteDbRepository = new UserLiteDBRepository(db);
                     userLiteDbRepository.Update(user);
                 });
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -1179,7 +1189,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     IRepository<User> userLiteDbRepository = new UserLiteDBRepository(db);
                     userLiteDbRepository.Insert(user);
                 });
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -1197,7 +1208,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     IRepository<User> userLiteDbRepository = new UserLiteDBRepository(db);
                     userLiteDbRepository.Update(user);
                 });
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -1320,7 +1332,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     IRepository<VRAnalytics> vrAnalyticsLiteDbRepository = new VRAnalyticsLiteDBRepo(db);
                     vrAnalyticsLiteDbRepository.Insert(vrAnalytics);
                 });
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -1377,7 +1390,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     IRepository<UserActivityLog> userActivityLogLiteDbRepository = new UserActivityLogLiteDBRepo(db);
                     userActivityLogLiteDbRepository.Insert(userActivityLog);
                 });
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -1437,7 +1451,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     IRepository<PracticalActivityLog> practicalActivityLogLiteDbRepository = new PracticalActivityLogLiteDBRepo(db);
                     practicalActivityLogLiteDbRepository.Insert(practicalActivityLog);
                 });
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -1658,7 +1673,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                         }
                     }
                 });
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -2482,7 +2498,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     packageLiteRepo.Insert(package);
                 });
 
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)
@@ -2501,7 +2518,8 @@ namespace Evbetro.HubSynchronization.WorkerService
                     packageLiteRepo.Update(package);
                 });
 
-                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(_session);
+                using ISession session = OpenSession();
+                IRepository<LogSync> synScyllaDBLocalRepository = new SyncScyllaDBRepo(session);
                 synScyllaDBLocalRepository.Update(syncLogItem);
             }
             catch (Exception ex)

@@ -57,17 +57,20 @@ public interface ISession : IDisposable
 
 internal class Session : ISession
 {
-    public string Keyspace { get; }
+    private readonly string _keyspace;
+    private bool _disposed;
+    /// <summary>Every query goes through this; a disposed session refuses it, as a shut-down driver session does.</summary>
+    public string Keyspace => _disposed ? throw new ObjectDisposedException(nameof(Session)) : _keyspace;
     public UdtMappingDefinitions UserDefinedTypes { get; } = new();
-    internal Session(string keyspace) => Keyspace = keyspace;
+    internal Session(string keyspace) => _keyspace = keyspace;
 
-    public RowSet Execute(IStatement statement) => ((Statement)statement).Run(this);
+    public RowSet Execute(IStatement statement) => ((Statement)statement).Run(_disposed ? throw new ObjectDisposedException(nameof(Session)) : this);
 
     public Task<RowSet> ExecuteAsync(IStatement statement) => Completed.Run(() => Execute(statement));
 
     public Task<PreparedStatement> PrepareAsync(string cqlQuery) => Completed.Run(() => new PreparedStatement(cqlQuery));
 
-    public void Dispose() { }
+    public void Dispose() => _disposed = true;
 }
 
 public class RowSet : IEnumerable<Row>

@@ -104,7 +104,7 @@ public sealed class DataSynchronizerServiceTests : IDisposable
         };
         _lite.Execute(db =>
         {
-            db.GetCollection<T>(collection).Insert(record);
+            if (record != null) db.GetCollection<T>(collection).Insert(record);
             db.GetCollection<SyncActivityLog>("SyncActivityLog").Insert(log);
         });
         return log;
@@ -129,12 +129,15 @@ public sealed class DataSynchronizerServiceTests : IDisposable
         var log = AddPending("User", userId.ToString(), LocalUser(userId, "asha@example.org"), "User");
         var vr = new VRAnalytics { VRAnalyticsLogID = Guid.NewGuid(), ClientID = _clientId, UserPin = 1234, FpsDrop = 3, VrDeviceModel = "Quest 3", TaskSkipRate = 0.5f };
         AddPending("VRAnalytics", vr.VRAnalyticsLogID.ToString(), vr, "VRAnalytics");
+        new Table<UnityLog>(_cloud).Insert(new UnityLog { LogID = vr.VRAnalyticsLogID, ClientID = _clientId }).Execute();
+        AddPending<Client>("Client", _clientId.ToString(), null, "Client", new() { new ModifiedChanges { PropertyName = "Name", NewValue = "Acme" } });
 
         await Sync();
 
         var session = new Table<UnityLog>(_cloud).Where(u => u.LogID == vr.VRAnalyticsLogID).FirstOrDefault().Execute();
         Assert.Equal((3f, "Quest 3", 0.5f), (session.FPSDrop, session.VRDeviceModel, session.TaskSkipRate));
         Assert.Equal("asha@example.org", CloudUser(userId)?.Email);
+        Assert.Equal("Acme", new Table<Clients>(_cloud).Where(c => c.ClientID == _clientId).FirstOrDefault().Execute()?.Name);
         var link = new Table<ClientUsers>(_cloud).Where(c => c.UserID == userId).FirstOrDefault().Execute();
         Assert.Equal((_clientId, "1234"), (link.ClientID, link.UserPin));
         Assert.Equal("S", LocalStatus(log.SyncActivityLogID));
@@ -259,6 +262,22 @@ public sealed class DataSynchronizerServiceTests : IDisposable
 
         var user = Assert.Single(_lite.Execute(db => db.GetCollection<User>("User").Find(u => u.UserId == userId.ToString()).ToList()));
         Assert.Equal(("new@example.org", "local"), (user.Email, user.UserName));
+    }
+
+    [Fact]
+    public async Task Pull_NewClientIsStoredAndItsEntryMarkedAfterTheLogoDownload()
+    {
+        Guid clientId = Guid.NewGuid(), logId = Guid.NewGuid();
+        new Table<Clients>(_cloud).Insert(new Clients { ClientID = clientId, Name = "Beta Clinic" }).Execute();
+        new SyncScyllaDBRepo(_cloud).Insert(new LogSync
+        {
+            LogID = logId, ClientID = _clientId, MachineID = Machine, TableName = "clients", EntityID = clientId.ToString(), Status = "P", CreatedOn = DateTime.UtcNow
+        });
+
+        await Sync();
+
+        Assert.Equal("Beta Clinic", _lite.Execute(db => db.GetCollection<Client>("Client").FindOne(c => c.ClientID == clientId.ToString()))?.Name);
+        Assert.Equal("S", new Table<LogSync>(_cloud).Where(l => l.LogID == logId).FirstOrDefault().Execute().Status);
     }
 
     [Fact]

@@ -10,8 +10,8 @@ using Evbetro.HubSynchronization.ScyllaDbModel;
 namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
 {
     /// <summary>
-    /// Repository for VR session logs held in the wide-column cluster; only reads and inserts are
-    /// supported, and Delete and Update throw.
+    /// Repository for VR session logs held in the wide-column cluster; reads, inserts and updates
+    /// are supported, and Delete throws.
     /// </summary>
     public  class VRAnalyticsScyllaDBRepo : IRepository<UnityLog>
     {
@@ -116,7 +116,8 @@ namespace Evbetro.HubSynchronization.WorkerService.Data.ScyllaDb
 
         public void Update(UnityLog item)
         {
-            throw new NotImplementedException();
+            // A CQL insert overwrites the row with the same key, so the row is written again whole.
+            Insert(item);
         }
 
         public IEnumerable<UnityLog> GetAllForSync(Guid clientID, DateTime lastSyncDate)
