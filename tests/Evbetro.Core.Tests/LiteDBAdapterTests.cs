@@ -12,6 +12,8 @@ public class LiteDBAdapterTests
         public string Text { get; set; } = "";
     }
 
+    public class Tag : Note { }
+
     private static string TempPath(string name) =>
         Path.Combine(Directory.CreateTempSubdirectory("evbetro-litedb-").FullName, name);
 
@@ -31,23 +33,20 @@ public class LiteDBAdapterTests
     }
 
     [Fact]
-    public void NamedCollection_StaysTheTarget_UntilAnotherNameIsGiven()
+    public void NamedCollection_StaysTheTarget_UntilACollectionWithoutNameIsCreated()
     {
         var adapter = new LiteDBAdapter(TempPath("named.db"));
-        var defaultNotes = (ILiteCollection<Note>)adapter.CreateCollection<Note>();
-        adapter.Insert(new Note { Text = "default" });
-
         var archive = (ILiteCollection<Note>)adapter.CreateCollection<Note>("archive");
-        // An empty name returns the default collection but leaves "archive" in effect.
-        adapter.CreateCollection<Note>();
         adapter.Insert(new Note { Text = "archived" });
 
-        Assert.Equal(1, defaultNotes.Count());
-        Assert.Equal("archived", archive.FindAll().Single().Text);
+        // A collection created without a name clears "archive", so the next type has its own.
+        var tags = (ILiteCollection<Tag>)adapter.CreateCollection<Tag>();
+        adapter.Insert(new Tag { Text = "tag" });
 
-        Assert.True(adapter.DropCollection<Note>());
-        Assert.Equal(1, defaultNotes.Count());
-        Assert.Equal(0, archive.Count());
+        Assert.Equal("archived", archive.FindAll().Single().Text);
+        Assert.Equal("tag", tags.FindAll().Single().Text);
+        Assert.True(adapter.DropCollection<Tag>());
+        Assert.Equal(1, archive.Count());
     }
 
     [Fact]

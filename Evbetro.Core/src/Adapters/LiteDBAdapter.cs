@@ -12,8 +12,9 @@ public class LiteDBAdapter : IDatabaseDocument, IDisposable
     private readonly LiteDatabase _db;
 
     /// <summary>
-    /// These names are mutable state shared by every call. The last CreateCollection or GetStorage
-    /// call with names decides the target of later operations, whatever the type T.
+    /// These names are mutable state shared by every call. The last CreateCollection call decides
+    /// the target of later operations (an empty name: each type's own collection), and the last
+    /// GetStorage call with names the storage.
     /// </summary>
     private string _dbChunks;
     private string _dbCollection;
@@ -58,9 +59,9 @@ public class LiteDBAdapter : IDatabaseDocument, IDisposable
     /// <returns>Collection instance</returns>
     public object CreateCollection<T>(string name = "")
     {
-        // An empty name uses the default collection for T and leaves _dbCollection unchanged, so
-        // an earlier custom name stays in effect for later operations.
-        if (name == "") { return _db.GetCollection<T>(); }
+        // An empty name uses the default collection for T and clears an earlier custom name, so
+        // later operations go to each type's own collection.
+        if (name == "") { _dbCollection = string.Empty; return _db.GetCollection<T>(); }
 
         _dbCollection = name;
         return _db.GetCollection<T>(name);
