@@ -6,8 +6,10 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
+using Avalonia.Headless.XUnit;
 using Evbetro.Hub.Models;
 using Evbetro.Hub.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -54,6 +56,21 @@ public class SimpleUpdateServiceTests
         var progress = new List<UpdateProgressEventArgs>();
         service.UpdateProgress += (_, e) => progress.Add(e);
         return (service, progress);
+    }
+
+    [AvaloniaFact]
+    public async Task The_release_update_download_is_refused_without_a_checksum_and_kept_with_the_right_one()
+    {
+        await HubTestApp.StartAsync();
+        using var server = new StaticServer();
+        var installer = Encoding.UTF8.GetBytes("release installer");
+        server.Files["/setup.msi"] = installer;
+        var service = App.ServiceProvider.GetRequiredService<IUpdateService>();
+        var manifest = new UpdateManifest { LatestVersion = "9.0.0", DownloadUrl = server.Url + "/setup.msi" };
+
+        Assert.False(await service.DownloadUpdateAsync(manifest));
+        manifest.ChecksumSha256 = Convert.ToHexString(SHA256.HashData(installer));
+        Assert.True(await service.DownloadUpdateAsync(manifest));
     }
 
     [Theory]

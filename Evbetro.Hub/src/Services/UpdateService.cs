@@ -230,6 +230,8 @@ namespace Evbetro.Hub.Services
                         SetUpdateStatus(UpdateStatus.Downloading, $"Downloading... {progressPercentage}%", progressPercentage);
                     }
                 }
+                // Closed before hashing, which opens the file again and needs its last buffered bytes.
+                fileStream.Close();
                 
                 // Verify downloaded file
                 if (!await VerifyFileIntegrityAsync(downloadPath, manifest.ChecksumSha256))
@@ -398,6 +400,7 @@ namespace Evbetro.Hub.Services
                     ReleaseDate = githubRelease.GetProperty("published_at").GetDateTime(),
                     ReleaseNotes = githubRelease.GetProperty("body").GetString() ?? "",
                     DownloadUrl = ExtractDownloadUrl(githubRelease),
+                    ChecksumSha256 = ExtractChecksumSha256(githubRelease),
                     MinimumVersion = "2.0.0",
                     ForceUpdate = false
                 };
@@ -437,6 +440,27 @@ namespace Evbetro.Hub.Services
             return "";
         }
         
+        /// <summary>
+        /// GitHub gives each release asset a digest such as "sha256:&lt;hex&gt;"; the .msi asset's hex is
+        /// the checksum, or "" when it has none.
+        /// </summary>
+        private string ExtractChecksumSha256(JsonElement githubRelease)
+        {
+            if (githubRelease.TryGetProperty("assets", out var assets))
+            {
+                foreach (var asset in assets.EnumerateArray())
+                {
+                    var name = asset.GetProperty("name").GetString();
+                    if (name?.EndsWith(".msi", StringComparison.OrdinalIgnoreCase) == true && asset.TryGetProperty("digest", out var digest))
+                    {
+                        var value = digest.GetString() ?? "";
+                        return value.StartsWith("sha256:", StringComparison.OrdinalIgnoreCase) ? value.Substring("sha256:".Length) : "";
+                    }
+                }
+            }
+            return "";
+        }
+
         private Version GetCurrentVersion()
         {
             var assembly = Assembly.GetExecutingAssembly();
@@ -447,7 +471,7 @@ namespace Evbetro.Hub.Services
         private async Task<bool> VerifyFileIntegrityAsync(string filePath, string expectedSha256)
         {
             if (string.IsNullOrEmpty(expectedSha256))
-                return true; // Skip verification if no hash provided
+                return false; // Without a hash the file can't be verified, so it is refused
             
             try
             {
