@@ -50,6 +50,22 @@ public class SettingsPagesTests
         }
     }
 
+    [AvaloniaFact]
+    public void Editing_a_system_user_fills_the_contact_box_with_the_users_number()
+    {
+        var page = new SystemUserManagement();
+        var window = new Window { Content = page };
+        window.Show();
+        var edit = window.GetVisualDescendants().OfType<Button>()
+            .First(b => b.DataContext is User && b.Content is PathIcon icon && icon.Data == page.FindResource("edit_regular"));
+        ((User)edit.DataContext!).Contacts = new List<ContactNumber> { new() { Type = "Mobile", Number = "9876543210" } };
+
+        edit.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Equal("9876543210", page.FindControl<AddUser>("AddUserControl")!.FindControl<TextBox>("txtContactNo")!.Text);
+        window.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData(typeof(UserGuide), "# User Guide")]
     [InlineData(typeof(TermsConditions), "# Terms and Conditions")]

@@ -1,3 +1,4 @@
+using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -76,7 +77,7 @@ namespace Evbetro.Hub.Parts
             AddUserControl.txtFullName.Text = user.FullName.FirstName;
             AddUserControl.txtTitle.Text = user.Title;
             AddUserControl.txtEmail.Text = user.Email;
-            AddUserControl.txtContactNo.Text = user.Email;
+            AddUserControl.txtContactNo.Text = user.Contacts?.FirstOrDefault()?.Number;
             AddUserControl.txtBranch.Text = user.Branch;
             AddUserControl.txtDepartment.Text = user.Batch;
             AddUserControl.txtSemester.Text = user.Semester;
