@@ -61,6 +61,22 @@ public class AnalyticsViewTests
     }
 
     [AvaloniaFact]
+    public async Task Thirty_modules_on_a_chart_page_keep_their_bars_inside_the_chart_area()
+    {
+        await HubTestApp.StartAsync();
+        using var seed = new Seed(extraModules: 28);
+        var (host, view, popup) = await OpenAsync();
+        await EnterPinAsync(popup, AdminPin);
+        await Until(() => view.FindControl<ListBox>("UserListBox")!.ItemCount == 2);
+
+        var chart = view.FindControl<Canvas>("ModulePerformanceChart")!;
+        var bars = chart.Children.OfType<Avalonia.Controls.Shapes.Rectangle>().Where(r => ToolTip.GetTip(r) != null).ToList();
+        Assert.Equal(30, bars.Select(ToolTip.GetTip).Distinct().Count());
+        Assert.All(bars, bar => Assert.True(Canvas.GetLeft(bar) + bar.Width <= chart.Width - 60));
+        host.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Trainee_pin_shows_only_the_trainees_own_sessions()
     {
         await HubTestApp.StartAsync();
@@ -190,7 +206,7 @@ public class AnalyticsViewTests
         private readonly SharedLiteDbService _db = App.ServiceProvider.GetRequiredService<SharedLiteDbService>();
         private readonly List<VRAnalytics> _saved;
 
-        public Seed()
+        public Seed(int extraModules = 0)
         {
             _saved = _db.Execute(db => db.GetCollection<VRAnalytics>("VRAnalytics").FindAll().ToList());
             _db.Execute(db =>
@@ -213,6 +229,9 @@ public class AnalyticsViewTests
                     Session(BobPin, M1, P1, new DateTime(2026, 3, 5, 14, 0, 0), 900, 100, true, "York"),
                     Session(BobPin, M1, P1, new DateTime(2026, 3, 6, 15, 0, 0), 300, 80, false, "York"),
                 });
+                var extra = Enumerable.Range(1, extraModules).Select(i => $"a71b0000-0000-0000-0000-{i:D12}").ToList();
+                db.GetCollection<Module>("Module").Insert(extra.Select(id => new Module { ModuleID = id, Title = "Extra " + id[^2..] }));
+                db.GetCollection<VRAnalytics>("VRAnalytics").Insert(extra.Select(id => Session(AlicePin, id, P1, new DateTime(2026, 3, 7), 60, 70, false, "Leeds")));
             });
         }
 
@@ -224,7 +243,7 @@ public class AnalyticsViewTests
                 analytics.DeleteAll();
                 analytics.Insert(_saved);
                 db.GetCollection<User>("User").DeleteMany(u => u.Pin == AdminPin || u.Pin == AlicePin || u.Pin == BobPin);
-                db.GetCollection<Module>("Module").DeleteMany(m => m.ModuleID == M1 || m.ModuleID == M2);
+                db.GetCollection<Module>("Module").DeleteMany(m => m.ModuleID == M1 || m.ModuleID == M2 || m.ModuleID.StartsWith("a71b"));
                 db.GetCollection<Practical>("Practical").DeleteMany(p => p.PracticalID == P1 || p.PracticalID == P2);
                 db.GetCollection<Package>("Package").DeleteMany(p => p.PackageID == M1 || p.PackageID == M2);
             });

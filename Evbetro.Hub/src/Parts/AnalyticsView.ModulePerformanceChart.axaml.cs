@@ -246,10 +246,9 @@ namespace Evbetro.Hub.Parts
             else
                 barWidth = Math.Min(barWidth, 60); // Very narrow for paginated view
             
-            // The 25 px floor wins over the available space. With 30 modules at width 900 the
-            // computed width is about 13 px, so bars rise to 25 px and run past the right edge of
-            // the chart area.
-            barWidth = Math.Max(barWidth, 25); // Minimum visibility
+            // The 25 px floor applies only where it fits. With 30 modules at width 900 each bar has
+            // about 13 px, and a wider one would run past the right edge of the chart area.
+            barWidth = Math.Min(Math.Max(barWidth, 25), availableWidth / modules.Count - barPadding); // Minimum visibility
 
             // Chart background area
             var chartArea = new Rectangle
