@@ -60,11 +60,13 @@ internal class Session : ISession
     private readonly string _keyspace;
     private bool _disposed;
     /// <summary>Every query goes through this; a disposed session refuses it, as a shut-down driver session does.</summary>
-    public string Keyspace => _disposed ? throw new ObjectDisposedException(nameof(Session)) : _keyspace;
+    public string Keyspace => Open()._keyspace;
     public UdtMappingDefinitions UserDefinedTypes { get; } = new();
     internal Session(string keyspace) => _keyspace = keyspace;
 
-    public RowSet Execute(IStatement statement) => ((Statement)statement).Run(_disposed ? throw new ObjectDisposedException(nameof(Session)) : this);
+    private Session Open() => _disposed ? throw new ObjectDisposedException(nameof(Session)) : this;
+
+    public RowSet Execute(IStatement statement) => ((Statement)statement).Run(Open());
 
     public Task<RowSet> ExecuteAsync(IStatement statement) => Completed.Run(() => Execute(statement));
 
